@@ -7,7 +7,7 @@ namespace TaltaVik.Sunucu.Sozlesme;
 public static class Base64Url
 {
     public static string Kodla(ReadOnlySpan<byte> veri) =>
-        Convert.ToBase64String(veri).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        Convert.ToBase64String(veri.ToArray()).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     public static byte[] Coz(string metin)
     {

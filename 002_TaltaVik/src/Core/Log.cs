@@ -22,6 +22,7 @@ public static class Log
     public static void Bilgi(string m) => Yaz(m, LogSeviye.Bilgi);
     public static void Uyari(string m) => Yaz(m, LogSeviye.Uyari);
     public static void Hata(string m) => Yaz(m, LogSeviye.Hata);
+    public static void Hata(string m, Exception e) => Yaz($"{m}: {e.Message}", LogSeviye.Hata);
     public static void Basari(string m) => Yaz(m, LogSeviye.Basari);
 
     /// <summary>Teknik ayrinti; yalnizca dosyaya yazilir, arayuze yansimaz.</summary>

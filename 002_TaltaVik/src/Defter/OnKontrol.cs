@@ -301,19 +301,19 @@ public sealed class TestImzaci : TaltaVik.Imza.IImzaci, IDisposable
     /// <param name="ec">true ise ECDSA P-256 anahtarı, değilse RSA-2048 anahtarı kullanılır.</param>
     public TestImzaci(bool ec = false)
     {
-        System.Security.Cryptography.X509Certificates.CertificateRequest istek;
+        CertificateRequest istek;
         if (ec)
         {
-            var anahtar = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+            var anahtar = EcDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
             _anahtar = anahtar;
-            istek = new System.Security.Cryptography.X509Certificates.CertificateRequest(
+            istek = new CertificateRequest(
                 "CN=TaltaVik Test, C=TR, SERIALNUMBER=11111111111", anahtar, System.Security.Cryptography.HashAlgorithmName.SHA256);
         }
         else
         {
             var anahtar = System.Security.Cryptography.RSA.Create(2048);
             _anahtar = anahtar;
-            istek = new System.Security.Cryptography.X509Certificates.CertificateRequest(
+            istek = new CertificateRequest(
                 "CN=TaltaVik Test, C=TR, SERIALNUMBER=11111111111", anahtar,
                 System.Security.Cryptography.HashAlgorithmName.SHA256,
                 System.Security.Cryptography.RSASignaturePadding.Pkcs1);

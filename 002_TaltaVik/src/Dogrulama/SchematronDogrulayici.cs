@@ -50,7 +50,7 @@ public static class SchematronDogrulayici
         {
             // Iterates a clone so the caller's iterator is not used up; node sets coming from
             // Degerlendir are buffered and can be walked again.
-            foreach (var n in it.Clone()) yield return n.Value;
+            foreach (XPathItem n in it.Clone()) yield return n.Value;
         }
         else if (o is XPathItem item) yield return item.Value;
         else if (o is null) yield break;

@@ -22,16 +22,16 @@ internal static class Mime
             var son = Bul(veri, ayrac, icerik);
             if (son < 0) break;
 
-            var parca = veri[icerik..son];
+            var parca = veri.AsSpan()[icerik..son].ToArray();
             var bosluk = Bul(parca, "\r\n\r\n"u8.ToArray(), 0);
             // A part with no blank line between headers and body is skipped entirely.
             if (bosluk >= 0)
             {
                 var baslik = Encoding.ASCII.GetString(parca, 0, bosluk);
-                var govde = parca[(bosluk + 4)..];
+                var govde = parca.AsSpan()[(bosluk + 4)..].ToArray();
                 // Removes the CRLF that belongs to the next delimiter rather than to the body.
                 if (govde.Length >= 2 && govde[^2] == '\r' && govde[^1] == '\n')
-                    govde = govde[..^2];
+                    govde = govde.AsSpan()[..^2].ToArray();
 
                 string? kimlik = null;
                 // The last Content-ID header wins and its angle brackets are stripped, so

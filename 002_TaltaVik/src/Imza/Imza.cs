@@ -19,9 +19,6 @@ public interface IImzaci : IDisposable
 
     /// <summary>Özeti özel anahtarla imzala ve imzayı döndür.</summary>
     byte[] OzetImzala(byte[] ozet, HashAlgorithmName algoritma);
-
-    /// <summary>Sertifikanın anahtarı EC (ECDSA) mi.</summary>
-    public bool EcMi => Sertifika.GetKeyAlgorithm() == "1.2.840.10045.2.1";
 }
 
 /// <summary>Sertifika yardımcıları.</summary>

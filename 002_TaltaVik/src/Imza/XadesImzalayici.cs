@@ -227,9 +227,9 @@ public class XadesImzalayici
         var iss = cert.AppendChild(Xades("IssuerSerial"))!;
         iss.AppendChild(El("X509IssuerName"))!.InnerText = Rfc2253(sertifika.IssuerName);
         // GetSerialNumber yields little-endian bytes, matching the BigInteger constructor's
-        // default order. isUnsigned stops a high top bit from producing a negative decimal value.
+        // default order. The appended zero byte stops a high top bit from producing a negative decimal value.
         iss.AppendChild(El("X509SerialNumber"))!.InnerText =
-            new System.Numerics.BigInteger(sertifika.GetSerialNumber(), isUnsigned: true).ToString();
+            new System.Numerics.BigInteger([.. sertifika.GetSerialNumber(), 0]).ToString();
 
         // Ties the text/xml MIME type to the whole-document Reference through ref1Id.
         var sDOP = sp.AppendChild(Xades("SignedDataObjectProperties"))!.AppendChild(Xades("DataObjectFormat"))!;

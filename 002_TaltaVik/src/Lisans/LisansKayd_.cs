@@ -100,7 +100,7 @@ public sealed class LisansKaydi
         if (veri == null) { return null; }
         try
         {
-            var anahtar = ECDsa.Create();
+            var anahtar = EcDsa.Create();
             anahtar.ImportPkcs8PrivateKey(veri, out _);
             return anahtar;
         }

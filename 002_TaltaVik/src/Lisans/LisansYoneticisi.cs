@@ -65,7 +65,7 @@ public static partial class LisansYoneticisi
         if (!Etkin) throw new EDefterHatasi("Lisans sunucusu adresi tanımlı değil (profil.json → Sunucu.Url).");
         // Reuses an existing device key if one is stored; otherwise it creates a new P-256 key,
         // whose public part goes to the server as base64url SubjectPublicKeyInfo.
-        var yeniAnahtar = Kayit.AnahtarAl() ?? ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var yeniAnahtar = Kayit.AnahtarAl() ?? EcDsa.Create(ECCurve.NamedCurves.nistP256);
         try
         {
             var istek = new AktivasyonIstegi(aktivasyonKodu.Trim(), Environment.MachineName,
@@ -135,29 +135,17 @@ public static partial class LisansYoneticisi
     {
         // Without a configured server every client is allowed without asking.
         if (!Etkin) return;
-        // The identity number goes out only as a salted HMAC code, and the short name is cut to
-        // the server limit; if Kisalt returns null, the original name is sent.
-        var istek = new MukellefBildirimi(
-            MukellefKodu(kimlik), KisaltilmisMu(kimlik),
-            SozlesmeSurumu.Kisalt(kisaAd, SunucuSiniri.MukellefKisaAdiUzunlugu) ?? kisaAd);
+        // The identity number goes out only as a salted HMAC code.
+        var istek = new MukellefBildirimi(MukellefKodu(kimlik));
         using var yanit = await ImzaliGonder("/api/v1/mukellef", istek, iptal);
         await HataVarsaFirlat(yanit, iptal);
         var y = (await yanit.Content.ReadFromJsonAsync<MukellefBildirimYaniti>(JsonSerializerOptions.Web, iptal))!;
         // The usage count is saved before the approval is checked, so a refusal still updates the
         // count shown by DurumMetni.
-        lock (Kilit) { Kayit.SonKullanilan = y.SonKullanilan; Kayit.SayimLisansId = Belge?.LisansId; Kayit.Kaydet(); }
+        lock (Kilit) { Kayit.SonKullanilan = y.Kullanilan; Kayit.SayimLisansId = Belge?.LisansId; Kayit.Kaydet(); }
         Degisti?.Invoke();
-        if (!y.Tamam)
-        {
-            // Known refusal reasons get fixed messages; any other reason falls back to the
-            // server's message, then to a generic text.
-            string neden = y.Neden switch {
-                NetReddedilenNedeni.MukellefLimitiAsildi => $"limit dolu ({y.SonKullanilan}/{y.Lisans?.AzamiMukellef}) — yatırım merkezinden yükseltin",
-                NetReddedilenNedeni.DonemBitmis => "lisans süresi doldu — yenileyin",
-                NetReddedilenNedeni.OnayYok => "ağ izni kapalı (Site ilkesi) — bu cihaz lisans haritasına alınmadı",
-                _ => y.Mesaj ?? "lisans onaylamadı" };
-            throw new EDefterHatasi("Mükellef izni verilmedi: " + neden);
-        }
+        if (y.Sonuc == KotaSonucu.SinirDolu)
+            throw new EDefterHatasi("Mükellef izni verilmedi: " + $"limit dolu ({y.Kullanilan}/{y.Azami}) — yatırım merkezinden yükseltin");
     }
 
     // ── telemetri ──
@@ -247,6 +235,6 @@ public static partial class LisansYoneticisi
         string ad = derleme.GetManifestResourceNames().FirstOrDefault(n => n.Replace('\\', '/') == "lisans/lisans-acik.pem")
                     ?? throw new InvalidOperationException("Gömülü lisans açık anahtarı bulunamadı.");
         using var akim = derleme.GetManifestResourceStream(ad)!;
-        var ec = ECDsa.Create(); ec.ImportFromPem(new StreamReader(akim).ReadToEnd().AsSpan()); return ec;
+        var ec = EcDsa.Create(); ec.ImportFromPem(new StreamReader(akim).ReadToEnd().AsSpan()); return ec;
     });
 }

@@ -535,20 +535,3 @@ public class GarbebexIstemci
     /// </summary>
     private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
 }
-
-/// <summary>
-/// The period start and end are kept as the text the service returned; they are not parsed into
-/// dates.
-/// </summary>
-public record Sirket(long SirketId, long DonemId, string KisaAd, string DonemBas, string DonemBit,
-    string? VergiNo = null, long? TckNo = null, string? SubeNo = null, string? Eenvanter = null,
-    string? HukukiMahiyet = null);
-/// <summary>
-/// EnvanterDefteri is null for ordinary monthly parts, and AyinParcalari keeps only those.
-/// </summary>
-public record DefterNo(long DonemId, long LogId, long PartNo, long SiraNo, string BaslangicTarihi,
-    string BitisTarihi, string? EnvanterDefteri);
-/// <summary>
-/// Built from the login reply; DevamEt is null when the flag is missing or unparsable.
-/// </summary>
-public record GirisSonucu(string Token, string? Versiyon, string? IndirmeLinki, bool? DevamEt, List<Sirket> Sirketler);

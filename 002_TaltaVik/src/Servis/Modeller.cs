@@ -6,7 +6,7 @@ namespace TaltaVik.Servis;
 
 /// <summary>Şirket/defter tanımı (DonemGiris response).</summary>
 public record Sirket(long SirketId, long DonemId, string KisaAd, string DonemBas, string DonemBit,
-    string VergiNo, long? TckNo, string SubeNo, string Eenvanter, string? HukukiMahiyet = null)
+    string? VergiNo, long? TckNo, string? SubeNo = null, string? Eenvanter = null, string? HukukiMahiyet = null)
 {
     /// <summary>
     /// An 11-digit TckNo wins, then a non-blank VergiNo, then any TckNo text, else empty; e.g.
@@ -14,13 +14,13 @@ public record Sirket(long SirketId, long DonemId, string KisaAd, string DonemBas
     /// </summary>
     public string Kimlik => TckNo is long tck && tck.ToString().Length == 11
         ? tck.ToString()
-        : !string.IsNullOrWhiteSpace(VergiNo) ? VergiNo : (TckNo?.ToString() ?? "");
+        : !string.IsNullOrWhiteSpace(VergiNo) ? VergiNo! : (TckNo?.ToString() ?? "");
     public override string ToString() => $"{KisaAd} ({Kimlik}) {DonemBas}-{DonemBit}";
 }
 
 /// <summary>Defter no (DonemListesi).</summary>
 public record DefterNo(long DonemId, long LogId, long PartNo, long SiraNo,
-    string BasTarih, string BitTarih, string EnvanterDefteri)
+    string BasTarih, string BitTarih, string? EnvanterDefteri)
 {
     /// <summary>GİB ParcaEki 6 hanelidir (ör. 000001).</summary>
     public string ParcaEki => SiraNo.ToString("000000");

@@ -49,7 +49,7 @@ public class Sozlesme
     public Dictionary<string, Tip> Tipler { get; } = new();
 
     /// <summary>İşlemler: işlem adı -> (istek tipi, cevap tipi)</summary>
-    public Dictionary<string, (string Istek, string Cevap)> Islemler { get; } = new();
+    public Dictionary<string, (string Girdi, string Cikti)> Islemler { get; } = new();
 
     /// <summary>Bu tipin (ve tüm taban tiplerinin) bildirdiği alanlar, taban tiplerden başlayarak.</summary>
     public List<Alan> TumAlanlar(string tipAdi)

@@ -1,0 +1,76 @@
+/*
+ * Exists for net48/Mono: the net462 build of System.Security.Cryptography.Pkcs has no RFC 3161
+ * types. These carry the members the program calls and let BouncyCastle's TSP code do the work.
+ */
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Tsp;
+
+namespace System.Security.Cryptography.Pkcs;
+
+internal sealed class Rfc3161TimestampRequest
+{
+    private readonly TimeStampRequest _istek;
+    private Rfc3161TimestampRequest(TimeStampRequest istek) => _istek = istek;
+
+    public static Rfc3161TimestampRequest CreateFromHash(ReadOnlyMemory<byte> hash, HashAlgorithmName hashAlgorithm, bool requestSignerCertificates = false)
+    {
+        var uretici = new TimeStampRequestGenerator();
+        uretici.SetCertReq(requestSignerCertificates);
+        var oid = CryptoConfig.MapNameToOID(hashAlgorithm.Name) ?? throw new CryptographicException("Bilinmeyen özet: " + hashAlgorithm.Name);
+        var tekSayi = new byte[8];
+        using (var rnd = RandomNumberGenerator.Create()) rnd.GetBytes(tekSayi);
+        return new(uretici.Generate(oid, hash.ToArray(), new Org.BouncyCastle.Math.BigInteger(1, tekSayi)));
+    }
+
+    public byte[] Encode() => _istek.GetEncoded();
+
+    /// <summary>Throws CryptographicException when the reply is refused or does not answer this request.</summary>
+    public Rfc3161TimestampToken ProcessResponse(ReadOnlyMemory<byte> responseBytes, out int bytesConsumed)
+    {
+        try
+        {
+            var yanit = new TimeStampResponse(responseBytes.ToArray());
+            yanit.Validate(_istek);
+            bytesConsumed = responseBytes.Length;
+            return new Rfc3161TimestampToken(yanit.TimeStampToken ?? throw new CryptographicException("Zaman damgası yanıtında belirteç yok: " + yanit.GetStatusString()));
+        }
+        catch (Exception e) when (e is TspException or IOException or ArgumentException or InvalidCastException)
+        {
+            throw new CryptographicException(e.Message, e);
+        }
+    }
+}
+
+internal sealed class Rfc3161TimestampToken
+{
+    private readonly TimeStampToken _belirtec;
+    internal Rfc3161TimestampToken(TimeStampToken belirtec) => _belirtec = belirtec;
+
+    public Rfc3161TimestampTokenInfo TokenInfo => new(_belirtec.TimeStampInfo);
+
+    /// <summary>The token's CMS SignedData; Encode gives its DER bytes.</summary>
+    public CmsVerisi AsSignedCms() => new(_belirtec.GetEncoded());
+
+    internal sealed class CmsVerisi(byte[] der) { public byte[] Encode() => der; }
+
+    public static bool TryDecode(ReadOnlyMemory<byte> encodedBytes, out Rfc3161TimestampToken? token, out int bytesConsumed)
+    {
+        try
+        {
+            token = new(new TimeStampToken(new CmsSignedData(encodedBytes.ToArray())));
+            bytesConsumed = encodedBytes.Length;
+            return true;
+        }
+        catch (Exception e) when (e is TspException or CmsException or IOException or ArgumentException or InvalidCastException)
+        {
+            token = null; bytesConsumed = 0;
+            return false;
+        }
+    }
+}
+
+internal sealed class Rfc3161TimestampTokenInfo(TimeStampTokenInfo bilgi)
+{
+    public DateTimeOffset Timestamp => new(DateTime.SpecifyKind(bilgi.GenTime, DateTimeKind.Utc));
+    public ReadOnlyMemory<byte> GetMessageHash() => bilgi.GetMessageImprintDigest();
+}
