@@ -1,6 +1,7 @@
 /*
  * Exists for net48/Mono: Mono's ECDsa.Create() and X509Certificate2.GetECDsaPublicKey()/
- * GetECDsaPrivateKey() throw NotImplementedException (the latter even for RSA certificates), and
+ * GetECDsaPrivateKey() throw NotImplementedException (the latter even for RSA certificates),
+ * GetRSAPublicKey() throws for an EC certificate, and
  * net48 lacks the PKCS#8/SubjectPublicKeyInfo/PEM members of ECDsa. This ECDsa does the curve
  * arithmetic with BouncyCastle; call sites write EcDsa.Create where they wrote ECDsa.Create.
  */
@@ -208,5 +209,9 @@ internal static class EcDsaUyumu
         /// certificate's key is not reachable here either.
         /// </summary>
         public ECDsa? GetECDsaPrivateKey() => null;
+
+        /// <summary>Null for a key that is not RSA, as on Windows (Mono throws for an EC key).</summary>
+        public RSA? GetRSAPublicKey() =>
+            sertifika.GetKeyAlgorithm() != "1.2.840.113549.1.1.1" ? null : RSACertificateExtensions.GetRSAPublicKey(sertifika);
     }
 }
