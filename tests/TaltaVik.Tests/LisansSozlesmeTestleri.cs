@@ -21,4 +21,42 @@ public class LisansSozlesmeTestleri
         Assert.False(Dogru("POST", "/api/v1/mukellef?x=1", 1700000001, govde));
         Assert.False(Dogru("POST", "/api/v1/mukellef?x=1", 1700000000, [.. govde, 32]));
     }
+
+    [Fact]
+    public void Lisans_belgesi_yalniz_dogru_anahtar_ve_gecerlilik_araliginda_kabul_edilir()
+    {
+        using var anahtar = EcDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var baska = EcDsa.Create(ECCurve.NamedCurves.nistP256);
+        var verilis = new DateTimeOffset(2026, 1, 1, 12, 0, 0, TimeSpan.Zero);
+        var belge = new LisansBelgesi
+        {
+            LisansId = Guid.NewGuid(), BuroId = Guid.NewGuid(), BuroUnvani = "Örnek Büro", CihazId = Guid.NewGuid(),
+            DonemBaslangicUtc = verilis, DonemBitisUtc = verilis.AddYears(1), VerilisUtc = verilis,
+            GecerlilikSonuUtc = verilis.AddDays(30), AzamiMukellef = 50, EmanetAcik = false,
+        };
+        var b = LisansDogrulayici.Serilestir(belge);
+        var imzali = new ImzaliLisans(Base64Url.Kodla(b),
+            Base64Url.Kodla(anahtar.SignData(b, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)));
+
+        Assert.Equal("Örnek Büro", LisansDogrulayici.Dogrula(imzali, anahtar, verilis.AddDays(1))?.BuroUnvani);
+        Assert.NotNull(LisansDogrulayici.Dogrula(imzali, anahtar, verilis.AddMinutes(-5)));
+        Assert.Null(LisansDogrulayici.Dogrula(imzali, anahtar, verilis.AddMinutes(-6)));
+        Assert.Null(LisansDogrulayici.Dogrula(imzali, anahtar, verilis.AddDays(30).AddSeconds(1)));
+        Assert.Null(LisansDogrulayici.Dogrula(imzali, baska, verilis.AddDays(1)));
+        Assert.Null(LisansDogrulayici.Dogrula(imzali with { Imza = "@@" }, anahtar, verilis.AddDays(1)));
+    }
+
+    [Fact]
+    public void Cihaz_anahtari_pkcs8_ve_acik_anahtar_pem_olarak_tasinir()
+    {
+        using var anahtar = EcDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var ozel = EcDsa.Create();
+        ozel.ImportPkcs8PrivateKey(anahtar.ExportPkcs8PrivateKey(), out _);
+        using var acik = EcDsa.Create();
+        acik.ImportFromPem(("-----BEGIN PUBLIC KEY-----\n" + Convert.ToBase64String(anahtar.ExportSubjectPublicKeyInfo()) + "\n-----END PUBLIC KEY-----").AsSpan());
+
+        var veri = Encoding.UTF8.GetBytes("lisans");
+        Assert.True(acik.VerifyData(veri, ozel.SignData(veri, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence),
+            HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
+    }
 }
