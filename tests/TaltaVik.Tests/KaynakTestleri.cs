@@ -50,24 +50,30 @@ public class KaynakTestleri
     public async Task Giris_istegi_sozlesmedeki_alanlari_sozlesme_sirasiyla_tasir()
     {
         var sozlesme = Sozlesme.Coz(Kaynak.Metin("sozlesme/garbebex.wsdl"));
-        var port = new Random().Next(20000, 30000);
-        using var dinleyici = new HttpListener();
-        dinleyici.Prefixes.Add($"http://127.0.0.1:{port}/");
+        var dinleyici = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
         dinleyici.Start();
-        Profil.Aktif.Garbebex.SoapUrl = $"http://127.0.0.1:{port}/";
+        Profil.Aktif.Garbebex.SoapUrl = $"http://127.0.0.1:{((IPEndPoint)dinleyici.LocalEndpoint).Port}/";
         var istemci = new GarbebexIstemci(sozlesme);
         var giris = istemci.Giris(42, "ali", "gizli", 2026, 3);
 
-        var baglam = await dinleyici.GetContextAsync();
-        var istek = XDocument.Load(baglam.Request.InputStream).Descendants().First(e => e.Name.LocalName == sozlesme.Islemler["login"].Girdi);
+        using var baglanti = await dinleyici.AcceptTcpClientAsync();
+        var akim = baglanti.GetStream();
+        var okuyucu = new StreamReader(akim, System.Text.Encoding.UTF8);
+        int uzunluk = 0;
+        for (string? satir; (satir = await okuyucu.ReadLineAsync()) is { Length: > 0 };)
+            if (satir.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) uzunluk = int.Parse(satir.Substring(15).Trim());
+        var govde = new char[uzunluk];
+        for (int n = 0; n < uzunluk;) n += await okuyucu.ReadAsync(govde, n, uzunluk - n);
+        var istek = XDocument.Parse(new string(govde).TrimEnd('\0')).Descendants().First(e => e.Name.LocalName == sozlesme.Islemler["login"].Girdi);
         var cevap = System.Text.Encoding.UTF8.GetBytes($"""
             <soapenv:Envelope xmlns:soapenv="http://schemas.xmlsoap.org/soap/envelope/"><soapenv:Body>
             <g:{sozlesme.Islemler["login"].Cikti} xmlns:g="{sozlesme.HedefNamespace}"><responseCode>0</responseCode><token>T1</token></g:{sozlesme.Islemler["login"].Cikti}>
             </soapenv:Body></soapenv:Envelope>
             """);
-        baglam.Response.OutputStream.Write(cevap, 0, cevap.Length);
-        baglam.Response.Close();
+        var baslik = System.Text.Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: text/xml; charset=utf-8\r\nContent-Length: {cevap.Length}\r\nConnection: close\r\n\r\n");
+        await akim.WriteAsync([.. baslik, .. cevap], 0, baslik.Length + cevap.Length);
         await giris;
+        dinleyici.Stop();
 
         var gonderilen = istek.Elements().Select(e => e.Name.LocalName).ToList();
         var sira = sozlesme.TumAlanlar(sozlesme.Elemanlar[istek.Name.LocalName]).Select(a => a.Ad).ToList();
