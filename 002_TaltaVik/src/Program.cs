@@ -37,7 +37,8 @@ internal static class Program
         if (args.Length > 0 && args[0].StartsWith("--"))
         {
             // Konsol (komut) modu.
-            AttachConsole(-1);
+            // Mono has no kernel32 export, so the call throws there; the result is ignored either way.
+            try { AttachConsole(-1); } catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { }
             Console.OutputEncoding = Encoding.UTF8;
             // GetResult rethrows the command's own exception rather than an AggregateException, so
             // the message printed below is the real one.

@@ -309,7 +309,7 @@ public partial class AnaForm : Form
     private static readonly Color CiftZemin = Color.FromArgb(0xFA, 0xFB, 0xFC);
 
     // durum simgesi: (metin, zemin, yazı, açıklama)
-    internal static readonly (string Ad, Color Zemin, Color Yazi, string Aciklama)[] Turler =
+    internal static readonly (string Etiket, Color Arka, Color Harf, string Ad)[] Turler =
     {
         ("✓", Color.FromArgb(0xE6, 0xF4, 0xEA), Color.FromArgb(0x1E, 0x6B, 0x3A), "Tamam"),
         ("L", Color.FromArgb(0xE8, 0xF0, 0xFB), Color.FromArgb(0x1F, 0x4E, 0x8C), "Garbebex'ya yazılacak"),

@@ -149,7 +149,7 @@ public partial class AnaForm {
     }
 
     /// <summary>GİB paket durumlarını panoya kopyalar.</summary>
-    private sealed class PaketDurumu
+    private sealed class PaketDurumlari
     {
         public string kimlik = null!;
         public List<(string, PaketSonuc, string)> sonuclar = null!;

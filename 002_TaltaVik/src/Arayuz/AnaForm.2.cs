@@ -97,11 +97,11 @@ public partial class AnaForm : Form
         }
         // Example: if one package is pending and the rest are downloaded, the result is Isleniyor;
         // if every package was skipped or downloaded, it is Bulunamadi with an empty text.
-        return (isleniyor ? AyGib.Isleniyor : AyGib.Bulunamadi, "");
+        return (isleniyor ? AyGib.Isleniyor : AyGib.Bitti, "");
     }
 
     /// <summary>Akış adımının sonucunu ilgili aydaki son durum etiketine işler.</summary>
-    private void AdimSonucu(Sirket s, int ay, string sonuc, HTur basarili, string aciklama)
+    private void AdimSonucu(Sirket s, int ay, string sonuc, HTur basarili, string aciklama = "")
     {
         // Only the first character is read; a result with any other prefix leaves the month's
         // label unchanged.

@@ -7,9 +7,6 @@
  * summaries and badges from the finished layout.
  */
 using System.Windows.Forms;
-using TaltaVik.Akis;
-using TaltaVik.Altyapi;
-using TaltaVik.GarbebexEkrani;
 using TaltaVik.Sunucu;
 
 namespace TaltaVik.Arayuz;
@@ -74,8 +71,8 @@ public partial class AnaForm : Form
         sagBolge.Controls.Add(_ayarBtn);
         // The Garbebex badge only toggles the login row. Connecting is done by the Bağlan button.
         _rGarbebex.Click += (_, _) => _girisSatiri.Visible = !_girisSatiri.Visible;
-        _rImza.Click += (_, _) => Sertifika();
-        _rGib.Click += (_, _) => Ayarlar();
+        _rImza.Click += (_, _) => ImzaAyarlari();
+        _rGib.Click += (_, _) => AyarlarAc();
         _ipucu.SetToolTip(_rGarbebex, "Garbebex bağlantısı. Tıklayın: giriş bilgilerini göster/gizle.");
         _ipucu.SetToolTip(_rImza, "İmza sertifikası. Tıklayın: sertifika seçimi.");
         _ipucu.SetToolTip(_rGib, "GİB'e doğrudan gönderim (Ayarlar). Tıklayın: Ayarlar.");

@@ -263,8 +263,8 @@ public partial class AnaForm : Form
         f.Controls.Add(new Label { Left = 16, Top = 12, Width = 438, Height = 34, ForeColor = Tema.Soluk, Text = "Seçilen aydaki KB/YB paketlerinin GİB'deki durumu sorulur. Yalnızca okur, hiçbir şey gönderilmez. Kart PIN'i bir kez istenir." });
         void Satir(string ad, int y) => f.Controls.Add(new Label { Text = ad, Left = 16, Top = y + 3, Width = 118 });
         Satir("Şirket", 56); var kimlik = new TextBox { Left = 140, Top = 56, Width = 160, Text = ilk?.Kimlik ?? "", MaxLength = 11 }; var ad = new Label { Left = 308, Top = 60, Width = 150, AutoEllipsis = true, ForeColor = Tema.Soluk, Text = ilk?.KisaAd ?? "" };
-        Satir("İlk ay", 90); var bas = MonthPicker(90, new DateTime(Yil, 1, 1).AddMonths(-1));
-        Satir("Son ay", 122); var bit = MonthPicker(122, new DateTime(Yil, 1, 1).AddMonths(5));
+        Satir("İlk ay", 90); var bas = AySecici(90, new DateTime(Yil, 1, 1).AddMonths(-1));
+        Satir("Son ay", 122); var bit = AySecici(122, new DateTime(Yil, 1, 1).AddMonths(5));
         Satir("Parçalar", 154); var parca = new TextBox { Left = 140, Top = 154, Width = 160, Text = "000000, 000001" }; var parcaIpucu = new Label { Left = 308, Top = 158, Width = 150, ForeColor = Tema.Soluk, Text = "virgülle ayırın" };
         Satir("Türler", 186); var kb = new CheckBox { Left = 140, Top = 186, Text = "KB (kebir beratı)", AutoSize = true, Checked = true }; var yb = new CheckBox { Left = 290, Top = 186, Text = "YB (yevmiye beratı)", AutoSize = true, Checked = true };
         var hata = new Label { Left = 16, Top = 214, Width = 438, ForeColor = Color.Firebrick };
@@ -272,7 +272,7 @@ public partial class AnaForm : Form
         var iptal = new Button { Text = "Vazgeç", Left = 366, Top = 232, Width = 88, Height = 28, DialogResult = DialogResult.Cancel };
         f.Controls.AddRange([kimlik, ad, bas, bit, parca, parcaIpucu, kb, yb, hata, tamam, iptal]);
         f.AcceptButton = tamam; f.CancelButton = iptal;
-        kimlik.TextChanged += (_, _) => ad.Text = _ayarlar.Sirketler.FirstOrDefault(s => s.Kimlik == kimlik.Text.Trim())?.KisaAd ?? "";
+        kimlik.TextChanged += (_, _) => ad.Text = _satirlar.FirstOrDefault(s => s.S.Kimlik == kimlik.Text.Trim())?.S.KisaAd ?? "";
         tamam.Click += (_, _) =>
         {
             if (!Regex.IsMatch(kimlik.Text.Trim(), @"^\d{10,11}$"))

@@ -99,7 +99,7 @@ public partial class AnaForm : Form
     /// The checks run in priority order: a "Sıra" stage wins over everything, then any stuck stage
     /// makes the month an error, and only after that is the next step read.
     /// </summary>
-    internal static (HTur, string, string?) Sinifla(KSatir k)
+    internal static (HTur, string, string? Metin) Sinifla(KSatir k)
     {
         if (k.Asamalar.Any(a => a.Ad == "Sıra"))
             return (HTur.Bekliyor, "önceki ay bekleniyor", null);
@@ -262,7 +262,7 @@ public partial class AnaForm : Form
     /// Colours come from fixed Turler positions 0, 1, 5 and 6. The queued group uses entry 1's
     /// colour for all four of its types.
     /// </summary>
-    internal static (string, int, Color)[] TakipSayilar(Takip t) => new[]
+    internal static (string Etiket, int Sayi, Color)[] TakipSayilar(Takip t) => new[]
     {
         ("Tamamlanan", t.Say(new[] { HTur.Tamam }), Turler[0].Item3),
         ("Sırada (D, İ, G, L)", t.Say(new[] { HTur.Olustur, HTur.Imzala, HTur.Gib, HTur.LucayaYaz }), Turler[1].Item3),

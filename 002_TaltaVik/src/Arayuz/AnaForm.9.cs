@@ -9,7 +9,6 @@
  */
 using System.Drawing.Printing;
 using System.Text;
-using TaltaVik.Arac;
 using TaltaVik.Core;
 
 namespace TaltaVik.Arayuz;

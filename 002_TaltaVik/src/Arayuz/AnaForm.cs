@@ -16,7 +16,7 @@ namespace TaltaVik.Arayuz;
 
 public partial class AnaForm : Form
 {
-    private readonly Ayarlar _ayarlar;
+    private readonly Ayarlar _ayarlar = Ayarlar.Yukle();
     /// <summary>
     /// Stays null until a connection is made; Baslat refuses to start while it is null.
     /// </summary>
@@ -29,44 +29,44 @@ public partial class AnaForm : Form
     private readonly List<Defter.AySonucu> _sonHazirlanan = [];
 
     // Bağlantı
-    private readonly TextBox _musteriNo, _kullanici, _parola;
-    private readonly CheckBox _hatirla;
+    private readonly TextBox _musteriNo = new(), _kullanici = new(), _parola = new() { UseSystemPasswordChar = true };
+    private readonly CheckBox _hatirla = new() { Text = "Hatırla", AutoSize = true };
     // Seçim
-    private readonly NumericUpDown _yil;
-    private readonly ComboBox _ay, _ayBitis;
+    private readonly NumericUpDown _yil = new() { Minimum = 2000, Maximum = 2100 };
+    private readonly ComboBox _ay = new() { DropDownStyle = ComboBoxStyle.DropDownList }, _ayBitis = new() { DropDownStyle = ComboBoxStyle.DropDownList };
     // İşlem
-    private readonly Button _baglan;
-    private readonly ComboBox _sertifika;
-    private readonly RadioButton _depo, _kart;
-    private readonly CheckBox _adim1, _adim2, _adim3, _adim4;
-    private readonly Button _baslat, _iptalBtn;
+    private readonly Button _baglan = new();
+    private readonly ComboBox _sertifika = new() { DropDownStyle = ComboBoxStyle.DropDownList };
+    private readonly RadioButton _depo = new() { Text = "Windows sertifika deposu", AutoSize = true }, _kart = new() { Text = "Akıllı kart (PKCS#11)", AutoSize = true };
+    private readonly CheckBox _adim1 = new(), _adim2 = new(), _adim3 = new(), _adim4 = new();
+    private readonly Button _baslat = new(), _iptalBtn = new();
     private readonly ToolTip _ipucu = new();
-    private readonly RichTextBox _log;
-    private readonly Label _uyari;
-    private readonly ToolStripStatusLabel _lisansDurumu, _imzaDurumu, _durumYazi;
-    private readonly ToolStripProgressBar _ilerleme;
+    private readonly RichTextBox _log = new() { Dock = DockStyle.Fill, ReadOnly = true };
+    private readonly Label _uyari = new() { Dock = DockStyle.Top, Height = 30, Padding = new Padding(16, 0, 16, 0), TextAlign = ContentAlignment.MiddleLeft, Visible = false };
+    private readonly ToolStripStatusLabel _lisansDurumu = new(), _imzaDurumu = new(), _durumYazi = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
+    private readonly ToolStripProgressBar _ilerleme = new() { Style = ProgressBarStyle.Marquee };
 
     private Imza.OturumImzaci? _imzaOturumu;
 
-    private readonly DataGridView _tablo;
+    private readonly DataGridView _tablo = new();
     private readonly List<TSatir> _satirlar = [];
     private List<TNot> _notlar = [];
     private DateTime? _sonKontrolZamani;
 
-    private readonly Label _altBaslik;
-    private readonly Rozet _rGarbebex, _rImza, _rGib;
-    private readonly Panel _girisSatiri;
-    private readonly TextBox _ara;
-    private readonly Segment _suzgec, _yilSec, _adimSec;
-    private readonly OzetKart[] _ozet;
-    private readonly Label _seciliSayi;
-    private readonly ListView _notListesi;
-    private readonly Label _notBaslik;
-    private readonly Panel _logPanel, _gosterge;
-    private readonly Button _disa, _gunluk, _ayarBtn;
+    private readonly Label _altBaslik = new();
+    private readonly Rozet _rGarbebex = new(), _rImza = new(), _rGib = new();
+    private readonly Panel _girisSatiri = new();
+    private readonly TextBox _ara = new();
+    private readonly Segment _suzgec = new(), _yilSec = new(), _adimSec = new();
+    private readonly OzetKart[] _ozet = new OzetKart[5];
+    private readonly Label _seciliSayi = new();
+    private readonly ListView _notListesi = new();
+    private readonly Label _notBaslik = new();
+    private readonly Panel _logPanel = new(), _gosterge = new();
+    private readonly Button _disa = new(), _gunluk = new(), _ayarBtn = new();
     private Bitmap? _metal;
 
-    private readonly Button _kontrol;
+    private readonly Button _kontrol = new();
     private List<KSatir>? _sonKontrol;
 
     /// <summary>
@@ -144,8 +144,8 @@ public partial class AnaForm : Form
                     var k = $"{s.Kimlik}:{dAy}"; dustu[k] = Math.Max(dustu.GetValueOrDefault(k), adimNo);
                     dustu[$"{k}#{adimNo}"] = 1;
                     SirketDurumu(s, $"{dAy:00}: {neden}");
-                    AyDurumu(s, dAy, HTur.Hatali, neden);
-                    AdimSonucu(s, dAy, neden, HTur.Hatali);
+                    AyDurumu(s, dAy, HTur.Hata, neden);
+                    AdimSonucu(s, dAy, neden, HTur.Hata);
                     Log.Hata($"{s.KisaAd} {dAy:00}/{yil}: {neden}");
                 }, ilerleme, iptal);
 
@@ -325,7 +325,7 @@ public partial class AnaForm : Form
                     // For months added only for a status check, bakiyaYok is passed so the status
                     // query knows nothing was sent.
                     var (durum, mesaj) = await AyGibDurumu(gib, klasor, bakiyaYok, yenidenGonderilen, ilerleme, iptal);
-                    if (durum == AyGib.Tamam) q.Dequeue();
+                    if (durum == AyGib.Bitti) q.Dequeue();
                     else if (durum == AyGib.Isleniyor) { suren++; break; } // sıradaki tur
                     else
                     {
@@ -372,6 +372,14 @@ public partial class AnaForm : Form
             // approved receipt has arrived.
             AdimSonucu(s.S, s.Ay, s.Adim[3], HTur.LucayaYaz,
                 "GİB onaylı berat indi; Garbebex'ya yazılacak.");
+        }
+
+        // Takılan ayın zincirindeki sonraki aylar gönderilmez (GİB ayları sırayla kabul eder);
+        // raporda bu nedenle gönderilmedikleri yazılır.
+        void AkisHataDevam(Queue<AkisSatiri> q, AkisSatiri takilan)
+        {
+            while (q.Count > 0)
+                hata[q.Dequeue()] = $"{takilan.Ay:00}. ay tamamlanamadığı için gönderilmedi (aylar sırayla gönderilir).";
         }
     }
 

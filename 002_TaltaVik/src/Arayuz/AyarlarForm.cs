@@ -78,7 +78,7 @@ public class AyarlarForm : Form
             a.CiktiKlasoru = cikti.Text.Trim();
             a.Pkcs11Kutuphanesi = p11.Text.Trim();
             a.ZamanDamgasiKullan = zd.Checked;
-            a.ZamanDamgasiKaynagi = zdOzel.Checked ? ZamanDamgasiKaynagi.OzelSunucu : ZamanDamgasiKaynagi.Garbebex;
+            a.ZamanDamgasiKaynagi = zdOzel.Checked ? ZamanDamgasiKaynagi.OzelSunucu : ZamanDamgasiKaynagi.GarbebexMerkezi;
             a.OzelZamanDamgasiUrl = zdUrl.Text.Trim();
             a.Dogrula = dog.Checked;
             a.SchematronDogrula = sch.Checked;

@@ -42,7 +42,7 @@ public static class OzTest
         }
 
         static Sirket OrnekSirket(string? mahiyet, long? tckn) =>
-            new(1, 1, "X", "", "", "1234567890", tckn, hukukiMahiyet: mahiyet);
+            new(1, 1, "X", "", "", "1234567890", tckn, HukukiMahiyet: mahiyet);
 
         static GibDurum GibKod(int kod, string mesaj = "") => new(kod, mesaj);
 
@@ -241,8 +241,8 @@ public static class OzTest
                 .OrderBy(AnaForm.GonderimSirasi).Select(f => f.Split('-')[2])) == "KB,YB,DR";
         Console.WriteLine("  GİB sıra reddi tanıma ve gönderim sırası: " + (da10 ? "doğru" : "HATALI"));
         if (!da10) hata++;
-        var s8 = new Sirket(1, 1, "S", "01/01/2026", "31/12/2026", "5040073803", 12345678950L, hukukiMahiyet: "11");
-        var s9 = new Sirket(2, 2, "K", "01/01/2026", "31/12/2026", "2020683610", 2020683610, hukukiMahiyet: "15");
+        var s8 = new Sirket(1, 1, "S", "01/01/2026", "31/12/2026", "5040073803", 12345678950L, HukukiMahiyet: "11");
+        var s9 = new Sirket(2, 2, "K", "01/01/2026", "31/12/2026", "2020683610", 2020683610, HukukiMahiyet: "15");
         var da11 = s8.Kimlik == "12345678950" && s9.Kimlik == "2020683610";
         var te = Path.Combine(Path.GetTempPath(), "edk-kimlik-" + Guid.NewGuid().ToString("N"));
         try
@@ -334,7 +334,7 @@ public static class OzTest
             AnaForm.ParcaNolari("000000, 1"), ["KB", "YB"]);
         var da16 = adlar.Count == 28 && adlar[0] == "11111111111-202412-KB-000000" &&
                    adlar[3] == "11111111111-202412-YB-000001" && adlar[^1] == "11111111111-202506-YB-000001" &&
-                   AnaForm.PaketDurumu(GibKod(0), null).Item1 == AnaForm.PaketSonuc.Var &&
+                   AnaForm.PaketDurumu(GibKod(0), null).Item1 == AnaForm.PaketSonuc.Onayli &&
                    AnaForm.PaketDurumu(GibKod(304), null).Item1 == AnaForm.PaketSonuc.Yok &&
                    AnaForm.PaketDurumu(null, "GİB hatası [304]: paket bulunamadı").Item1 == AnaForm.PaketSonuc.Yok &&
                    AnaForm.PaketDurumu(GibKod(-1), null).Item1 == AnaForm.PaketSonuc.Red &&

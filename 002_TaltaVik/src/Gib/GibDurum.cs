@@ -3,7 +3,7 @@
  */
 namespace TaltaVik.Gib;
 
-public record GibDurum(int Kod, string Aciklama, string PaketKimligi)
+public record GibDurum(int Kod, string Aciklama, string? PaketKimligi = null)
 {
     public bool Islendi => Kod == 0;
     /// <summary>
