@@ -106,7 +106,7 @@ public static class Komut
                     // at 0.
                     ekran.Opacity = 1;
                     var goruntu = new Bitmap(ekran.Width, ekran.Height);
-                    ekran.DrawToBitmap(goruntu, new System.Drawing.Rectangle(0, 0, ekran.Width, ekran.Height));
+                    ekran.DrawToBitmapTam(goruntu, new System.Drawing.Rectangle(0, 0, ekran.Width, ekran.Height));
                     // args[1] is the output image path; the encoder comes from the file extension.
                     goruntu.Save(args[1]);
                     return 0;
@@ -126,7 +126,7 @@ public static class Komut
                     el.Show();
                     for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(30); }
                     var goruntu = new Bitmap(el.Width, el.Height);
-                    el.DrawToBitmap(goruntu, new System.Drawing.Rectangle(0, 0, el.Width, el.Height));
+                    el.DrawToBitmapTam(goruntu, new System.Drawing.Rectangle(0, 0, el.Width, el.Height));
                     goruntu.Save(args[1]);
                     return 0;
                 }
@@ -151,7 +151,7 @@ public static class Komut
                     // painting before the capture.
                     for (int i = 0; i < 30; i++) { Application.DoEvents(); Thread.Sleep(50); }
                     var goruntu = new Bitmap(ana.Width, ana.Height);
-                    ana.DrawToBitmap(goruntu, new System.Drawing.Rectangle(0, 0, ana.Width, ana.Height));
+                    ana.DrawToBitmapTam(goruntu, new System.Drawing.Rectangle(0, 0, ana.Width, ana.Height));
                     goruntu.Save(args[1]);
                     return 0;
                 }
@@ -171,7 +171,7 @@ public static class Komut
                 secenek.Show();
                 for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(50); }
                 var g2 = new Bitmap(secenek.Width, secenek.Height);
-                secenek.DrawToBitmap(g2, new System.Drawing.Rectangle(0, 0, secenek.Width, secenek.Height));
+                secenek.DrawToBitmapTam(g2, new System.Drawing.Rectangle(0, 0, secenek.Width, secenek.Height));
                 g2.Save(args[1]);
                 return 0;
             }
@@ -192,15 +192,16 @@ public static class Komut
                 formTakip.Show();
                 for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(50); }
                 var goruntuT = new Bitmap(formTakip.Width, formTakip.Height);
-                formTakip.DrawToBitmap(goruntuT, new System.Drawing.Rectangle(0, 0, formTakip.Width, formTakip.Height));
+                formTakip.DrawToBitmapTam(goruntuT, new System.Drawing.Rectangle(0, 0, formTakip.Width, formTakip.Height));
                 goruntuT.Save(args[1]);
                 // After the image, the same report is also printed as text.
                 Console.WriteLine(AnaForm.TakipMetni(takip));
                 // Optional outputs are chosen by argument count: args[2] is a PDF path, args[3] an
                 // xlsx path, and args[4] is passed as TakipPdf's second argument with an empty
                 // first argument.
-                if (args.Length > 2) AnaForm.TakipPdf(takip, args[2], null);
+                // The xlsx is written first, so a missing PDF printer (TakipPdf's own check) does not lose it.
                 if (args.Length > 3) AnaForm.TakipXlsx(takip, args[3]);
+                if (args.Length > 2) AnaForm.TakipPdf(takip, args[2], null);
                 if (args.Length > 4) AnaForm.TakipPdf(takip, "", args[4]);
                 return 0;
             }

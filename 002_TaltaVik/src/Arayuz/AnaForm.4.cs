@@ -23,7 +23,8 @@ public partial class AnaForm : Form
 
         // Açılır menü: ana menünün altına yazılmasın diye bağlam menüsüne aktarılıyor.
         var ayarMenu = new ContextMenuStrip();
-        while (menu.Items.Count > 0) ayarMenu.Items.Add(menu.Items[0]);
+        // Copied to an array first: Mono's Add leaves the item in the old menu too, so a loop until it is empty never ends.
+        ayarMenu.Items.AddRange(menu.Items.Cast<ToolStripItem>().ToArray());
 
         var bant = new Panel { Dock = DockStyle.Top, Height = 62, BackColor = Color.FromArgb(233, 237, 241) };
         bant.Paint += (_, e) => Tema.HafifGolge(e.Graphics, bant, true);

@@ -63,8 +63,8 @@ public partial class AnaForm : Form
         // background depends on Secili.
         t.CellValueChanged += (_, e) =>
         {
-            if (e.RowIndex < 0 || e.ColumnIndex != 0) return;
-            var s = (TSatir)t.Rows[e.RowIndex].Tag!;
+            // Mono raises this while Rows.Add sets the values, before the row has its Tag.
+            if (e.RowIndex < 0 || e.ColumnIndex != 0 || t.Rows[e.RowIndex].Tag is not TSatir s) return;
             s.Secili = t.Rows[e.RowIndex].Cells[0].Value is true;
             SeciliSayiGuncelle(); t.InvalidateRow(e.RowIndex);
         };
