@@ -6,7 +6,7 @@ using static TaltaVik.Arayuz.AnaForm;
 namespace TaltaVik.Tests;
 
 /// <summary>Ana pencerenin takip, GİB yorumu, sahipsiz defter ve ay sırası kuralları.</summary>
-public class KuralTestleri
+public class TakipKuralTestleri
 {
     private static readonly Sirket A = new(1, 11, "ALFA", "01/01/2026", "31/12/2026", "1111111111", null);
     private static readonly Sirket B = new(2, 12, "BETA", "01/01/2026", "31/12/2026", "2222222222", null);
