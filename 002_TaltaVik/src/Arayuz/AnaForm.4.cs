@@ -7,9 +7,6 @@
  * summaries and badges from the finished layout.
  */
 using System.Windows.Forms;
-using TaltaVik.Akis;
-using TaltaVik.Altyapi;
-using TaltaVik.GarbebexEkrani;
 using TaltaVik.Sunucu;
 
 namespace TaltaVik.Arayuz;
@@ -26,7 +23,8 @@ public partial class AnaForm : Form
 
         // Açılır menü: ana menünün altına yazılmasın diye bağlam menüsüne aktarılıyor.
         var ayarMenu = new ContextMenuStrip();
-        while (menu.Items.Count > 0) ayarMenu.Items.Add(menu.Items[0]);
+        // Copied to an array first: Mono's Add leaves the item in the old menu too, so a loop until it is empty never ends.
+        ayarMenu.Items.AddRange(menu.Items.Cast<ToolStripItem>().ToArray());
 
         var bant = new Panel { Dock = DockStyle.Top, Height = 62, BackColor = Color.FromArgb(233, 237, 241) };
         bant.Paint += (_, e) => Tema.HafifGolge(e.Graphics, bant, true);
@@ -74,8 +72,8 @@ public partial class AnaForm : Form
         sagBolge.Controls.Add(_ayarBtn);
         // The Garbebex badge only toggles the login row. Connecting is done by the Bağlan button.
         _rGarbebex.Click += (_, _) => _girisSatiri.Visible = !_girisSatiri.Visible;
-        _rImza.Click += (_, _) => Sertifika();
-        _rGib.Click += (_, _) => Ayarlar();
+        _rImza.Click += (_, _) => ImzaAyarlari();
+        _rGib.Click += (_, _) => AyarlarAc();
         _ipucu.SetToolTip(_rGarbebex, "Garbebex bağlantısı. Tıklayın: giriş bilgilerini göster/gizle.");
         _ipucu.SetToolTip(_rImza, "İmza sertifikası. Tıklayın: sertifika seçimi.");
         _ipucu.SetToolTip(_rGib, "GİB'e doğrudan gönderim (Ayarlar). Tıklayın: Ayarlar.");
