@@ -507,7 +507,7 @@ public static class Komut
                 {
                     Console.WriteLine($"== {Path.GetFileName(dosya)}");
                     var icerik = File.ReadAllText(dosya);
-                    // The signature is checked with kokeGuven set to false.
+                    // The signature is checked without requiring a timestamp (zamanDamgasiZorunlu false).
                     var sonuc = Imza.ImzaDogrulayici.Dogrula(icerik, false);
                     Console.WriteLine($"  İmza: {(sonuc.Gecerli ? "GEÇERLİ" : "GEÇERSİZ")}");
                     foreach (var bilgi in sonuc.Bilgiler) Console.WriteLine($"    {bilgi}");
