@@ -102,8 +102,7 @@ public sealed class KomutTestleri : IDisposable
         Assert.Equal($"FF{renk.R:X2}{renk.G:X2}{renk.B:X2}", stiller.Descendants(x + "fill").ElementAt(int.Parse(dolgu)).Descendants(x + "fgColor").Single().Attribute("rgb")!.Value);
     }
 
-    [Fact(Skip = "OzTest's 'GİB var mı yorumu' block (da12) contradicts itself: g5 and g6 give GibYorumla the same input and expect different text, "
-        + "g2 expects 'Paket bulunamadı', which no code path writes; every other --oz-test check passes")]
+    [Fact]
     public void Oz_test_ornek_defterleri_imzalar_denetler_ve_paketler()
     {
         var kaynak = Directory.CreateDirectory(Path.Combine(_klasor, "ornek")).FullName;

@@ -312,8 +312,12 @@ public partial class AnaForm
         TakipKaydet();
     }
 
-    /// <summary>Durum açıklaması geçici bir GİB sunucu hatası mı (ret değil).</summary>
-    internal static bool GeciciGibDurumu(GibDurum d) => GeciciGibHatasi(d.Aciklama);
+    /// <summary>
+    /// Durum bir ret değil, geçici: GİB sunucu hatası ya da açıklamasız -1 (GibIstemci.Durum, durum
+    /// kodu gelmeyen yanıtı -1 sayar).
+    /// </summary>
+    internal static bool GeciciGibDurumu(GibDurum d) =>
+        d.Kod == -1 && string.IsNullOrWhiteSpace(d.Aciklama) || GeciciGibHatasi(d.Aciklama);
 
     /// <summary>Paket GİB'de yok mu: 304 ya da "bulunamadı".</summary>
     internal static (bool Yok, string Aciklama) GibYokMu(GibDurum? d, string? hata) =>

@@ -260,7 +260,7 @@ public static class OzTest
         var g1 = AnaForm.GibYorumla(new List<(string, GibDurum?, string?)>
             { ("1-202607-KB-000000", GibKod(0), null), ("1-202607-YB-000000", GibKod(0), null) }, false);
         var g2 = AnaForm.GibYorumla(new List<(string, GibDurum?, string?)>
-            { ("1-202607-KB-000000", GibKod(-1), null), ("1-202607-YB-000000", GibKod(-1), null) }, true);
+            { ("1-202607-KB-000000", GibKod(-1, "Paket bulunamadı"), null), ("1-202607-YB-000000", GibKod(-1, "Paket bulunamadı"), null) }, true);
         var g3 = AnaForm.GibYorumla(new List<(string, GibDurum?, string?)>
             { ("1-202607-KB-000000", GibKod(-1), null), ("1-202607-YB-000000", GibKod(-1), null) }, false);
         var g4 = AnaForm.GibYorumla(new List<(string, GibDurum?, string?)>
@@ -268,7 +268,7 @@ public static class OzTest
         var g5 = AnaForm.GibYorumla(new List<(string, GibDurum?, string?)>
             { ("1-202601-KB-000000", GibKod(-1), null), ("1-202601-YB-000000", GibKod(304), null) }, false);
         var g6 = AnaForm.GibYorumla(new List<(string, GibDurum?, string?)>
-            { ("1-202607-KB-000000", GibKod(-1), null), ("1-202607-YB-000000", GibKod(304), null) }, false);
+            { ("1-202607-KB-000000", GibKod(-1, "Mükellefin silme gerekçesi"), null), ("1-202607-YB-000000", GibKod(304), null) }, false);
         var g7 = AnaForm.GibYorumla(new List<(string, GibDurum?, string?)>
             { ("1-202607-KB-000000", GibKod(305), null), ("1-202607-YB-000000", GibKod(305), null) }, false);
         var g8 = AnaForm.GibYorumla(new List<(string, GibDurum?, string?)>
