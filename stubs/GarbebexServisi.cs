@@ -77,19 +77,7 @@ public sealed class GarbebexServisi
     // ── HTTP ───────────────────────────────────────────────────────────────
     public async Task Soap11(HttpContext ctx)
     {
-        if (HttpMethods.IsGet(ctx.Request.Method))
-        {
-            Sozlesme.Tazele();
-            if (ctx.Request.Query.ContainsKey("wsdl") && Sozlesme.Metin is { } wsdl)
-            {
-                ctx.Response.ContentType = "text/xml; charset=utf-8";
-                await ctx.Response.WriteAsync(wsdl);
-                return;
-            }
-            ctx.Response.StatusCode = 404;
-            await ctx.Response.WriteAsync(ctx.Request.Query.ContainsKey("wsdl") ? "garbebex.wsdl bulunamadı.\n" : "SOAP isteği POST ile gönderilir; sözleşme ?wsdl adresinde.\n");
-            return;
-        }
+        if (HttpMethods.IsGet(ctx.Request.Method)) { await Sozlesme.GetYanitla(ctx, "SOAP isteği POST ile gönderilir; sözleşme ?wsdl adresinde.\n"); return; }
         string metin;
         using (var r = new StreamReader(ctx.Request.Body, Encoding.UTF8)) metin = await r.ReadToEndAsync();
 

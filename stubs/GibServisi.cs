@@ -67,19 +67,7 @@ public sealed class GibServisi
 
     public async Task Soap12(HttpContext ctx)
     {
-        if (HttpMethods.IsGet(ctx.Request.Method))
-        {
-            Sozlesme.Tazele();
-            if (ctx.Request.Query.ContainsKey("wsdl") && Sozlesme.Metin is { } wsdl)
-            {
-                ctx.Response.ContentType = "text/xml; charset=utf-8";
-                await ctx.Response.WriteAsync(wsdl);
-                return;
-            }
-            ctx.Response.StatusCode = 404;
-            await ctx.Response.WriteAsync(ctx.Request.Query.ContainsKey("wsdl") ? "gib.wsdl bulunamadı.\n" : "SOAP 1.2 isteği POST ile gönderilir; sözleşme ?wsdl adresinde.\n");
-            return;
-        }
+        if (HttpMethods.IsGet(ctx.Request.Method)) { await Sozlesme.GetYanitla(ctx, "SOAP 1.2 isteği POST ile gönderilir; sözleşme ?wsdl adresinde.\n"); return; }
         byte[] ham;
         using (var m = new MemoryStream()) { await ctx.Request.Body.CopyToAsync(m); ham = m.ToArray(); }
 

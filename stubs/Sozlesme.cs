@@ -34,6 +34,20 @@ public sealed class Sozlesme
     }
 
     /// <summary>Aday yollar: verilen klasör, sonra yukarı doğru depo içindeki kurallar/sozlesme, en son çıktıya kopyalanan.</summary>
+    /// <summary>GET: ?wsdl ile sözleşmeyi, yoksa 404 ile kullanım notunu yazar.</summary>
+    public async Task GetYanitla(HttpContext ctx, string postNotu)
+    {
+        Tazele();
+        if (ctx.Request.Query.ContainsKey("wsdl") && Metin is { } wsdl)
+        {
+            ctx.Response.ContentType = "text/xml; charset=utf-8";
+            await ctx.Response.WriteAsync(wsdl);
+            return;
+        }
+        ctx.Response.StatusCode = 404;
+        await ctx.Response.WriteAsync(ctx.Request.Query.ContainsKey("wsdl") ? _dosyaAdi + " bulunamadı.\n" : postNotu);
+    }
+
     public string? Yol()
     {
         if (_klasor != null) return Path.Combine(_klasor, _dosyaAdi);
