@@ -340,8 +340,9 @@ public static class Komut
                     Console.WriteLine(AnaForm.TakipMetni(takip));
                     // An empty args[6] skips the PDF while still allowing args[7] to request the
                     // xlsx file.
-                    if (args.Length > 6 && args[6].Length > 0) AnaForm.TakipPdf(takip, args[6], null);
+                    // The xlsx is written first, so a missing PDF printer (TakipPdf's own check) does not lose it.
                     if (args.Length > 7) AnaForm.TakipXlsx(takip, args[7]);
+                    if (args.Length > 6 && args[6].Length > 0) AnaForm.TakipPdf(takip, args[6], null);
                 }
                 return 0;
 

@@ -145,4 +145,33 @@ public sealed class KomutTaklitTestleri : IDisposable
         var hata = await Assert.ThrowsAsync<EDefterHatasi>(() => Komut.Calistir(["--garbebex-ozet-karsilastir", Path.Combine(_ayar.CiktiKlasoru, s.Kimlik, "yok", "01"), "2026", "1"]));
         Assert.StartsWith("Klasör yok:", hata.Message);
     }
+
+    [Fact]
+    public async Task On_kontrol_tek_sirketi_ay_ay_denetler_sifir_ya_da_birden_cok_eslesmede_1_doner()
+    {
+        await Parca("12345678950", 1);
+        var (kod, cikti) = await Calistir("--on-kontrol", "gıda", "2026", "1");
+        Assert.True(kod == 0, cikti);
+        Assert.Contains("Şirket: BETA GIDA (12345678950)", cikti);
+        Assert.Contains("--- 01/2026: Garbebex'da defter OLUŞTURULMUŞ", cikti);
+
+        (kod, cikti) = await Calistir("--on-kontrol", "a", "2026", "1");
+        Assert.Equal(1, kod);
+        Assert.Contains("Eşleşen şirket: 3. ALFA İNŞAAT, BETA GIDA, GAMA TEKSTİL", cikti);
+        (kod, cikti) = await Calistir("--on-kontrol", "yok", "2026", "1");
+        Assert.Equal((1, "Eşleşen şirket: 0. "), (kod, cikti.TrimEnd('\r', '\n')));
+    }
+
+    [Fact]
+    public async Task Kontrol_raporu_bomlu_yazar_xlsx_cikar_pdf_yaziciyi_takippdf_gibi_bildirir()
+    {
+        var rapor = Path.Combine(_taklitler.Klasor, "rapor.txt");
+        var xlsx = Path.Combine(_taklitler.Klasor, "takip.xlsx");
+        var hata = await Assert.ThrowsAsync<EDefterHatasi>(() => Komut.Calistir(["--kontrol", "GAMA", "2026", "1", "2", rapor, Path.Combine(_taklitler.Klasor, "takip.pdf"), xlsx]));
+        Assert.Equal("'Microsoft Print to PDF' yazıcısı bulunamadı; Excel olarak kaydedin.", hata.Message);
+        Assert.Equal([0xEF, 0xBB, 0xBF], File.ReadAllBytes(rapor).Take(3));
+        Assert.Contains("GAMA TEKSTİL (3890456712) — 02/2026", File.ReadAllText(rapor));
+        using var zip = ZipFile.OpenRead(xlsx);
+        Assert.NotNull(zip.GetEntry("xl/worksheets/sheet1.xml"));
+    }
 }
