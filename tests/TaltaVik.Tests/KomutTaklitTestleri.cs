@@ -174,4 +174,42 @@ public sealed class KomutTaklitTestleri : IDisposable
         using var zip = ZipFile.OpenRead(xlsx);
         Assert.NotNull(zip.GetEntry("xl/worksheets/sheet1.xml"));
     }
+
+    [Fact]
+    public async Task Servis_kontrol_iki_sozlesmeyi_karsilastirir_ulasilamayani_bildirir()
+    {
+        var (kod, cikti) = await Calistir("--servis-kontrol");
+        Assert.True(kod == 0, cikti);
+        Assert.Contains("Garbebex: servis sözleşmesi değişmemiş.", cikti);
+        Assert.Contains("GİB: servis sözleşmesi değişmemiş.", cikti);
+
+        var wsdl = Profil.Aktif.Gib.WsdlUrl;
+        Profil.Aktif.Gib.WsdlUrl = $"http://127.0.0.1:{_taklitler.Port}/yok?wsdl";
+        try { (kod, cikti) = await Calistir("--servis-kontrol"); }
+        finally { Profil.Aktif.Gib.WsdlUrl = wsdl; }
+        Assert.True(kod == 0, cikti);
+        Assert.Contains("GİB: sözleşme kontrol edilemedi", cikti);
+    }
+
+    [Theory]
+    [InlineData("--lisans-durum", "Lisans etkinleştirilmedi")]
+    [InlineData("--lisans-yenile", "Lisans etkinleştirilmedi")]
+    [InlineData("--lisans-mukellef", "RET    Lisans bilgileri eksik; lisansı yeniden etkinleştirin.")]
+    public async Task Lisanssiz_durum_yenileme_ve_mukellef_izni_1_ile_biter(string komut, string beklenen)
+    {
+        var (kod, cikti) = await Calistir(komut, "4700123456");
+        Assert.Equal(1, kod);
+        Assert.StartsWith(beklenen, cikti);
+    }
+
+    [Fact]
+    public async Task Lisans_etkinlestirme_kodu_EDK_KODdan_alir_sunucu_reddeder()
+    {
+        var hata = await Assert.ThrowsAsync<EDefterHatasi>(() => Komut.Calistir(["--lisans-etkinlestir"]));
+        Assert.Equal("EDK_KOD ortam değişkenine aktivasyon kodunu yazın.", hata.Message);
+        Environment.SetEnvironmentVariable("EDK_KOD", "ABCD-1234");
+        try { hata = await Assert.ThrowsAsync<EDefterHatasi>(() => Komut.Calistir(["--lisans-etkinlestir"])); }
+        finally { Environment.SetEnvironmentVariable("EDK_KOD", null); }
+        Assert.Equal("Bu test sunucusu lisans etkinleştirmez.", hata.Message);
+    }
 }
