@@ -102,6 +102,37 @@ public sealed class KomutTestleri : IDisposable
         Assert.Equal($"FF{renk.R:X2}{renk.G:X2}{renk.B:X2}", stiller.Descendants(x + "fill").ElementAt(int.Parse(dolgu)).Descendants(x + "fgColor").Single().Attribute("rgb")!.Value);
     }
 
+    [Fact]
+    public async Task Dogrula_programin_imzaladigini_gecirir_degisenide_1_eksik_dosyada_2_doner()
+    {
+        using var imzaci = new Defter.TestImzaci();
+        var yol = Path.Combine(_klasor, $"{OrnekDefter.Vkn}-202601-Y-000001.xml");
+        var imzali = await new Imza.XadesImzalayici(imzaci, null).Imzala(Defter.DefterSablonu.Defter(OrnekDefter.Yevmiye(), Dogrulama.DefterTuru.Y));
+        File.WriteAllText(yol, imzali);
+        var (kod, cikti) = Calistir("--dogrula", yol);
+        Assert.True(kod == 0, cikti);
+        Assert.Contains("İmza: GEÇERLİ", cikti);
+        Assert.Contains("Schematron (Y): geçerli", cikti);
+
+        File.WriteAllText(yol, imzali.Replace(">1500.00<", ">1600.00<"));
+        (kod, cikti) = Calistir("--dogrula", yol);
+        Assert.True(kod == 1, cikti);
+        Assert.Contains("İmza: GEÇERSİZ", cikti);
+
+        (kod, cikti) = Calistir("--dogrula", Path.Combine(_klasor, "yok.xml"));
+        Assert.True(kod == 2, cikti);
+        Assert.Contains("HATA: ", cikti);
+        Assert.Contains("yok.xml", cikti);
+    }
+
+    [Fact]
+    public void Bilinmeyen_komut_kullanimi_yazar_ve_2_ile_biter()
+    {
+        var (kod, cikti) = Calistir("--bilinmeyen");
+        Assert.Equal(2, kod);
+        Assert.Contains("Bilinmeyen komut. Kullanım:", cikti);
+    }
+
     [Fact(Skip = "OzTest's 'GİB var mı yorumu' block (da12) contradicts itself: g5 and g6 give GibYorumla the same input and expect different text, "
         + "g2 expects 'Paket bulunamadı', which no code path writes; every other --oz-test check passes")]
     public void Oz_test_ornek_defterleri_imzalar_denetler_ve_paketler()
