@@ -103,6 +103,37 @@ public sealed class KomutTestleri : IDisposable
     }
 
     [Fact]
+    public async Task Dogrula_programin_imzaladigini_gecirir_degisenide_1_eksik_dosyada_2_doner()
+    {
+        using var imzaci = new Defter.TestImzaci();
+        var yol = Path.Combine(_klasor, $"{OrnekDefter.Vkn}-202601-Y-000001.xml");
+        var imzali = await new Imza.XadesImzalayici(imzaci, null).Imzala(Defter.DefterSablonu.Defter(OrnekDefter.Yevmiye(), Dogrulama.DefterTuru.Y));
+        File.WriteAllText(yol, imzali);
+        var (kod, cikti) = Calistir("--dogrula", yol);
+        Assert.True(kod == 0, cikti);
+        Assert.Contains("İmza: GEÇERLİ", cikti);
+        Assert.Contains("Schematron (Y): geçerli", cikti);
+
+        File.WriteAllText(yol, imzali.Replace(">1500.00<", ">1600.00<"));
+        (kod, cikti) = Calistir("--dogrula", yol);
+        Assert.True(kod == 1, cikti);
+        Assert.Contains("İmza: GEÇERSİZ", cikti);
+
+        (kod, cikti) = Calistir("--dogrula", Path.Combine(_klasor, "yok.xml"));
+        Assert.True(kod == 2, cikti);
+        Assert.Contains("HATA: ", cikti);
+        Assert.Contains("yok.xml", cikti);
+    }
+
+    [Fact]
+    public void Bilinmeyen_komut_kullanimi_yazar_ve_2_ile_biter()
+    {
+        var (kod, cikti) = Calistir("--bilinmeyen");
+        Assert.Equal(2, kod);
+        Assert.Contains("Bilinmeyen komut. Kullanım:", cikti);
+    }
+
+    [Fact]
     public void Oz_test_ornek_defterleri_imzalar_denetler_ve_paketler()
     {
         var kaynak = Directory.CreateDirectory(Path.Combine(_klasor, "ornek")).FullName;
