@@ -212,4 +212,15 @@ public sealed class KomutTaklitTestleri : IDisposable
         finally { Environment.SetEnvironmentVariable("EDK_KOD", null); }
         Assert.Equal("Bu test sunucusu lisans etkinleştirmez.", hata.Message);
     }
+
+    [Fact]
+    public async Task Oz_test_ec_anahtarla_ve_zaman_damgasiyla_gecer()
+    {
+        var kaynak = OrnekDefter.AyKlasoru(Path.Combine(_taklitler.Klasor, "oz-ornek"));
+        var (kod, cikti) = await Calistir("--oz-test", kaynak, Path.Combine(_taklitler.Klasor, "oz-imzali"),
+            $"http://127.0.0.1:{_taklitler.Port}/tsa", "--ec");
+        Assert.True(kod == 0, cikti);
+        Assert.Contains("ECDSA P-256", cikti);
+        Assert.Contains("SONUÇ: TÜM TESTLER GEÇTİ", cikti);
+    }
 }

@@ -136,15 +136,7 @@ public sealed class KomutTestleri : IDisposable
     [Fact]
     public void Oz_test_ornek_defterleri_imzalar_denetler_ve_paketler()
     {
-        var kaynak = Directory.CreateDirectory(Path.Combine(_klasor, "ornek")).FullName;
-        void Yaz(string tur, string govde) => File.WriteAllText(Path.Combine(kaynak, $"{OrnekDefter.Vkn}-202601-{tur}-000001.xml"), govde);
-        Yaz("Y", OrnekDefter.Yevmiye());
-        Yaz("YB", OrnekDefter.Berat());
-        Yaz("K", OrnekDefter.Yevmiye().Replace(">journal<", ">ledger<").Replace("-Y-000001", "-K-000001"));
-        Yaz("KB", OrnekDefter.Berat(tip: "KB"));
-        Yaz("DR", System.Text.RegularExpressions.Regex.Replace(OrnekDefter.Berat(tip: "DR").Replace(">berat<", ">report<"),
-            "<gl-bus:measurableQuantity.*</gl-cor:entryNumberCounter>", string.Concat(new[] { "Y", "YB", "K", "KB" }.Select(t =>
-                $"<gl-cor:entryHeader><gl-cor:entryComment>{OrnekDefter.Vkn}-202601-{t}-000001.xml</gl-cor:entryComment></gl-cor:entryHeader>"))));
+        var kaynak = OrnekDefter.AyKlasoru(Path.Combine(_klasor, "ornek"));
 
         var (kod, cikti) = Calistir("--oz-test", kaynak, Path.Combine(_klasor, "imzali"));
 

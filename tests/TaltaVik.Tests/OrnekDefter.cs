@@ -52,4 +52,19 @@ internal static class OrnekDefter
         $"<gl-cor:periodCoveredEnd>{son:yyyy-MM-dd}</gl-cor:periodCoveredEnd></gl-cor:documentInfo>" +
         "<gl-cor:entityInformation><gl-bus:organizationIdentifiers><gl-bus:organizationIdentifier>" + Vkn +
         "</gl-bus:organizationIdentifier><gl-bus:organizationDescription>ÖRNEK A.Ş.</gl-bus:organizationDescription></gl-bus:organizationIdentifiers></gl-cor:entityInformation>";
+
+    /// <summary>A month folder of raw ledgers (Y, YB, K, KB, DR) as Garbebex hands them over, for --oz-test.</summary>
+    public static string AyKlasoru(string klasor)
+    {
+        var kaynak = Directory.CreateDirectory(klasor).FullName;
+        void Yaz(string tur, string govde) => File.WriteAllText(Path.Combine(kaynak, $"{Vkn}-202601-{tur}-000001.xml"), govde);
+        Yaz("Y", Yevmiye());
+        Yaz("YB", Berat());
+        Yaz("K", Yevmiye().Replace(">journal<", ">ledger<").Replace("-Y-000001", "-K-000001"));
+        Yaz("KB", Berat(tip: "KB"));
+        Yaz("DR", System.Text.RegularExpressions.Regex.Replace(Berat(tip: "DR").Replace(">berat<", ">report<"),
+            "<gl-bus:measurableQuantity.*</gl-cor:entryNumberCounter>", string.Concat(new[] { "Y", "YB", "K", "KB" }.Select(t =>
+                $"<gl-cor:entryHeader><gl-cor:entryComment>{Vkn}-202601-{t}-000001.xml</gl-cor:entryComment></gl-cor:entryHeader>"))));
+        return kaynak;
+    }
 }
