@@ -22,7 +22,7 @@ namespace TaltaVik.Arayuz;
 public partial class AnaForm : Form
 {
     // Garbebex'da e-defteri oluşmuş ama GİB'de onaylanmamış dönemleri bulup siler
-    private async Task SahipsizDefterleriTemizle()
+    internal async Task SahipsizDefterleriTemizle()
     {
         // Without a token from an earlier connection nothing can be scanned or deleted, so the
         // method only warns and returns.

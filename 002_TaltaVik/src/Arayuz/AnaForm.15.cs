@@ -97,7 +97,7 @@ public partial class AnaForm
     }
 
     /// <summary>Garbebex ve GİB servis sözleşmelerini yayındakiyle karşılaştırır.</summary>
-    private async Task ServisKontrolu(bool elle)
+    internal async Task ServisKontrolu(bool elle)
     {
         var sorunlar = new List<string>();
         var rapor = "";
@@ -130,7 +130,7 @@ public partial class AnaForm
     private string? KartKutuphanesi() => _ayarlar.Pkcs11Kutuphanesi is { Length: > 0 } k ? k : Pkcs11Imzaci.KutuphaneBul();
 
     /// <summary>Seçili kaynaktaki (depo ya da kart) imza sertifikalarını listeler; son seçileni yeniden seçer.</summary>
-    private void SertifikalariYukle()
+    internal void SertifikalariYukle()
     {
         var onceki = (_sertifika.SelectedItem as SertifikaSecenegi)?.Sertifika.Thumbprint ?? _ayarlar.SonSertifikaParmakIzi;
         _sertifika.Items.Clear();
@@ -148,7 +148,7 @@ public partial class AnaForm
     }
 
     /// <summary>Açık imza oturumunu ya da seçili sertifikayla yeni bir oturum (kartta PIN sorulur) verir; vazgeçilirse null.</summary>
-    private OturumImzaci? ImzaciAl()
+    internal OturumImzaci? ImzaciAl()
     {
         if (_imzaOturumu is { Gecersiz: false }) return _imzaOturumu;
         if (_sertifika.SelectedItem is not SertifikaSecenegi secim)
@@ -195,7 +195,7 @@ public partial class AnaForm
         return f.ShowDialog(this) == DialogResult.OK && pin.Text.Length > 0 ? pin.Text : null;
     }
 
-    private void ImzaOturumunuKapat(bool sessiz)
+    internal void ImzaOturumunuKapat(bool sessiz)
     {
         var oturum = _imzaOturumu;
         _imzaOturumu = null;
@@ -208,7 +208,7 @@ public partial class AnaForm
     #endregion
 
     #region Pencereler
-    private void AyarlarAc()
+    internal void AyarlarAc()
     {
         using var f = new AyarlarForm(_ayarlar);
         if (f.ShowDialog(this) != DialogResult.OK) return;
@@ -231,7 +231,7 @@ public partial class AnaForm
         _lisansDurumu.Text = LisansYoneticisi.DurumMetni();
     }
 
-    private static void KlasorAc(string klasor)
+    internal static void KlasorAc(string klasor)
     {
         if (Directory.Exists(klasor)) Ac(klasor);
         else Log.Uyari("Klasör yok: " + klasor);
@@ -245,7 +245,7 @@ public partial class AnaForm
     }
 
     /// <summary>Seçilen imzalı dosyaları --dogrula gibi denetler: imza, şema (XSD), iş kuralları (Schematron).</summary>
-    private void DosyaDogrula()
+    internal void DosyaDogrula()
     {
         using var d = new OpenFileDialog { Title = "İmzalı dosyayı doğrula", Filter = "e-Defter (*.xml)|*.xml|Tüm dosyalar (*.*)|*.*", Multiselect = true,
             InitialDirectory = Directory.Exists(_ayarlar.CiktiKlasoru) ? _ayarlar.CiktiKlasoru : "" };
@@ -283,7 +283,7 @@ public partial class AnaForm
     /// Seçili şirket ve aylarda GİB'e gönderilmiş paketlerin durumunu sorar, onaylı beratları indirir;
     /// hiçbir şey göndermez (sıra reddi alan paket de yeniden gönderilmez).
     /// </summary>
-    private async Task DurumSorgula(bool sadeceSorgu)
+    internal async Task DurumSorgula(bool sadeceSorgu)
     {
         var secili = SeciliSirketler();
         if (secili.Count == 0) { Log.Uyari("Önce tablodan şirket seçin."); return; }
@@ -465,6 +465,6 @@ public partial class AnaForm
                 yazici.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" + xml);
     }
 
-    private void Disa(CiktiBicimi bicim) => TabloKaydet(bicim == CiktiBicimi.Pdf ? "pdf" : "xlsx");
+    internal void Disa(CiktiBicimi bicim) => TabloKaydet(bicim == CiktiBicimi.Pdf ? "pdf" : "xlsx");
     #endregion
 }

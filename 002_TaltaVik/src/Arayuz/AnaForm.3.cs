@@ -246,7 +246,7 @@ public partial class AnaForm : Form
 
     #region Portaldan dönem alma
 
-    private void PortaldanDonemAl()
+    internal void PortaldanDonemAl()
     {
         // Uses all rows regardless of selection. An empty list means no company list has been
         // loaded yet.

@@ -232,7 +232,7 @@ public partial class AnaForm : Form
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
             Padding = new Padding(14),
         };
-        var govde = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill };
+        var govde = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill, WrapContents = false }; // Mono wraps the buttons into a clipped column otherwise
         var kaynak = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
         // _depo, _kart and _sertifika belong to the main form and are only borrowed by this
         // dialog.

@@ -205,7 +205,7 @@ public partial class AnaForm : Form
         return (PaketSonuc.Red, "✖ " + (gecersiz.Contains("silme gerek", StringComparison.OrdinalIgnoreCase) ? "silinmiş" : "reddedilmiş") + ": " + gecersiz.Truncate(220));
     }
 
-    private async Task GibPaketSorgula()
+    internal async Task GibPaketSorgula()
     {
         var ilk = SeciliSirketler().FirstOrDefault();
         var sorgu = PaketSorguFormu(ilk);

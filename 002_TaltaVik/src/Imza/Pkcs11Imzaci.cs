@@ -47,7 +47,9 @@ public sealed class Pkcs11Imzaci : IImzaci, IDisposable
         var sonuc = new List<KartSertifikasi>();
         var f = new Pkcs11InteropFactories();
         using var lib = f.Pkcs11LibraryFactory.LoadPkcs11Library(f, kutuphane, AppType.MultiThreaded);
-        foreach (var slot in lib.GetSlotList(SlotsType.WithTokenPresent))
+        // A blank (uninitialised) token, such as SoftHSM2's spare slot, refuses sessions with
+        // CKR_TOKEN_NOT_RECOGNIZED, so only initialised tokens are read.
+        foreach (var slot in lib.GetSlotList(SlotsType.WithTokenPresent).Where(y => y.GetTokenInfo().TokenFlags.TokenInitialized))
         {
             using var s = slot.OpenSession(SessionType.ReadOnly);
             var aranan = new List<IObjectAttribute> { s.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE) };
@@ -89,7 +91,7 @@ public sealed class Pkcs11Imzaci : IImzaci, IDisposable
         _kutuphane = f.Pkcs11LibraryFactory.LoadPkcs11Library(f, kutuphane, AppType.MultiThreaded);
         try
         {
-            foreach (var slot in _kutuphane.GetSlotList(SlotsType.WithTokenPresent))
+            foreach (var slot in _kutuphane.GetSlotList(SlotsType.WithTokenPresent).Where(y => y.GetTokenInfo().TokenFlags.TokenInitialized))
             {
                 // Only the session on the slot holding the certificate is kept; sessions on the
                 // other slots are disposed before the loop moves on.
