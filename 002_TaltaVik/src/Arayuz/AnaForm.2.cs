@@ -147,7 +147,7 @@ public partial class AnaForm : Form
     }
 
     /// <summary>Ayın özet değerlerini hesaplar ve Garbebex'dakinden farklı olanları Garbebex'ya yazar.</summary>
-    private async Task<string> AkisLucayaYaz(Sirket s, int yil, int ay, IProgress<string> ilerleme)
+    internal async Task<string> AkisLucayaYaz(Sirket s, int yil, int ay, IProgress<string> ilerleme)
     {
         var parcalar = await _garbebex.AyinParcalari(s.DonemId, yil, ay);
         // A month with no parts is an error rather than an empty success.

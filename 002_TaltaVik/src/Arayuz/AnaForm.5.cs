@@ -353,5 +353,6 @@ public partial class AnaForm : Form
         if (satirlar.Count == 0) return;
         _sonKontrol = satirlar;
         KontrolSonucunuIsle(satirlar, yil, aylar);
+        TakipGoster(satirlar, yil, aylar);
     }
 }

@@ -105,7 +105,7 @@ public partial class AnaForm : Form
                 "Ya açın ya da 3. adımın işaretini kaldırın.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
-        int yil = Yil, ay = Ay;
+        int yil = Yil;
         // Builds the inclusive month range; start 3 and end 5 give Range(3, 3), which is 3, 4, 5.
         var aylar = Enumerable.Range(Ay, AyBitis - Ay + 1).ToList();
         var adimlar = string.Join(" → ", new (bool Sec, string Ad)[] {
@@ -130,33 +130,64 @@ public partial class AnaForm : Form
         // AkisSatiri objects.
         var satirlar = secili.SelectMany(s => aylar.Select(ay =>
             new AkisSatiri(s, ay))).ToList();
-        var dustu = new Dictionary<string, int>();
+        var ist = new Istek(aylar, satirlar, secili, [], this, a1, yil, a2, a3, a4, imzaci!, donem);
         await Calistir("Tek tuşla işlem", async (ilerleme, iptal) =>
         {
-            // Step 1 is given the start month only, and it looks up rows by company and month with
-            // First, which throws if no matching row exists.
-            if (a1) await AkisGarbebexHazirlik(secili, yil, ay,
-                (s, dAy) => satirlar.First(x => x.S == s && x.Ay == dAy), (s, dAy, adimNo, neden) =>
-                {
-                    // Under the key "Kimlik:month" it keeps the highest step number that failed
-                    // for that company and month, and it adds a separate "key#step" flag for each
-                    // failed step.
-                    var k = $"{s.Kimlik}:{dAy}"; dustu[k] = Math.Max(dustu.GetValueOrDefault(k), adimNo);
-                    dustu[$"{k}#{adimNo}"] = 1;
-                    SirketDurumu(s, $"{dAy:00}: {neden}");
-                    AyDurumu(s, dAy, HTur.Hata, neden);
-                    AdimSonucu(s, dAy, neden, HTur.Hata);
-                    Log.Hata($"{s.KisaAd} {dAy:00}/{yil}: {neden}");
-                }, ilerleme, iptal);
-
-            // Gets the full row list, including rows that step 1 has already marked as failed.
-            await AkisGibGonderIndir(satirlar, yil, imzaci!, ilerleme, iptal);
+            // Step 1 runs month by month in order; a company dropped in one month (Istek.Dusur)
+            // is left out of every later month.
+            if (a1) foreach (var dAy in aylar)
+                    await AkisGarbebexHazirlik(ist.DushedenGecenler(dAy), yil, dAy, ist.Baski, ist.Dusur, ilerleme, iptal);
+            if (ist.Dustu.Count > 0 && (a2 || a3 || a4) && !AkisRaporu(satirlar.Where(ist.SorunluMu).ToList(), "Fiş hatası olan şirketler",
+                "Bu şirketler 1. adımda takıldı ve sonraki adımlarda atlanacak. Diğer şirketlerle devam edilsin mi?", soru: true)) return;
+            if (a2) await AkisDefterOlustur(ist, ilerleme, iptal);
+            // Step 3 gets only the rows of companies not dropped by then.
+            if (a3) await AkisGibGonderIndir(satirlar.Where(ist.DushedenGectiMi).ToList(), yil, imzaci!, ilerleme, iptal);
+            // Step 4 runs for the months whose GİB-approved berats are all in the month folder.
+            if (a4) foreach (var x in satirlar.Where(x => BeratlarIndi(DefterIsleyici.AyKlasoru(_ayarlar.CiktiKlasoru, x.S, yil, x.Ay))))
+            {
+                try { x.Adim[4] = await AkisLucayaYaz(x.S, yil, x.Ay, ilerleme); }
+                catch (EDefterHatasi h) { x.Adim[4] = "✖ " + h.Message; Log.Hata($"{x.S.KisaAd} {x.Ay:00}/{yil}: {h.Message}"); }
+                AdimSonucu(x.S, x.Ay, x.Adim[4], HTur.Tamam, "Garbebex'ya yazıldı.");
+            }
+            AkisRaporu(satirlar, "Tek tuşla işlem raporu", $"Dönem: {donem} · Adımlar: {adimlar}\n" +
+                $"{satirlar.Count(ist.SorunsuzMu)}/{satirlar.Count} şirket-ay sorunsuz.", soru: false);
         });
+        TakipKaydet();
+    }
+
+    // 2. adım: düşmeyen her şirket-ay için önce GİB'de bu ayın beratı var mı diye bakılır; yoksa
+    // defter Garbebex'dan alınıp imzalanır ve paketlenir. Sonuç satırın "2" adımına yazılır.
+    internal async Task AkisDefterOlustur(Istek ist, IProgress<string> ilerleme, CancellationToken iptal)
+    {
+        var gib = new Gib.GibIstemci(ist.Imzaci);
+        var zaman = !_ayarlar.ZamanDamgasiKullan ? null : _ayarlar.ZamanDamgasiKaynagi == ZamanDamgasiKaynagi.OzelSunucu
+            ? Imza.ZamanDamgasi.Ozel(_ayarlar.OzelZamanDamgasiUrl) : Imza.ZamanDamgasi.GarbebexMerkezi(() => _garbebex!.Token);
+        var isleyici = new DefterIsleyici(_garbebex!, ist.Imzaci, zaman, _ayarlar);
+        _sonHazirlanan.Clear();
+        // Satirlar is read lazily, so a month dropped here also leaves out the company's later months.
+        foreach (var x in ist.Satirlar.Where(ist.DushedenGectiMi))
+        {
+            iptal.ThrowIfCancellationRequested();
+            if (await GibdeVarMi(gib, x.S, ist.Yil, x.Ay, iptal) is { } atla)
+            { x.Adim[2] = "– " + atla; SirketDurumu(x.S, $"{x.Ay:00}: {atla}"); Log.Uyari($"{x.S.KisaAd} {x.Ay:00}/{ist.Yil}: {atla}"); continue; }
+            try
+            {
+                var sonuc = await isleyici.Hazirla(x.S, ist.Yil, x.Ay, ilerleme, iptal);
+                _sonHazirlanan.Add(sonuc);
+                x.Adim[2] = $"✔ {sonuc.GibPaketleri.Count} paket hazır";
+                AdimSonucu(x.S, x.Ay, x.Adim[2], HTur.Gib, "Defter imzalandı; GİB'e gönderilecek.");
+            }
+            catch (EDefterHatasi h)
+            {
+                ist.Dusur(x.S, x.Ay, 2, "✖ " + h.Message);
+                Log.Hata($"{x.S.KisaAd} {x.Ay:00}/{ist.Yil}: {h.Message}");
+            }
+        }
     }
 
     // 1. adım (Garbebex hazırlığı): seçili şirketler için önce toplu kontrol yapılır, ardından
     // her şirkette sırayla Garbebex'da defter oluşturulur. Sonuç satırın "1" adımına yazılır.
-    private async Task AkisGarbebexHazirlik(List<Sirket> aktif, int yil, int ay,
+    internal async Task AkisGarbebexHazirlik(List<Sirket> aktif, int yil, int ay,
         Func<Sirket, int, AkisSatiri> satir, Action<Sirket, int, int, string> dusur,
         IProgress<string> ilerleme, CancellationToken iptal)
     {
@@ -239,7 +270,7 @@ public partial class AnaForm : Form
 
     // 3. adım: her şirketin ayları sırayla GİB'e gönderilir ve durumu sorgulanır; GİB bir ayı
     // işlerken o şirketin sonraki ayına geçilmez, belirli aralıklarla yeniden sorgulanır.
-    private async Task AkisGibGonderIndir(List<AkisSatiri> satirlar, int yil, Imza.IImzaci imzaci,
+    internal async Task AkisGibGonderIndir(List<AkisSatiri> satirlar, int yil, Imza.IImzaci imzaci,
         IProgress<string> ilerleme, CancellationToken iptal)
     {
         // One client, with one signer, serves every company and month in this run.
@@ -393,6 +424,10 @@ public partial class AnaForm : Form
     private static IEnumerable<string> BeratPaketleri(string klasor) =>
         Directory.GetFiles(klasor, "*.zip").Where(f => !Path.GetFileName(f).StartsWith("GIB-")
             && Dogrulama.DefterTuruYardimci.DosyaAdindan(f) is Dogrulama.DefterTuru.YB or Dogrulama.DefterTuru.KB);
+
+    // Klasörde berat paketi var ve hepsinin GİB onaylı beratı inmiş mi?
+    private static bool BeratlarIndi(string klasor) =>
+        Directory.Exists(klasor) && BeratPaketleri(klasor).Any() && BeratPaketleri(klasor).All(Gib.GibKayit.BeratIndiMi);
 
     // Bir ayın gönderilecek paketlerini sırayla GİB'e gönderir; hata olursa açıklamasını döndürür.
     private static async Task<string?> AyiGonder(Gib.GibIstemci gib, string klasor, Dictionary<string, string> engeller,

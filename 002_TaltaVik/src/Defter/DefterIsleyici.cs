@@ -25,7 +25,7 @@ public class DefterIsleyici
     private readonly Ayarlar _ayarlar;
     private readonly XadesImzalayici _imzalayici;
 
-    public DefterIsleyici(GarbebexIstemci garbebex, IImzaci imzaci, ZamanDamgasi zamanDamgasi, Ayarlar ayarlar)
+    public DefterIsleyici(GarbebexIstemci garbebex, IImzaci imzaci, ZamanDamgasi? zamanDamgasi, Ayarlar ayarlar)
     {
         _garbebex = garbebex;
         _ayarlar = ayarlar;
