@@ -10,8 +10,7 @@ using TaltaVik.Servis;
 namespace TaltaVik.Tests;
 
 /// <summary>Tek tuşla işlemin dört adımı, ana pencerenin kendi adım yöntemleriyle, taklit sunuculara karşı.</summary>
-[Collection("Taklitler")]
-public sealed class AkisTestleri : IDisposable
+public sealed class AkisTestleri : IClassFixture<Taklitler>, IDisposable
 {
     private readonly string? _eskiAyar = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly string _cikti;

@@ -12,8 +12,7 @@ namespace TaltaVik.Tests;
 /// Komut.Calistir'ın Garbebex, GİB ve lisans sunucusuna giden modları, taklitlere karşı. Ayarlar programın
 /// kendi Ayarlar tipiyle yazılır; kullanıcının ayar dosyası testten sonra geri konur.
 /// </summary>
-[Collection("Taklitler")]
-public sealed class KomutTaklitTestleri : IDisposable
+public sealed class KomutTaklitTestleri : IClassFixture<Taklitler>, IDisposable
 {
     private static readonly string AyarDosyasi = Path.Combine(Ayarlar.UygulamaKlasoru, "ayarlar.json");
     private readonly byte[]? _eskiAyar = File.Exists(AyarDosyasi) ? File.ReadAllBytes(AyarDosyasi) : null;

@@ -18,8 +18,7 @@ namespace TaltaVik.Tests;
 /// Ana pencerenin menülerden yapılan işleri: pencere bu süreçte Xvfb ekranında açılır, taklit
 /// sunuculara bağlanır; pencerelerin sorduklarını Kisi yanıtlar.
 /// </summary>
-[Collection("Taklitler")]
-public sealed class PencereTestleri : IClassFixture<PencereOrtami>, IDisposable
+public sealed class PencereTestleri : IClassFixture<Taklitler>, IClassFixture<PencereOrtami>, IDisposable
 {
     private readonly PencereOrtami _ortam;
     private readonly List<(LogSeviye Seviye, string Metin)> _gunluk = [];

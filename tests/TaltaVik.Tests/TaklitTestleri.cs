@@ -8,8 +8,7 @@ using TaltaVik.Servis;
 
 namespace TaltaVik.Tests;
 
-[Collection("Taklitler")]
-public class TaklitTestleri(Taklitler taklitler)
+public class TaklitTestleri(Taklitler taklitler) : IClassFixture<Taklitler>
 {
     private static GarbebexIstemci Istemci() => new(Sozlesme.Coz(Kaynak.Metin("sozlesme/garbebex.wsdl")));
 

@@ -6,7 +6,8 @@ namespace TaltaVik.Tests;
 
 /// <summary>
 /// Starts the stand-ins of stubs/ (built with the solution) on a free port with a copy of their data,
-/// and points the program's profile at them the way stubs/profil.json does.
+/// and points the program's profile at them the way stubs/profil.json does. Each test class has its own
+/// (IClassFixture), so one class's ledgers never meet another's.
 /// </summary>
 public sealed class Taklitler : IDisposable
 {
@@ -52,6 +53,3 @@ public sealed class Taklitler : IDisposable
         try { Directory.Delete(Klasor, true); } catch (IOException) { }
     }
 }
-
-[CollectionDefinition("Taklitler")]
-public class TaklitKoleksiyonu : ICollectionFixture<Taklitler>;
