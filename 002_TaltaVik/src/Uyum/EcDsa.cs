@@ -86,8 +86,6 @@ public sealed class EcDsa : ECDsa
         };
     }
 
-    public override ECParameters ExportExplicitParameters(bool includePrivateParameters) => ExportParameters(includePrivateParameters);
-
     public override void ImportParameters(ECParameters p)
     {
         var alan = Alan(p.Curve);
@@ -111,20 +109,6 @@ public sealed class EcDsa : ECDsa
         dogrulayici.Init(false, AcikParametre);
         return dogrulayici.VerifySignature(hash,
             new BcBigInteger(1, signature, 0, Alan8), new BcBigInteger(1, signature, Alan8, Alan8));
-    }
-
-    protected override byte[] HashData(byte[] data, int offset, int count, HashAlgorithmName hashAlgorithm)
-    {
-        using var h = IncrementalHash.CreateHash(hashAlgorithm);
-        h.AppendData(data, offset, count);
-        return h.GetHashAndReset();
-    }
-
-    protected override byte[] HashData(Stream data, HashAlgorithmName hashAlgorithm)
-    {
-        using var bellek = new MemoryStream();
-        data.CopyTo(bellek);
-        return HashData(bellek.ToArray(), 0, (int)bellek.Length, hashAlgorithm);
     }
 
     internal static EcDsa BcAnahtarindan(Org.BouncyCastle.Crypto.AsymmetricKeyParameter anahtar)
