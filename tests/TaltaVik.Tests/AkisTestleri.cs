@@ -42,6 +42,7 @@ public sealed class AkisTestleri : IClassFixture<Taklitler>, IDisposable
         _pencere?.Dispose();
         _imzaci.Dispose();
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _eskiAyar);
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
     }
 
     private async Task<(AnaForm, Func<string, Sirket>)> Baglan()
