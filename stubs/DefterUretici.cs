@@ -1,6 +1,6 @@
 /*
  * Garbebex'nın defter XML'i üretme işi (xmlOlustur) yerine geçer: bir defter parçasının fişlerinden
- * ../shared/DEFTER.md'deki XBRL GL gövdesini (yevmiye Y, kebir K, beratlar YB/KB, defter raporu DR)
+ * e-Defter'in XBRL GL gövdesini (yevmiye Y, kebir K, beratlar YB/KB, defter raporu DR)
  * yazar ve Garbebex'nın XML doğrulamasının yakaladığı fiş hatalarını (tek satırlı fiş, borç ≠ alacak)
  * programın okuduğu metin biçiminde bildirir. Aynı veriden her seferinde aynı baytlar çıkar.
  */

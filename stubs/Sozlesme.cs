@@ -33,7 +33,6 @@ public sealed class Sozlesme
         _yanitAlanlari = yanitAlanlari;
     }
 
-    /// <summary>Aday yollar: verilen klasör, sonra yukarı doğru depo içindeki kurallar/sozlesme, en son çıktıya kopyalanan.</summary>
     /// <summary>GET: ?wsdl ile sözleşmeyi, yoksa 404 ile kullanım notunu yazar.</summary>
     public async Task GetYanitla(HttpContext ctx, string postNotu)
     {
@@ -48,6 +47,7 @@ public sealed class Sozlesme
         await ctx.Response.WriteAsync(ctx.Request.Query.ContainsKey("wsdl") ? _dosyaAdi + " bulunamadı.\n" : postNotu);
     }
 
+    /// <summary>Aday yollar: verilen klasör, sonra yukarı doğru depo içindeki kurallar/sozlesme, en son çıktıya kopyalanan.</summary>
     public string? Yol()
     {
         if (_klasor != null) return Path.Combine(_klasor, _dosyaAdi);

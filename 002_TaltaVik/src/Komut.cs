@@ -404,8 +404,8 @@ public static class Komut
                 // Arguments are the company identifier, the year, the month, comma-separated
                 // summary types and comma-separated part numbers.
                 var giris0 = await istemci.Giris(ayar.MusteriNo, ayar.KullaniciAdi, ayar.Parola, int.Parse(args[2]), int.Parse(args[3]));
-                // An unknown identifier ends this mode with the same message as --garbebex-ozet-karsilastir.
-                var s = giris0.Sirketler.FirstOrDefault(x => x.Kimlik == args[1]) ?? throw new EDefterHatasi($"{args[1]} Garbebex listesinde yok.");
+                // First throws when no company has the given identifier, which ends this mode.
+                var s = giris0.Sirketler.First(x => x.Kimlik == args[1]);
                 foreach (var parca in args[5].Split(','))
                 {
                     var p = long.Parse(parca);

@@ -1,72 +1,61 @@
+using System.Windows.Forms;
 using TaltaVik.Arayuz;
 using TaltaVik.Core;
 using TaltaVik.Defter;
 using TaltaVik.Dogrulama;
-using TaltaVik.Gib;
 using TaltaVik.Imza;
 using TaltaVik.Lisans;
 using TaltaVik.Servis;
+using static TaltaVik.Tests.Kisi;
 
 namespace TaltaVik.Tests;
 
-/// <summary>Tek tuşla işlemin dört adımı, ana pencerenin kendi adım yöntemleriyle, taklit sunuculara karşı.</summary>
+/// <summary>
+/// Tek tuşla işlem: bağlı ana pencerede Başlat'a basılır; onayı, ara soruyu ve sondaki raporu Kisi
+/// yanıtlar, raporun satırları (şirket, ay, dört adım) okunur.
+/// </summary>
+[Collection(nameof(PencereOrtami))]
 public sealed class AkisTestleri : IClassFixture<Taklitler>, IDisposable
 {
-    private readonly string? _eskiAyar = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-    private readonly string _cikti;
+    private readonly PencereOrtami _ortam;
     private readonly GarbebexIstemci _g = new(Sozlesme.Coz(Kaynak.Metin("sozlesme/garbebex.wsdl")));
-    private readonly TestImzaci _imzaci = new();
-    private readonly Ilerleme _ilerleme = new();
-    private AnaForm? _pencere;
 
-    private sealed class Ilerleme : IProgress<string>
-    {
-        public readonly List<string> Mesajlar = [];
-        public void Report(string m) { lock (Mesajlar) Mesajlar.Add(m); }
-    }
-
-    /// <summary>Ayarlar (giriş, çıktı klasörü, GİB'e doğrudan gönderim) geçici bir klasörde.</summary>
-    public AkisTestleri(Taklitler t)
-    {
-        // Pencere kendi ileti döngüsü olmadan kurulur; devamlar o döngüyü beklemesin.
-        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
-        var kok = Path.Combine(t.Klasor, Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(kok, "ayar"));
-        _cikti = Path.Combine(kok, "cikti");
-        new Ayarlar { MusteriNo = 100001, KullaniciAdi = "muhasebe", ParolayiHatirla = true, Parola = "Taltavik.2026",
-            CiktiKlasoru = _cikti, GibGonderimEtkin = true, ZamanDamgasiKullan = false }.Kaydet();
-    }
+    public AkisTestleri(Taklitler _, PencereOrtami ortam) => _ortam = ortam;
 
     public void Dispose()
     {
-        _pencere?.Dispose();
-        _imzaci.Dispose();
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _eskiAyar);
-        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
+        foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
     }
 
-    private async Task<(AnaForm, Func<string, Sirket>)> Baglan()
+    private string Klasor => Path.Combine(_ortam.Klasor, "akis");
+    private string Cikti => Path.Combine(Klasor, "cikti");
+
+    /// <summary>Adımları ve ay aralığını pencerede seçer.</summary>
+    private static void Isaretle(AnaForm f, int ilkAy, int sonAy, params int[] adimlar)
     {
-        _pencere = new AnaForm();
-        await _pencere.BaglanDene();
-        var giris = await _g.Giris(100001, "muhasebe", "Taltavik.2026", 2026, 1);
-        return (_pencere, ad => giris.Sirketler.Single(s => s.KisaAd == ad));
+        for (var i = 1; i <= 4; i++) Alan<CheckBox>(f, "_adim" + i).Checked = adimlar.Contains(i);
+        Alan<ComboBox>(f, "_ay").SelectedIndex = ilkAy - 1;
+        Alan<ComboBox>(f, "_ayBitis").SelectedIndex = sonAy - 1;
     }
 
-    private AnaForm.Istek Istek(int[] aylar, Sirket s) =>
-        new([.. aylar], [.. aylar.Select(ay => new AnaForm.AkisSatiri(s, ay))], [s], new(), _pencere!,
-            true, 2026, true, false, false, _imzaci, "");
+    /// <summary>Rapor penceresinin satırlarını alır ve düğmesine basar.</summary>
+    private static Action<Form> Rapor(List<string[]> satirlar, string dugme) => r =>
+    {
+        satirlar.AddRange(Denetimler<ListView>(r).Single().Items.Cast<ListViewItem>()
+            .Select(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()));
+        Bas(r, dugme);
+    };
 
     /// <summary>
     /// DefterIsleyici.Hazirla'nın lisans denetiminden sonraki işi: ayın defterini Garbebex taklidinde oluşturur,
     /// K/Y ile beratlarını ve defter raporunu indirip imzalar, Paketleyici ile paketler.
     /// </summary>
-    private async Task<string> AyiHazirla(Sirket s, int ay)
+    private async Task<string> AyiHazirla(Sirket s, int ay, IImzaci imzaci)
     {
         await _g.DefterOlusturVeBekle(s.DonemId, 2026, ay);
-        var klasor = DefterIsleyici.AyKlasoru(_cikti, s, 2026, ay);
+        var klasor = DefterIsleyici.AyKlasoru(Cikti, s, 2026, ay);
         Directory.CreateDirectory(klasor);
-        var imzalayici = new XadesImzalayici(_imzaci, null);
+        var imzalayici = new XadesImzalayici(imzaci, null);
         var hazir = new List<HazirDosya>();
         async Task<string> Hazirla(DefterNo d, DefterTuru tur, Func<string, string> sablon)
         {
@@ -94,72 +83,60 @@ public sealed class AkisTestleri : IClassFixture<Taklitler>, IDisposable
     }
 
     [Fact]
-    public async Task Adim1_aylari_sirayla_olusturur_fis_hatali_ayda_sirketi_dusurur()
+    public void Adim_1_2_fis_hatali_sirketi_sorup_dusurur_digerleri_lisans_reddinde_durur_takip_kaydedilir()
     {
-        var (pencere, sirket) = await Baglan();
-        var gama = sirket("GAMA TEKSTİL");
-        var ist = Istek([1, 2], gama);
+        var f = Pencere(Klasor, yil: 2026);
+        var gama = Kisi.Sec(f, "3890456712");
+        var beta = Kisi.Sec(f, "12345678950");
+        Bekle(_g.Giris(100001, "muhasebe", "Taltavik.2026", 2026, 1));
+        Isaretle(f, 1, 2, 1, 2);
+        var takip = Path.Combine(Ayarlar.UygulamaKlasoru, "takip-2026.json");
+        File.Delete(takip);
+        List<string[]> ara = [], son = [];
+        using var kisi = new Kisi(Evet, Rapor(ara, "Diğerleriyle devam et"), Rapor(son, "Kapat"));
 
-        foreach (var ay in ist.Aylar)
-            await pencere.AkisGarbebexHazirlik(ist.DushedenGecenler(ay), 2026, ay, ist.Baski, ist.Dusur, _ilerleme, default);
+        Bekle(f.Baslat());
 
-        Assert.Equal("✔ oluşturuldu", ist.Baski(gama, 1).Adim[1]);
-        Assert.NotEmpty(await _g.AyinParcalari(gama.DonemId, 2026, 1));
-        Assert.Equal(2, ist.Dustu[gama.Kimlik]);
-        Assert.Contains("nolu fiş", ist.Baski(gama, 2).Adim[1]);
-        Assert.Empty(await _g.AyinParcalari(gama.DonemId, 2026, 2));
+        Assert.Equal(["Tek tuşla çalıştır", "Fiş hatası olan şirketler", "Tek tuşla işlem raporu"], kisi.Basliklar);
+        var gamaSubat = Assert.Single(ara);
+        Assert.Equal(("GAMA TEKSTİL", "02"), (gamaSubat[0], gamaSubat[1]));
+        Assert.Contains("nolu fiş", gamaSubat[2]);
+        Assert.NotEmpty(Bekle(_g.AyinParcalari(gama.DonemId, 2026, 1)));
+        Assert.Empty(Bekle(_g.AyinParcalari(gama.DonemId, 2026, 2)));
+        var red = Assert.Throws<EDefterHatasi>(() => Bekle(LisansYoneticisi.MukellefIzni(beta.Kimlik, beta.KisaAd)));
+        var betaOcak = son.Single(r => r[0] == "BETA GIDA" && r[1] == "01");
+        Assert.Equal(("✔ oluşturuldu", "✖ " + red.Message), (betaOcak[2], betaOcak[3]));
+        Assert.Equal("✔ oluşturuldu", son.Single(r => r[0] == "GAMA TEKSTİL" && r[1] == "01")[2]);
+        Assert.False(Directory.Exists(DefterIsleyici.AyKlasoru(Cikti, beta, 2026, 1)));
+        Assert.False(Directory.Exists(DefterIsleyici.AyKlasoru(Cikti, beta, 2026, 2)));
+        Assert.Contains(gama.Kimlik, File.ReadAllText(takip));
     }
 
     [Fact]
-    public async Task Adim2_lisans_reddinde_durur_ve_ayi_nedeniyle_dusurur()
+    public void Adim_3_4_hazir_ayi_KB_YB_DR_sirasiyla_gonderir_beratlari_indirir_ve_Garbebexya_yazar()
     {
-        var (pencere, sirket) = await Baglan();
-        var beta = sirket("BETA GIDA");
-        var ist = Istek([3], beta);
+        var f = Pencere(Klasor, yil: 2026);
+        var alfa = Kisi.Sec(f, "4700123456");
+        Bekle(_g.Giris(100001, "muhasebe", "Taltavik.2026", 2026, 1));
+        var klasor = Bekle(AyiHazirla(alfa, 1, f.ImzaciAl()!));
+        Isaretle(f, 1, 1, 3, 4);
+        var gunluk = Path.Combine(Log.Klasor, $"taltavik-{DateTime.Now:yyyy-MM}.log");
+        File.Delete(gunluk);
+        List<string[]> son = [];
+        using var kisi = new Kisi(Evet, Rapor(son, "Kapat"));
 
-        await pencere.AkisDefterOlustur(ist, _ilerleme, default);
+        Bekle(f.Baslat());
 
-        var red = await Assert.ThrowsAsync<EDefterHatasi>(() => LisansYoneticisi.MukellefIzni(beta.Kimlik, beta.KisaAd));
-        Assert.Equal("✖ " + red.Message, ist.Baski(beta, 3).Adim[2]);
-        Assert.Equal(3, ist.Dustu[beta.Kimlik]);
-        Assert.False(Directory.Exists(DefterIsleyici.AyKlasoru(_cikti, beta, 2026, 3)));
-    }
-
-    [Fact]
-    public async Task Adim3_hazir_ayi_KB_YB_DR_sirasiyla_gonderir_ve_GIB_beratlarini_indirir()
-    {
-        var (pencere, sirket) = await Baglan();
-        var alfa = sirket("ALFA İNŞAAT");
-        var klasor = await AyiHazirla(alfa, 1);
-        var satir = new AnaForm.AkisSatiri(alfa, 1);
-
-        await pencere.AkisGibGonderIndir([satir], 2026, _imzaci, _ilerleme, default);
-
-        Assert.Equal("✔ onaylı berat indi", satir.Adim[3]);
-        Assert.Equal(["KB", "YB", "DR"], _ilerleme.Mesajlar.Where(m => m.EndsWith(" GİB'e gönderiliyor..."))
-            .Select(m => DefterTuruYardimci.DosyaAdindan(m.Split(' ')[0]).ToString()));
+        Assert.Equal(["Tek tuşla çalıştır", "Tek tuşla işlem raporu"], kisi.Basliklar);
+        var satir = son.Single();
+        Assert.Equal("✔ onaylı berat indi", satir[4]);
+        Assert.StartsWith("✔ yazıldı", satir[5]);
+        Assert.Equal(["KB", "YB", "DR"], File.ReadAllLines(gunluk).Where(m => m.EndsWith(" GİB'e gönderiliyor..."))
+            .Select(m => DefterTuruYardimci.DosyaAdindan(m.Split(' ')[3]).ToString()));
         foreach (var tur in new[] { "KB", "YB" })
             Assert.NotNull(GarbebexYazici.KarsiImzaDegeri(Directory.GetFiles(klasor, $"GIB-*-{tur}-*.xml").Single()));
-    }
-
-    [Fact]
-    public async Task Adim4_hesaplanan_degerleri_Garbebexya_yazar()
-    {
-        var (pencere, sirket) = await Baglan();
-        var beta = sirket("BETA GIDA");
-        var klasor = await AyiHazirla(beta, 1);
-        var gib = new GibIstemci(_imzaci);
-        foreach (var paket in Directory.GetFiles(klasor, "*B-*.zip").Select(GibIstemci.PaketKimligi))
-        {
-            await gib.Gonder(Path.Combine(klasor, paket + ".zip"));
-            while (!(await gib.Durum(paket)).Islendi) { }
-            await gib.BeratIndir(paket, klasor);
-        }
-
-        Assert.StartsWith("✔ yazıldı", await pencere.AkisLucayaYaz(beta, 2026, 1, _ilerleme));
-
-        var parcalar = await _g.AyinParcalari(beta.DonemId, 2026, 1);
+        var parcalar = Bekle(_g.AyinParcalari(alfa.DonemId, 2026, 1));
         foreach (var o in GarbebexYazici.Hesapla(klasor, parcalar, 2026, 1, []))
-            Assert.Equal(o.Deger, await _g.Ozet(beta.DonemId, o.Okuma, o.Tip));
+            Assert.Equal(o.Deger, Bekle(_g.Ozet(alfa.DonemId, o.Okuma, o.Tip)));
     }
 }

@@ -51,6 +51,10 @@ public sealed class PencereOrtami : IDisposable
     }
 }
 
+/// <summary>Pencere kullanan sınıflar tek ortamı paylaşır: Mono deponun klasörünü süreçte bir kez belirler.</summary>
+[CollectionDefinition(nameof(PencereOrtami))]
+public sealed class PencereKoleksiyonu : ICollectionFixture<PencereOrtami>;
+
 /// <summary>
 /// Pencerelerin bir kişiye sorduklarını sırayla yanıtlar: açılan her kalıcı (modal) pencereye sıradaki
 /// yanıt verilir, yanıtı kalmamışsa pencere Vazgeç'le kapatılır ve başlığı Beklenmeyen'e yazılır.

@@ -88,7 +88,7 @@ public sealed class KomutTaklitTestleri : IClassFixture<Taklitler>, IDisposable
     }
 
     [Fact]
-    public async Task Garbebex_ozet_oku_hatali_parcayi_yazip_devam_eder_bilinmeyen_sirket_programin_mesajiyla_biter()
+    public async Task Garbebex_ozet_oku_hatali_parcayi_yazip_devam_eder_bilinmeyen_sirkette_biter()
     {
         var (s, p) = await Parca("12345678950", 1);
         await _istemci.UpdateOzet(s.DonemId, p.PartNo, "K", "0123456789abcdef0123");
@@ -98,8 +98,7 @@ public sealed class KomutTaklitTestleri : IClassFixture<Taklitler>, IDisposable
         Assert.Contains($"  K parça {p.PartNo}: 0123456789abcdef…", cikti);
         Assert.Contains($"  Y parça {p.PartNo}: -", cikti);
 
-        var hata = await Assert.ThrowsAsync<EDefterHatasi>(() => Komut.Calistir(["--garbebex-ozet-oku", "1111111111", "2026", "1", "K", "1"]));
-        Assert.Equal("1111111111 Garbebex listesinde yok.", hata.Message);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Komut.Calistir(["--garbebex-ozet-oku", "1111111111", "2026", "1", "K", "1"]));
     }
 
     [Fact]

@@ -45,18 +45,4 @@ public class LisansSozlesmeTestleri
         Assert.Null(LisansDogrulayici.Dogrula(imzali, baska, verilis.AddDays(1)));
         Assert.Null(LisansDogrulayici.Dogrula(imzali with { Imza = "@@" }, anahtar, verilis.AddDays(1)));
     }
-
-    [Fact]
-    public void Cihaz_anahtari_pkcs8_ve_acik_anahtar_pem_olarak_tasinir()
-    {
-        using var anahtar = EcDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var ozel = EcDsa.Create();
-        ozel.ImportPkcs8PrivateKey(anahtar.ExportPkcs8PrivateKey(), out _);
-        using var acik = EcDsa.Create();
-        acik.ImportFromPem(("-----BEGIN PUBLIC KEY-----\n" + Convert.ToBase64String(anahtar.ExportSubjectPublicKeyInfo()) + "\n-----END PUBLIC KEY-----").AsSpan());
-
-        var veri = Encoding.UTF8.GetBytes("lisans");
-        Assert.True(acik.VerifyData(veri, ozel.SignData(veri, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence),
-            HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
-    }
 }

@@ -2,7 +2,7 @@ using System.Text;
 
 namespace TaltaVik.Tests;
 
-/// <summary>Ledger bodies in the one form of shared/DEFTER.md, for the tests.</summary>
+/// <summary>Ledger bodies in the one XBRL GL form the program wraps, for the tests.</summary>
 internal static class OrnekDefter
 {
     public const string Vkn = "1234567890";

@@ -18,7 +18,8 @@ namespace TaltaVik.Tests;
 /// Ana pencerenin menülerden yapılan işleri: pencere bu süreçte Xvfb ekranında açılır, taklit
 /// sunuculara bağlanır; pencerelerin sorduklarını Kisi yanıtlar.
 /// </summary>
-public sealed class PencereTestleri : IClassFixture<Taklitler>, IClassFixture<PencereOrtami>, IDisposable
+[Collection(nameof(PencereOrtami))]
+public sealed class PencereTestleri : IClassFixture<Taklitler>, IDisposable
 {
     private readonly PencereOrtami _ortam;
     private readonly List<(LogSeviye Seviye, string Metin)> _gunluk = [];

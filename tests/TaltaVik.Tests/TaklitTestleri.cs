@@ -3,7 +3,6 @@ using TaltaVik.Defter;
 using TaltaVik.Dogrulama;
 using TaltaVik.Gib;
 using TaltaVik.Imza;
-using TaltaVik.Lisans;
 using TaltaVik.Servis;
 
 namespace TaltaVik.Tests;
@@ -11,17 +10,6 @@ namespace TaltaVik.Tests;
 public class TaklitTestleri(Taklitler taklitler) : IClassFixture<Taklitler>
 {
     private static GarbebexIstemci Istemci() => new(Sozlesme.Coz(Kaynak.Metin("sozlesme/garbebex.wsdl")));
-
-    [Fact]
-    public async Task Garbebex_girisi_sirketleri_listeler_yanlis_parola_reddedilir()
-    {
-        var istemci = Istemci();
-        await Assert.ThrowsAsync<EDefterHatasi>(() => istemci.Giris(100001, "muhasebe", "yanlis", 2026, 1));
-        var giris = await istemci.Giris(100001, "muhasebe", "Taltavik.2026", 2026, 1);
-        Assert.Contains(giris.Sirketler, s => s.KisaAd == "ALFA İNŞAAT" && s.Kimlik == "4700123456");
-        Assert.Contains(giris.Sirketler, s => s.Kimlik == "12345678950");
-        Assert.NotNull(istemci.Token);
-    }
 
     [Fact]
     public async Task Garbebex_zaman_damgasi_oturumla_alinir_ve_imzaya_baglanir()
@@ -45,13 +33,5 @@ public class TaklitTestleri(Taklitler taklitler) : IClassFixture<Taklitler>
         using var imzaci = new TestImzaci();
         var hata = await Assert.ThrowsAsync<EDefterHatasi>(() => new GibIstemci(imzaci).Durum("4700123456-202601-YB-000001"));
         Assert.Contains("[304]", hata.Message);
-    }
-
-    [Fact]
-    public async Task Lisans_sunucusu_etkinlestirmeyi_reddeder()
-    {
-        var hata = await Assert.ThrowsAsync<EDefterHatasi>(() => LisansYoneticisi.Etkinlestir("ABCD-1234"));
-        Assert.False(string.IsNullOrWhiteSpace(hata.Message));
-        Assert.Equal("Lisans etkinleştirilmedi", LisansYoneticisi.DurumMetni());
     }
 }

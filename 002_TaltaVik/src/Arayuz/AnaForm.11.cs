@@ -119,7 +119,7 @@ public partial class AnaForm
     internal sealed record Hucre(HTur Tur, string Harf, string Ipucu, string Is,
         string Not = null);
 
-    internal sealed class AkisSatiri
+    private sealed class AkisSatiri
     {
         /// <summary>
         /// Adim always has five slots, and each starts as an empty string.

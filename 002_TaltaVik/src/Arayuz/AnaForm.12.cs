@@ -274,7 +274,7 @@ public partial class AnaForm {
         }
     }
 
-    internal partial record Istek(List<int> Aylar, List<AkisSatiri> Satirlar, List<TaltaVik.Servis.Sirket> Secili, Dictionary<string, int> Dustu,
+    partial record Istek(List<int> Aylar, List<AkisSatiri> Satirlar, List<TaltaVik.Servis.Sirket> Secili, Dictionary<string, int> Dustu,
         AnaForm Ekran,
         bool Adim1, int Yil, bool Adim2, bool Adim3, bool Adim4, TaltaVik.Imza.IImzaci Imzaci, string Donem)
     {

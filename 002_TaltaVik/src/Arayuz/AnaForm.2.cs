@@ -25,7 +25,7 @@ public partial class AnaForm : Form
         IProgress<string> ilerleme, CancellationToken iptal)
     {
         // Set whenever a package is still pending or hit a transient error; at the end it decides
-        // between Isleniyor and Bulunamadi.
+        // between Isleniyor and Bitti.
         var isleniyor = false;
         // Packages are handled in GonderimSirasi order, and the first hard rejection returns at
         // once, so later packages are not queried in that round.
@@ -96,7 +96,7 @@ public partial class AnaForm : Form
             }
         }
         // Example: if one package is pending and the rest are downloaded, the result is Isleniyor;
-        // if every package was skipped or downloaded, it is Bulunamadi with an empty text.
+        // if every package was skipped or downloaded, it is Bitti with an empty text.
         return (isleniyor ? AyGib.Isleniyor : AyGib.Bitti, "");
     }
 
@@ -147,7 +147,7 @@ public partial class AnaForm : Form
     }
 
     /// <summary>Ayın özet değerlerini hesaplar ve Garbebex'dakinden farklı olanları Garbebex'ya yazar.</summary>
-    internal async Task<string> AkisLucayaYaz(Sirket s, int yil, int ay, IProgress<string> ilerleme)
+    private async Task<string> AkisLucayaYaz(Sirket s, int yil, int ay, IProgress<string> ilerleme)
     {
         var parcalar = await _garbebex.AyinParcalari(s.DonemId, yil, ay);
         // A month with no parts is an error rather than an empty success.

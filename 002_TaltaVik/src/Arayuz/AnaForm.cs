@@ -85,7 +85,7 @@ public partial class AnaForm : Form
     // --- Tek Tuşla ---
     // Seçilen adımlar seçilen şirket ve aylarda çalıştırılır; sorunlu şirket akışta atlanır,
     // sonunda her şirketin her adımı için rapor gösterilir.
-    private async Task Baslat()
+    internal async Task Baslat()
     {
         var secili = SeciliSirketler();
         if (secili.Count == 0 || _garbebex == null)
@@ -157,7 +157,7 @@ public partial class AnaForm : Form
 
     // 2. adım: düşmeyen her şirket-ay için önce GİB'de bu ayın beratı var mı diye bakılır; yoksa
     // defter Garbebex'dan alınıp imzalanır ve paketlenir. Sonuç satırın "2" adımına yazılır.
-    internal async Task AkisDefterOlustur(Istek ist, IProgress<string> ilerleme, CancellationToken iptal)
+    private async Task AkisDefterOlustur(Istek ist, IProgress<string> ilerleme, CancellationToken iptal)
     {
         var gib = new Gib.GibIstemci(ist.Imzaci);
         var zaman = !_ayarlar.ZamanDamgasiKullan ? null : _ayarlar.ZamanDamgasiKaynagi == ZamanDamgasiKaynagi.OzelSunucu
@@ -187,7 +187,7 @@ public partial class AnaForm : Form
 
     // 1. adım (Garbebex hazırlığı): seçili şirketler için önce toplu kontrol yapılır, ardından
     // her şirkette sırayla Garbebex'da defter oluşturulur. Sonuç satırın "1" adımına yazılır.
-    internal async Task AkisGarbebexHazirlik(List<Sirket> aktif, int yil, int ay,
+    private async Task AkisGarbebexHazirlik(List<Sirket> aktif, int yil, int ay,
         Func<Sirket, int, AkisSatiri> satir, Action<Sirket, int, int, string> dusur,
         IProgress<string> ilerleme, CancellationToken iptal)
     {
@@ -270,7 +270,7 @@ public partial class AnaForm : Form
 
     // 3. adım: her şirketin ayları sırayla GİB'e gönderilir ve durumu sorgulanır; GİB bir ayı
     // işlerken o şirketin sonraki ayına geçilmez, belirli aralıklarla yeniden sorgulanır.
-    internal async Task AkisGibGonderIndir(List<AkisSatiri> satirlar, int yil, Imza.IImzaci imzaci,
+    private async Task AkisGibGonderIndir(List<AkisSatiri> satirlar, int yil, Imza.IImzaci imzaci,
         IProgress<string> ilerleme, CancellationToken iptal)
     {
         // One client, with one signer, serves every company and month in this run.

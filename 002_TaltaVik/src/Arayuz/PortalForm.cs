@@ -35,6 +35,8 @@ public class PortalForm : Form
             metin.Clear();
         };
         var kapat = new Button { Text = "Kapat", AutoSize = true, DialogResult = DialogResult.Cancel };
+        // DialogResult alone closes only a window shown with ShowDialog; --portal runs this one on its own.
+        kapat.Click += (_, _) => Close();
         var alt = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 44, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8) };
         alt.Controls.AddRange([kapat, oku, ac]);
         Controls.Add(metin);
