@@ -3,6 +3,7 @@ using TaltaVik.Arayuz;
 using TaltaVik.Core;
 using TaltaVik.Defter;
 using TaltaVik.Dogrulama;
+using TaltaVik.Gib;
 using TaltaVik.Imza;
 using TaltaVik.Lisans;
 using TaltaVik.Servis;
@@ -120,6 +121,8 @@ public sealed class AkisTestleri : IClassFixture<Taklitler>, IDisposable
         Bekle(_g.Giris(100001, "muhasebe", "Taltavik.2026", 2026, 1));
         var klasor = Bekle(AyiHazirla(alfa, 1, f.ImzaciAl()!));
         Isaretle(f, 1, 1, 3, 4);
+        // Adı bu KB paketinin adı ve "_" ile başlayan başka bir paketin gönderim kaydı bu paketi gönderilmiş saydırmaz.
+        GibKayit.Gonderildi(Directory.GetFiles(klasor, "*-KB-*.zip").Single().Replace(".zip", "_2.zip"), "");
         var gunluk = Path.Combine(Log.Klasor, $"taltavik-{DateTime.Now:yyyy-MM}.log");
         File.Delete(gunluk);
         List<string[]> son = [];
@@ -134,7 +137,13 @@ public sealed class AkisTestleri : IClassFixture<Taklitler>, IDisposable
         Assert.Equal(["KB", "YB", "DR"], File.ReadAllLines(gunluk).Where(m => m.EndsWith(" GİB'e gönderiliyor..."))
             .Select(m => DefterTuruYardimci.DosyaAdindan(m.Split(' ')[3]).ToString()));
         foreach (var tur in new[] { "KB", "YB" })
-            Assert.NotNull(GarbebexYazici.KarsiImzaDegeri(Directory.GetFiles(klasor, $"GIB-*-{tur}-*.xml").Single()));
+        {
+            var gibBerat = Directory.GetFiles(klasor, $"GIB-*-{tur}-*.xml").Single();
+            var karsi = GarbebexYazici.KarsiImzaDegeri(gibBerat);
+            Assert.NotNull(karsi);
+            // Satırlara bölünmüş karşı imza da Garbebex'ya boşluksuz yazılan değeri verir.
+            File.WriteAllText(gibBerat, File.ReadAllText(gibBerat).Replace(karsi, karsi.Insert(40, "\n")));
+        }
         var parcalar = Bekle(_g.AyinParcalari(alfa.DonemId, 2026, 1));
         foreach (var o in GarbebexYazici.Hesapla(klasor, parcalar, 2026, 1, []))
             Assert.Equal(o.Deger, Bekle(_g.Ozet(alfa.DonemId, o.Okuma, o.Tip)));

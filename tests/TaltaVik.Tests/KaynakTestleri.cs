@@ -25,6 +25,7 @@ public class KaynakTestleri
             DefterSablonu.Berat(OrnekDefter.Berat(), DefterTuru.YB, deger, defter.Length));
 
         Assert.Empty(SemaDogrulayici.Dogrula(defter));
+        Assert.Empty(SemaDogrulayici.Dogrula(defter.Replace("<gl-cor:accountMainDescription>", "<gl-cor:accountMainDescription xml:lang=\"tr\">")));
         Assert.Empty(SchematronDogrulayici.Dogrula(defter, DefterTuru.Y));
         Assert.Empty(SemaDogrulayici.Dogrula(berat));
         Assert.Empty(SchematronDogrulayici.Dogrula(berat, DefterTuru.YB));

@@ -25,6 +25,13 @@ public class TaklitTestleri(Taklitler taklitler) : IClassFixture<Taklitler>
         var sonuc = ImzaDogrulayici.Dogrula(imzali, zamanDamgasiZorunlu: true);
         Assert.True(sonuc.Gecerli, string.Join("; ", sonuc.Hatalar));
         Assert.True(sonuc.DamgaZamani > DateTimeOffset.UtcNow.AddMinutes(-5));
+
+        // İmzası bozuk damga hiçbir zaman damgası sunucusunun imzaladığı damga değildir.
+        var damga = System.Text.RegularExpressions.Regex.Match(imzali, "<xades:EncapsulatedTimeStamp>([^<]+)<").Groups[1].Value;
+        var bozuk = Convert.FromBase64String(damga);
+        bozuk[bozuk.Length - 1] ^= 1;
+        var sahte = ImzaDogrulayici.Dogrula(imzali.Replace(damga, Convert.ToBase64String(bozuk)), zamanDamgasiZorunlu: true);
+        Assert.Equal(["Zaman damgasının imzası doğrulanamadı."], sahte.Hatalar);
     }
 
     [Fact]

@@ -111,7 +111,7 @@ public partial class AnaForm : Form
                 foreach (var a in grup.OrderByDescending(x => x.Ay))
                 {
                     // Checked before each month's delete call; a cancellation throw leaves the
-                    // whole lambda, so TakipKaydet below is skipped.
+                    // whole lambda, and TakipKaydet after it still saves the months deleted so far.
                     iptal.ThrowIfCancellationRequested();
                     ilerleme.Report($"{a.S.KisaAd} {a.Ay:00}/{yil}: Garbebex'dan siliniyor...");
                     try
@@ -140,9 +140,10 @@ public partial class AnaForm : Form
                     }
                 }
             }
-            // Saved once after all groups, including when some groups stopped early.
-            TakipKaydet();
         });
+        // Saved once after all groups, including when some groups stopped early or the run ended
+        // with a cancellation or an error.
+        TakipKaydet();
     }
 
     /// <summary>
@@ -166,13 +167,14 @@ public partial class AnaForm : Form
                 string damgali = Path.GetFileName(Path.GetDirectoryName(ayKlasoru)!)!;
                 // The timestamp suffix keeps repeated deletions of the same month apart; month 3
                 // becomes 03-silindi- followed by the local time to the second.
-                hedef = Path.Combine(ayarlar.CiktiKlasoru, "_arsiv", s.Kimlik, damgali, $"{ay:00}-silindi-{DateTime.Now:yyyyMMdd-HHmmss}");
-                Directory.CreateDirectory(Path.GetDirectoryName(hedef)!);
+                string yer = Path.Combine(ayarlar.CiktiKlasoru, "_arsiv", s.Kimlik, damgali, $"{ay:00}-silindi-{DateTime.Now:yyyyMMdd-HHmmss}");
+                Directory.CreateDirectory(Path.GetDirectoryName(yer)!);
                 // Every file, subfolders included, has its attributes set to Normal before the
                 // folder is moved.
                 foreach (string dosya in Directory.GetFiles(ayKlasoru, "*", SearchOption.AllDirectories))
                     File.SetAttributes(dosya, FileAttributes.Normal);
-                Directory.Move(ayKlasoru, hedef);
+                Directory.Move(ayKlasoru, yer);
+                hedef = yer;
                 Log.Bilgi($"{s.KisaAd} {ay:00}/{yil}: eski defter klasörü arşive taşındı: {hedef}");
             }
             else if (Directory.Exists(ayKlasoru)) Directory.Delete(ayKlasoru);

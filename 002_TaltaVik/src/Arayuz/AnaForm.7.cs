@@ -163,7 +163,7 @@ public partial class AnaForm : Form
 
     /// <summary>"000, 1, 0002 3" → birer kez: 000000, 000001, 000002, 000003.</summary>
     internal static List<string> ParcaNolari(string metin) =>
-        Regex.Matches(metin, @"\d+").Select(m => int.Parse(m.Value).ToString("000000")).Distinct().ToList();
+        Regex.Matches(metin, @"\d+").Select(m => m.Value.TrimStart('0').PadLeft(6, '0')).Distinct().ToList();
 
     internal static (PaketSonuc Sonuc, string Metin) PaketDurumu(GibDurum? d, string? hata)
     {
@@ -292,7 +292,7 @@ public partial class AnaForm : Form
             {
                 hata.Text = "En az bir tür (KB/YB) seçin."; return;
             }
-            if (PaketAdlari(kimlik.Text.Trim(), bas.Value, bit.Value, ParcaNolari(parca.Text), new[] { "KB", "YB" }).Count > 150)
+            if (PaketAdlari(kimlik.Text.Trim(), bas.Value, bit.Value, ParcaNolari(parca.Text), new[] { "KB", "YB" }.Where(t => t == "KB" ? kb.Checked : yb.Checked)).Count > 150)
             {
                 hata.Text = "150'den fazla paket sorgulanır — aralığı veya parça sayısını daraltın."; return;
             }

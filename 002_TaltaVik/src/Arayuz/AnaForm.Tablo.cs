@@ -192,6 +192,8 @@ public partial class AnaForm : Form
             var (periyot, tura) = BeratDonemi.Belirle(s.S, _ayarlar);
 
             var menu = new ContextMenuStrip();
+            // Released once it has closed and the chosen item's click has run.
+            menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
             foreach (var (bit, deger) in new[] { ("Aylık", BeratPeriyodu.Aylik), ("3 Aylık", BeratPeriyodu.UcAylik) })
             {
                 var oge = new ToolStripMenuItem(bit) { Checked = !tura && periyot == deger };

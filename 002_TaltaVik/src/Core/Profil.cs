@@ -64,9 +64,9 @@ public class Profil
             // Cached after the first read and never reset, so edits to profil.json take effect
             // only after the process restarts.
             if (_aktif != null) return _aktif;
-            // Defaults are assigned before the file is read, so a failed read still returns a
-            // usable instance.
-            _aktif = new Profil();
+            // Defaults are taken before the file is read, so a failed read still returns a
+            // usable instance; the cache is set only once the file has been read.
+            var profil = new Profil();
             if (File.Exists(DosyaYolu))
             {
                 try
@@ -74,7 +74,7 @@ public class Profil
                     // A JSON null literal deserialises to null, hence the fallback; properties
                     // absent from the file keep the values set by their initialisers, including
                     // inside the nested objects.
-                    _aktif = System.Text.Json.JsonSerializer.Deserialize<Profil>(File.ReadAllText(DosyaYolu), Json.Secenek) ?? new Profil();
+                    profil = System.Text.Json.JsonSerializer.Deserialize<Profil>(File.ReadAllText(DosyaYolu), Json.Secenek) ?? new Profil();
                     Log.Detay("profil.json okundu.");
                 }
                 catch (Exception hata)
@@ -82,7 +82,7 @@ public class Profil
                     Log.Uyari("profil.json okunamadı, varsayılanlar kullanılıyor: " + hata.Message);
                 }
             }
-            return _aktif;
+            return _aktif = profil;
         }
     }
 

@@ -143,8 +143,8 @@ public static class GarbebexYazici
         var cs = belge.GetElementsByTagName("CounterSignature", Xades);
         if (cs.Count == 0) return null;
         // Only the first counter-signature's first ds:SignatureValue is read, and its text is
-        // returned without removing whitespace.
+        // returned without whitespace, like the other signature values.
         var sv = ((XmlElement)cs[0]!).GetElementsByTagName("SignatureValue", Ds);
-        return sv.Count == 0 ? null : sv[0]!.InnerText;
+        return sv.Count == 0 ? null : Normal(sv[0]!.InnerText);
     }
 }

@@ -19,7 +19,7 @@ public static class SemaDogrulayici
             var cozucu = new KaynakCozucu();
             var set = new XmlSchemaSet { XmlResolver = cozucu };
             using (var xs = XmlReader.Create(Kaynak.Ac("xsd/edefter.xsd"),
-                new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = cozucu },
+                new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = cozucu, CloseInput = true },
                 "kaynak:///xsd/edefter.xsd"))
                 set.Add(null, xs);
             set.Compile();
@@ -40,7 +40,8 @@ public static class SemaDogrulayici
             ValidationType = ValidationType.Schema,
             Schemas = Set(),
             DtdProcessing = DtdProcessing.Prohibit,
-            ValidationFlags = XmlSchemaValidationFlags.ReportValidationWarnings
+            ValidationFlags = XmlSchemaValidationFlags.ProcessIdentityConstraints | XmlSchemaValidationFlags.AllowXmlAttributes
+                              | XmlSchemaValidationFlags.ReportValidationWarnings
         };
         ayar.ValidationEventHandler += (_, e) =>
         {

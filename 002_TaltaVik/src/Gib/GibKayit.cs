@@ -37,14 +37,15 @@ public static class GibKayit
 
     /// <summary>
     /// A zip counts as sent if it has its own marker, or if a GIB- prefixed file sits beside it. It
-    /// also counts as sent if any folder's marker shares its base name.
+    /// also counts as sent if any folder's marker shares its base name (the name, "_" and the 10
+    /// hex digits, so "X_2.zip"'s marker does not count for "X.zip").
     /// </summary>
     public static bool GonderildiMi(string zip) =>
         File.Exists(Yol(zip, ".gonderildi")) || BeratIndiMi(zip) || AdlaKayitliMi(zip, ".gonderildi");
 
     private static bool AdlaKayitliMi(string zip, string uzanti) =>
         Directory.Exists(Klasor)
-        && Directory.GetFiles(Klasor, Path.GetFileNameWithoutExtension(zip) + "_*" + uzanti).Length != 0;
+        && Directory.GetFiles(Klasor, Path.GetFileNameWithoutExtension(zip) + "_??????????" + uzanti).Length != 0;
 
     public static void Reddedildi(string zip, string mesaj) =>
         Yaz(Yol(zip, ".reddedildi"), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\n{zip}\n{mesaj}");

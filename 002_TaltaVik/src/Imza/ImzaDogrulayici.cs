@@ -8,7 +8,8 @@ namespace TaltaVik.Imza;
 /// <summary>
 /// Defterin gömülü imzasını denetler: belge ve özellik özetleri imzadakiyle aynı mı, SignedInfo
 /// üzerindeki imza değeri sertifikanın anahtarıyla doğru mu çıkıyor, varsa zaman damgası bu imzaya
-/// ait mi. Biri bile yanlışsa sonuç geçersiz döner. İmzalayanın adı yalnızca bilgi olarak raporlanır.
+/// ait mi ve kendi sertifikasıyla imzalı mı. Biri bile yanlışsa sonuç geçersiz döner. İmzalayanın
+/// adı yalnızca bilgi olarak raporlanır.
 /// </summary>
 public static class ImzaDogrulayici
 {
@@ -47,6 +48,7 @@ public static class ImzaDogrulayici
         var c14n = isaretBilgisi.SelectSingleNode("ds:CanonicalizationMethod/@Algorithm", ns)?.Value ?? "";
         if (c14n != "http://www.w3.org/TR/2001/REC-xml-c14n-20010315") hata.Add("Desteklenmeyen kanonikleştirme: " + c14n);
 
+        var belgeKapsandi = false;
         foreach (XmlElement r in isaretBilgisi.SelectNodes("ds:Reference", ns)!)
         {
             var uri = r.GetAttribute("URI");
@@ -62,6 +64,7 @@ public static class ImzaDogrulayici
                     .Last(e => e.LocalName == "Signature" && e.NamespaceURI == Ds);
                 k.DocumentElement.RemoveChild(signNode);
                 hash = C14n.Sha256(C14n.Belge(k));
+                belgeKapsandi = true;
             }
             else if (uri.StartsWith('#'))
             {
@@ -77,6 +80,7 @@ public static class ImzaDogrulayici
                 hata.Add(uri == "" ? "Belge özeti tutmuyor: defter imzadan sonra değiştirilmiş."
                                    : $"Özellik özeti tutmuyor ({uri}).");
         }
+        if (!belgeKapsandi) hata.Add("İmza belgenin tamamını kapsamıyor (URI=\"\" referansı yok).");
 
         if (s is not null)
         {
@@ -115,6 +119,7 @@ public static class ImzaDogrulayici
                     // Damganın hash'i de sağlanan imza değerinin gerçekten özeti olmalı.
                     var h = SHA256.HashData(C14n.Eleman(imzaDegeri, false));
                     if (!token.TokenInfo.GetMessageHash().Span.SequenceEqual(h)) hata.Add("Zaman damgası bu imzaya ait değil.");
+                    else if (!token.VerifySignatureForHash(h, HashAlgorithmName.SHA256, out _)) hata.Add("Zaman damgasının imzası doğrulanamadı.");
                     else bilgi.Add($"Zaman damgası: {t.Value.LocalDateTime:dd.MM.yyyy HH:mm:ss}");
                 }
             }

@@ -277,7 +277,7 @@ public class XadesImzalayici
             + ozgunMetin[kapanisIdx..];
 
         // Satır sonları LF'ye çevrilir
-        imzaliMetin = imzaliMetin.Replace("\r\n", "\n").Replace("\r", "");
+        imzaliMetin = imzaliMetin.Replace("\r\n", "\n").Replace("\r", "\n");
 
         // Oluşturulan imzayı doğrula
         var sonuc = ImzaDogrulayici.Dogrula(imzaliMetin, _zamanDamgasi != null);

@@ -100,6 +100,8 @@ public class GarbebexIstemci
         HttpResponseMessage cevap;
         try { cevap = await _http.PostAsync(P.SoapUrl, icerik); }
         catch (Exception e) { throw new EDefterHatasi($"Garbebex sunucusuna ulaşılamadı ({P.SoapUrl}): {e.Message}", e); }
+        // The response is released when this call returns or throws.
+        using var kapanacak = cevap;
 
         // The body is read whatever the HTTP status, because a SOAP fault usually arrives with an
         // error status and must still be parsed.
@@ -482,9 +484,8 @@ public class GarbebexIstemci
 
             var url = $"{P.DownloadUrl}?token={Token}&sirketId={sirket.SirketId}&donemId={donemId}&defterNo={partNo}&defterTipi={tip}";
             Log.Detay($"Garbebex Download: sirketId={sirket.SirketId} donemId={donemId} defterNo={partNo} defterTipi={tip} (deneme {deneme})");
-            // The previous attempt's response is disposed before it is replaced; the final one is
+            // A not-ready response is disposed in the errmsg branch below; the final one is
             // disposed by the using block below.
-            cevap?.Dispose();
             cevap = await _http.PostAsync(url, null, iptal);
             // An errmsg header means the file is not ready; it is checked before the HTTP status.
             if (cevap.Headers.TryGetValues("errmsg", out var em))
@@ -495,6 +496,8 @@ public class GarbebexIstemci
                 try { msg = Encoding.UTF8.GetString(Convert.FromBase64String(em.First())); }
                 catch { msg = em.First(); }
                 Log.Detay("Garbebex Download errmsg: " + msg);
+                // Released here, so no exit from the waits and retries below leaves it open.
+                cevap.Dispose();
                 if (deneme >= 4)
                     throw new EDefterHatasi($"Garbebex {tip} dosyasını vermedi: {msg} " +
                         $"(şirket {sirket.SirketId}, dönem {donemId}, parça {partNo}; {deneme} deneme)");

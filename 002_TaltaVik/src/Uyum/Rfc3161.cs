@@ -4,6 +4,7 @@
  */
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Tsp;
+using System.Security.Cryptography.X509Certificates;
 
 namespace System.Security.Cryptography.Pkcs;
 
@@ -52,6 +53,26 @@ internal sealed class Rfc3161TimestampToken
     public CmsVerisi AsSignedCms() => new(_belirtec.GetEncoded());
 
     internal sealed class CmsVerisi(byte[] der) { public byte[] Encode() => der; }
+
+    /// <summary>
+    /// True when the token's imprint is this hash and the token is signed by its own certificate: the
+    /// one its ESSCertID names, with the critical id-kp-timeStamping usage and valid at the stamp's time.
+    /// </summary>
+    public bool VerifySignatureForHash(ReadOnlySpan<byte> hash, HashAlgorithmName hashAlgorithmId, out X509Certificate2? signerCertificate)
+    {
+        signerCertificate = null;
+        var bilgi = _belirtec.TimeStampInfo;
+        if (bilgi.MessageImprintAlgOid != CryptoConfig.MapNameToOID(hashAlgorithmId.Name) || !hash.SequenceEqual(bilgi.GetMessageImprintDigest()))
+            return false;
+        foreach (var sertifika in _belirtec.GetCertificates().EnumerateMatches(_belirtec.SignerID))
+        {
+            try { _belirtec.Validate(sertifika); }
+            catch (TspException) { continue; }
+            signerCertificate = new X509Certificate2(sertifika.GetEncoded());
+            return true;
+        }
+        return false;
+    }
 
     public static bool TryDecode(ReadOnlyMemory<byte> encodedBytes, out Rfc3161TimestampToken? token, out int bytesConsumed)
     {
