@@ -203,8 +203,8 @@ public sealed class PencereTestleri : IClassFixture<Taklitler>, IDisposable
         var xlsx = Path.Combine(_ortam.Klasor, "takip.xlsx");
         using var kisi = new Kisi(Dosya(xlsx), Hayir, Dosya(Path.Combine(_ortam.Klasor, "takip.pdf")));
 
-        f.Disa(AnaForm.CiktiBicimi.Excel);
-        f.Disa(AnaForm.CiktiBicimi.Pdf);
+        f.DisaAktar(AnaForm.CiktiBicimi.Excel);
+        f.DisaAktar(AnaForm.CiktiBicimi.Pdf);
 
         using (var zip = ZipFile.OpenRead(xlsx))
         using (var sayfa = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml")!.Open()))

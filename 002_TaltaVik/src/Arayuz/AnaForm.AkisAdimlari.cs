@@ -20,7 +20,7 @@ public partial class AnaForm : Form
     /// Klasördeki berat paketlerinin GİB durumunu sırayla sorgular; onaylananların
     /// beratını indirir, sıra reddi alanı bir kez yeniden gönderir.
     /// </summary>
-    private static async Task<(AyGib Gib, string Aciklama)> AyGibDurumu(
+    private static async Task<(AyGib Durum, string Aciklama)> AyGibDurumu(
         GibIstemci gib, string klasor, bool sadeceSorgu, HashSet<string> yenidenGonderilen,
         IProgress<string> ilerleme, CancellationToken iptal)
     {
@@ -29,14 +29,14 @@ public partial class AnaForm : Form
         var isleniyor = false;
         // Packages are handled in GonderimSirasi order, and the first hard rejection returns at
         // once, so later packages are not queried in that round.
-        foreach (var blok in BeratPaketleri(klasor).OrderBy(GonderimSirasi))
+        foreach (var yol in BeratPaketleri(klasor).OrderBy(GonderimSirasi))
         {
-            if (GibKayit.BeratIndiMi(blok)) continue;
+            if (GibKayit.BeratIndiMi(yol)) continue;
             iptal.ThrowIfCancellationRequested();
-            var paket = GibIstemci.PaketKimligi(blok);
+            var paket = GibIstemci.PaketKimligi(yol);
             // In query-only mode, packages with no local sent record are still asked about, which
             // lets the not-found catch below report a month that was never submitted.
-            if (!GibKayit.GonderildiMi(blok) && !sadeceSorgu) continue; // GİB'e gitmemiş ve denetim modu değil
+            if (!GibKayit.GonderildiMi(yol) && !sadeceSorgu) continue; // GİB'e gitmemiş ve denetim modu değil
             ilerleme.Report(paket + ": GİB durumu sorgulanıyor...");
             GibDurum d;
             // Filters are tried in order: the [304]/not-found case applies only in query-only
@@ -77,13 +77,13 @@ public partial class AnaForm : Form
             else
             {
                 // Önceki ay onaylanmadan geldiği için reddedilmişse bir kez yeniden gönderilir.
-                if (SiraReddi(d.Aciklama) && GibKayit.GonderildiMi(blok) && yenidenGonderilen.Add(blok))
+                if (SiraReddi(d.Aciklama) && GibKayit.GonderildiMi(yol) && yenidenGonderilen.Add(yol))
                 {
                     Log.Uyari(paket + ": GİB önceki ay onaylanmadan geldiği için reddetmişti; önceki ay hazır olduğundan yeniden gönderiliyor.");
-                    ilerleme.Report(Path.GetFileName(blok) + " GİB'e yeniden gönderiliyor (sıra reddi)...");
+                    ilerleme.Report(Path.GetFileName(yol) + " GİB'e yeniden gönderiliyor (sıra reddi)...");
                     // A successful resend counts as pending, and the loop moves on to the next
                     // package.
-                    try { await gib.Gonder(blok, iptal); isleniyor = true; continue; }
+                    try { await gib.Gonder(yol, iptal); isleniyor = true; continue; }
                     catch (EDefterHatasi e2)
                     {
                         Log.Hata(paket + ": " + e2.Message);
@@ -154,9 +154,9 @@ public partial class AnaForm : Form
         if (parcalar.Count == 0)
             throw new EDefterHatasi($"{ay:00}/{yil} defteri Garbebex'da bulunamadı.", null);
         var uyarilar = new List<string>();
-        var ayKls = DefterIsleyici.AyKlasoru(_ayarlar.CiktiKlasoru, s, yil, ay);
+        var ayKlasoru = DefterIsleyici.AyKlasoru(_ayarlar.CiktiKlasoru, s, yil, ay);
         // Hesapla appends its warnings to uyarilar, and they are logged just below.
-        var hesap = GarbebexYazici.Hesapla(ayKls, parcalar, yil, ay, uyarilar);
+        var hesap = GarbebexYazici.Hesapla(ayKlasoru, parcalar, yil, ay, uyarilar);
         foreach (var u in uyarilar) Log.Uyari($"{s.KisaAd} {ay:00}/{yil}: {u}");
         // Yalnızca mevcut değeri farklı olanlar sırayla güncellenir
         var yazilacak = new List<GarbebexOzet>();

@@ -85,7 +85,7 @@ public partial class AnaForm : Form
         var girisAkis = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, BackColor = Color.White };
         Dugmele(_baglan, "Bağlan", true);
         _hatirla.Margin = new Padding(10, 6, 0, 0); _hatirla.BackColor = Color.White;
-        foreach (Control bom in new Control[] { _musteriNo, _kullanici, _parola }) bom.Margin = new Padding(4, 3, 0, 0);
+        foreach (Control kutu in new Control[] { _musteriNo, _kullanici, _parola }) kutu.Margin = new Padding(4, 3, 0, 0);
         girisAkis.Controls.AddRange(new Control[] { Yazi("Garbebex girişi", YaziAna), Yazi("Müşteri No"), _musteriNo,
             Yazi("Kullanıcı"), _kullanici, Yazi("Parola"), _parola, _hatirla, _baglan });
         girisKart.Controls.Add(girisAkis); _girisSatiri.Controls.Add(girisKart);
@@ -123,8 +123,8 @@ public partial class AnaForm : Form
         // left padding, so the docked text box starts right after the icon.
         aramaKutu.Paint += (_, e) =>
         {
-            using var gozYazi = new Font("Segoe MDL2 Assets", 8.5f);
-            TextRenderer.DrawText(e.Graphics, "\uE721", gozYazi, new Rectangle(6, 0, 20, 29), YaziSoluk,
+            using var ikonYazi = new Font("Segoe MDL2 Assets", 8.5f);
+            TextRenderer.DrawText(e.Graphics, "\uE721", ikonYazi, new Rectangle(6, 0, 20, 29), YaziSoluk,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         };
         _ara.PlaceholderText = "Şirket ara"; _ara.BorderStyle = BorderStyle.None; _ara.Dock = DockStyle.Fill;
@@ -137,16 +137,16 @@ public partial class AnaForm : Form
         _ipucu.SetToolTip(_suzgec, "Tabloyu süz: tümü, hatası olanlar, işi sırada olanlar ya da tamamlananlar.");
         sol.Controls.AddRange(new Control[] { aramaKutu, _suzgec });
         var sag = Akis(DockStyle.Right, Color.White);
-        Dugmele(_kontrol, "↻  Kontrol et"); Dugmele(_disa, "⤓  Dışa aktar");
+        Dugmele(_kontrol, "↻  Kontrol et"); Dugmele(_disaAktar, "⤓  Dışa aktar");
         var disaMenu = new ContextMenuStrip();
-        // Both export entries route to Disa and differ only in the output format passed.
-        disaMenu.Items.Add("PDF olarak kaydet (yatay)", null, (_, _) => Disa(CiktiBicimi.Pdf));
-        disaMenu.Items.Add("Excel olarak kaydet", null, (_, _) => Disa(CiktiBicimi.Excel));
-        _disa.Click += (_, _) => disaMenu.Show(_disa, new Point(0, _disa.Height));
-        sag.Controls.AddRange(new Control[] { _kontrol, _disa });
+        // Both export entries route to DisaAktar and differ only in the output format passed.
+        disaMenu.Items.Add("PDF olarak kaydet (yatay)", null, (_, _) => DisaAktar(CiktiBicimi.Pdf));
+        disaMenu.Items.Add("Excel olarak kaydet", null, (_, _) => DisaAktar(CiktiBicimi.Excel));
+        _disaAktar.Click += (_, _) => disaMenu.Show(_disaAktar, new Point(0, _disaAktar.Height));
+        sag.Controls.AddRange(new Control[] { _kontrol, _disaAktar });
         filtreBolge.Controls.AddRange(new Control[] { sag, sol });
         _ipucu.SetToolTip(_kontrol, "Seçili şirketler ve alttaki ay aralığı için hiçbir işlem yapmadan durumu kontrol eder; tablo güncellenir.");
-        _ipucu.SetToolTip(_disa, "Tabloyu PDF ya da Excel olarak kaydeder.");
+        _ipucu.SetToolTip(_disaAktar, "Tabloyu PDF ya da Excel olarak kaydeder.");
         _gosterge.Dock = DockStyle.Bottom; _gosterge.Height = 34; _gosterge.BackColor = Color.White;
         // The indicator strip is owner-drawn and invalidated on resize so its drawing follows the
         // current width.
@@ -219,7 +219,7 @@ public partial class AnaForm : Form
         _imzaDurumu.ForeColor = YaziAna;
         _uyari.BackColor = Color.FromArgb(254, 243, 199);
 
-        _gunluk.Click += (_, _) => GunlukCalistir();
+        _gunluk.Click += (_, _) => GunluguAcKapa();
         // Docking follows reverse add order, so the controls added last take the outer edges. The
         // status strip sits lowest with the action bar, log and notes stacked above it, and the
         // header band is topmost above the warning, login row and summaries. The table, added
@@ -230,7 +230,7 @@ public partial class AnaForm : Form
         _ara.TextChanged += (_, _) => FiltreUygula();
         _suzgec.Degisti += FiltreUygula;
         // Changing the start month refreshes the table. Only the start month is wired here.
-        _ay.SelectedIndexChanged += (_, _) => TabloyuYenile();
+        _ay.SelectedIndexChanged += (_, _) => DonemleriYenile();
         // Initial fill runs after every control and handler is in place.
         NotlariGoster();
         OzetGuncelle();

@@ -1,7 +1,7 @@
 /*
  * The main form's remaining nested types: the tracking table (Takip) with its cell counter, a month
- * found by the orphan-ledger scan (SahipsizAy), the holder of sample rows that mh fills (ff), the
- * export format, and the fields of EkranOlaylari, whose handlers live in AnaForm.12.
+ * found by the orphan-ledger scan (SahipsizAy), the holder of sample rows that OrnekSatirEkle fills (OrnekSatirlar), the
+ * export format, and the fields of EkranOlaylari, whose handlers live in AnaForm.Olaylar.
  */
 using System.Drawing.Drawing2D;
 using TaltaVik.Servis;
@@ -20,18 +20,18 @@ public partial class AnaForm
     /// <summary>Garbebex'da oluşmuş ama GİB'de onaylı olmayan ay; Parca: Garbebex'daki parça sayısı.</summary>
     internal sealed record SahipsizAy(Sirket S, int Ay, long Parca, string Aciklama, bool Reddedilmis);
 
-    /// <summary>mh'nin örnek satırları eklediği liste.</summary>
-    private struct ff
+    /// <summary>OrnekSatirEkle'nin örnek satırları eklediği liste.</summary>
+    private struct OrnekSatirlar
     {
-        public List<KSatir> l;
+        public List<KSatir> Satirlar;
     }
 
     internal enum CiktiBicimi { Pdf, Excel }
 
-    private sealed partial class EkranOlaylari(AnaForm awm)
+    private sealed partial class EkranOlaylari(AnaForm ekran)
     {
-        private readonly AnaForm awm = awm;
-        private readonly CheckBox[] adimlar = [awm._adim1, awm._adim2, awm._adim3, awm._adim4];
+        private readonly AnaForm ekran = ekran;
+        private readonly CheckBox[] adimlar = [ekran._adim1, ekran._adim2, ekran._adim3, ekran._adim4];
     }
 
     private EkranOlaylari? _olaylar;

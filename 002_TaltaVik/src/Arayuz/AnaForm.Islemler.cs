@@ -55,8 +55,8 @@ public partial class AnaForm
     }
 
     private void GostergeCiz(Graphics g) => Olaylar.GostergeCizimi(_gosterge, new PaintEventArgs(g, _gosterge.ClientRectangle));
-    private void GunlukCalistir() => Olaylar.GunlukTikla(_gunluk, EventArgs.Empty);
-    private void TabloyuYenile() => Olaylar.DonemleriYenile(_ay, EventArgs.Empty);
+    private void GunluguAcKapa() => Olaylar.GunlukTikla(_gunluk, EventArgs.Empty);
+    private void DonemleriYenile() => Olaylar.DonemleriYenile(_ay, EventArgs.Empty);
     #endregion
 
     #region Bağlantı
@@ -383,7 +383,7 @@ public partial class AnaForm
     /// <summary>Örnek takip tablosu (ekran görüntüsü ve deneme için): çeşitli durumlarda yedi şirket.</summary>
     internal static List<KSatir> TakipOrnegi()
     {
-        var b = new ff { l = [] };
+        var ornekler = new OrnekSatirlar { Satirlar = [] };
         var olustu = ("1. Garbebex Hazırlık", "✔ Garbebex'da defter oluşturulmuş", KSonuc.Gecti);
         var imzali = ("2. Defter Oluştur", "✔ İmzalı (17 dosya)", KSonuc.Gecti);
         var onayli = ("3. GİB", "✔ GİB onaylı beratlar indirilmiş", KSonuc.Gecti);
@@ -413,8 +413,8 @@ public partial class AnaForm
             (S(7, "ETA DANIŞMANLIK", "01/01/2026", "7777777777"), "TTTTTTTTTTT"),
         })
             for (int ay = 1; ay <= desen.Length; ay++)
-                if (desen[ay - 1] != ' ') mh(s, ay, desenler[desen[ay - 1]], ref b);
-        return b.l;
+                if (desen[ay - 1] != ' ') OrnekSatirEkle(s, ay, desenler[desen[ay - 1]], ref ornekler);
+        return ornekler.Satirlar;
     }
 
     /// <summary>TakipMetni'nin içeriğini Excel (.xlsx) dosyasına yazar; ay hücreleri Turler renklerinde.</summary>
@@ -423,7 +423,7 @@ public partial class AnaForm
         var satirlar = new StringBuilder();
         int n = 0;
         void Satir(params (string Metin, int Stil)[] h) =>
-            satirlar.Append($"<row r=\"{++n}\">").Append(string.Concat(h.Select((x, i) => me(i, n, x.Metin, x.Stil)))).Append("</row>");
+            satirlar.Append($"<row r=\"{++n}\">").Append(string.Concat(h.Select((x, i) => XlsxHucresi(i, n, x.Metin, x.Stil)))).Append("</row>");
         Satir((TakipBaslik(t), 1));
         Satir(TakipSayilar(t).Select(x => ($"{x.Etiket}: {x.Sayi}", 0)).ToArray());
         Satir();
@@ -452,7 +452,7 @@ public partial class AnaForm
             ["xl/_rels/workbook.xml.rels"] = "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + Iliski + "/worksheet\" Target=\"worksheets/sheet1.xml\"/>" +
                 "<Relationship Id=\"rId2\" Type=\"" + Iliski + "/styles\" Target=\"styles.xml\"/></Relationships>",
             ["xl/styles.xml"] = $"<styleSheet xmlns=\"{Ana}\"><fonts count=\"{2 + Turler.Length}\"><font><sz val=\"10\"/><name val=\"Calibri\"/></font><font><b/><sz val=\"10\"/><name val=\"Calibri\"/></font>" +
-                string.Concat(Turler.Select(x => $"<font><b/><sz val=\"10\"/><color rgb=\"{Renk(x.Harf)}\"/><name val=\"Calibri\"/></font>")) +
+                string.Concat(Turler.Select(x => $"<font><b/><sz val=\"10\"/><color rgb=\"{Renk(x.Yazi)}\"/><name val=\"Calibri\"/></font>")) +
                 $"</fonts><fills count=\"{2 + Turler.Length}\"><fill><patternFill patternType=\"none\"/></fill><fill><patternFill patternType=\"gray125\"/></fill>" +
                 string.Concat(Turler.Select(x => $"<fill><patternFill patternType=\"solid\"><fgColor rgb=\"{Renk(x.Arka)}\"/></patternFill></fill>")) +
                 $"</fills><borders count=\"1\"><border/></borders><cellStyleXfs count=\"1\"><xf/></cellStyleXfs><cellXfs count=\"{2 + Turler.Length}\"><xf/><xf fontId=\"1\" applyFont=\"1\"/>" +
@@ -469,6 +469,6 @@ public partial class AnaForm
                 yazici.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" + xml);
     }
 
-    internal void Disa(CiktiBicimi bicim) => TabloKaydet(bicim == CiktiBicimi.Pdf ? "pdf" : "xlsx");
+    internal void DisaAktar(CiktiBicimi bicim) => TabloKaydet(bicim == CiktiBicimi.Pdf ? "pdf" : "xlsx");
     #endregion
 }

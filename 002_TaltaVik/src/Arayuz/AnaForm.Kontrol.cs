@@ -149,12 +149,12 @@ public partial class AnaForm : Form
             // The folder is known to exist here because a signed file was found in it. Only zips
             // that are not "GIB-" files and whose path lacks "-DR-" are counted, and only if
             // GibKayit.GonderildiMi reports them as sent.
-            var gonderilmemis = Directory.GetFiles(cikti, "*.zip")
+            var gonderilmis = Directory.GetFiles(cikti, "*.zip")
                 .Where(f => !Path.GetFileName(f).StartsWith("GIB-") && !f.Contains("-DR-"))
                 .Where(GibKayit.GonderildiMi).ToList();
             // At least one sent package means the month is waiting for approval; otherwise the
             // next step is sending.
-            if (gonderilmemis.Count > 0)
+            if (gonderilmis.Count > 0)
             {
                 k.Asamalar.Add(new("3. GİB", "⏳ GİB'e gönderildi, onay bekleniyor", KSonuc.Gecti));
                 k.Siradaki = "3. GİB (onay bekleniyor)";
@@ -286,20 +286,20 @@ public partial class AnaForm : Form
     }
 
     /// <summary>Kontrol Et seçenek formu.</summary>
-    internal static Form SecenekFormu(System.Drawing.Font Font, out CheckBox garbebex, out CheckBox gib, out CheckBox icerik)
+    internal static Form SecenekFormu(Font font, out CheckBox garbebex, out CheckBox gib, out CheckBox icerik)
     {
         // A fixed dialog border combined with GrowAndShrink auto-size makes the window fit its
         // contents exactly.
         var f = new Form
         {
-            Text = "Kontrol Et", StartPosition = FormStartPosition.CenterParent, Font = Font,
+            Text = "Kontrol Et", StartPosition = FormStartPosition.CenterParent, Font = font,
             FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false,
             ShowInTaskbar = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new(14)
         };
         var p = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill };
         // All three options start checked, so accepting the dialog unchanged runs every optional
         // step.
-        garbebex = new CheckBox { Text = "Fiş hatalarını Garbebex'da dene", AutoSize = true, Checked = true, Font = new(Font, System.Drawing.FontStyle.Bold) };
+        garbebex = new CheckBox { Text = "Fiş hatalarını Garbebex'da dene", AutoSize = true, Checked = true, Font = new(font, System.Drawing.FontStyle.Bold) };
         var garbebexNot = new Label
         {
             AutoSize = true, MaximumSize = new(560, 0), Margin = new(22, 0, 0, 10),
@@ -308,7 +308,7 @@ public partial class AnaForm : Form
                    "hatalı fişi olan şirkette hiçbir şey oluşmaz ve dönem kilitlenmez; hatasız şirkette " +
                    "defter oluşur (1. adım yapılmış olur). İşaretsizse Garbebex'da hiçbir şey değişmez."
         };
-        gib = new CheckBox { Text = "GİB'de var mı sorgula (her ay için berat)", AutoSize = true, Checked = true, Font = new(Font, System.Drawing.FontStyle.Bold) };
+        gib = new CheckBox { Text = "GİB'de var mı sorgula (her ay için berat)", AutoSize = true, Checked = true, Font = new(font, System.Drawing.FontStyle.Bold) };
         var gibNot = new Label
         {
             AutoSize = true, MaximumSize = new(560, 0), Margin = new(22, 0, 0, 10),
@@ -321,7 +321,7 @@ public partial class AnaForm : Form
         var tamam = new Button { Text = "Kontrol Et", DialogResult = DialogResult.OK, AutoSize = true };
         // The panel flows right to left, so Vazgeç, added first, ends up rightmost.
         dugmeler.Controls.AddRange(new Control[] { iptal, tamam });
-        icerik = new CheckBox { Text = "Defter içeriğini Garbebex'da doğrula (imzalanmamış aylar)", AutoSize = true, Checked = true, Font = new(Font, System.Drawing.FontStyle.Bold) };
+        icerik = new CheckBox { Text = "Defter içeriğini Garbebex'da doğrula (imzalanmamış aylar)", AutoSize = true, Checked = true, Font = new(font, System.Drawing.FontStyle.Bold) };
         var icerikNot = new Label
         {
             AutoSize = true, MaximumSize = new(560, 0), Margin = new(22, 0, 0, 10),

@@ -62,7 +62,7 @@ public partial class AnaForm : Form
         _yil.Value = onceki.Year;
         // For the Gregorian calendar MonthNames has 13 entries, the last one empty, so Take(12)
         // keeps only the real months.
-        _ay.Items.AddRange(CultureInfo.GetCultureInfo("tr-TR").DateTimeFormat.MonthNames.Take(12).Cast<object>().ToArray());
+        _ay.Items.AddRange(CultureInfo.GetCultureInfo("tr-TR").DateTimeFormat.MonthNames.Take(12).ToArray());
         _ay.SelectedIndex = onceki.Month - 1;
         _ayBitis.Items.AddRange(_ay.Items.Cast<object>().ToArray());
         _ayBitis.SelectedIndex = _ay.SelectedIndex;
@@ -342,7 +342,7 @@ public partial class AnaForm : Form
     /// on the UI thread, so its callback updates _durumYazi there. Each exception type becomes a
     /// log message and a short status text, and nothing propagates to the event handler.
     /// </summary>
-    private async Task Calistir(string ad, Func<IProgress<string>, CancellationToken, Task> is_)
+    private async Task Calistir(string ad, Func<IProgress<string>, CancellationToken, Task> islem)
     {
         _iptal = new CancellationTokenSource();
         DugmeleriGuncelle(mesgul: true);
@@ -354,7 +354,7 @@ public partial class AnaForm : Form
         try
         {
             _durumYazi.Text = ad + "...";
-            await is_(ilerleme, _iptal.Token);
+            await islem(ilerleme, _iptal.Token);
             _durumYazi.Text = ad + " tamamlandı.";
         }
         catch (OperationCanceledException)

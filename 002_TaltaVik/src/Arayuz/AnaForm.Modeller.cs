@@ -1,7 +1,7 @@
 /*
  * Holds the main form's nested row models and drawing helpers. KSatir collects the stage results
- * for one company and month, and mh builds one from stage tuples and adds it to b.l. TSatir and
- * Hucre hold a company's twelve month cells for the progress grid. md and me write spreadsheet
+ * for one company and month, and OrnekSatirEkle builds one from stage tuples and adds it to the sample rows. TSatir and
+ * Hucre hold a company's twelve month cells for the progress grid. SutunHarfi and XlsxHucresi write spreadsheet
  * inline-string cell XML. Rozet is a pill-shaped badge control with a coloured dot and text.
  */
 using System;
@@ -70,27 +70,27 @@ public partial class AnaForm
     /// <summary>
     /// Turns a zero-based column index into one letter, for example 0 gives "A" and 2 gives "C".
     /// </summary>
-    internal static string md(int i) => ((char)('A' + i)).ToString();
+    internal static string SutunHarfi(int i) => ((char)('A' + i)).ToString();
 
     /// <summary>
     /// Writes one cell with a reference such as "C4" (sut 2, sat 4) and style index stil. The text
     /// is XML-escaped, and xml:space="preserve" keeps its leading and trailing spaces.
     /// </summary>
-    internal static string me(int sut, int sat, string metin, int stil)
-        => $"<c r=\"{md(sut)}{sat}\" t=\"inlineStr\" s=\"{stil}\"><is><t xml:space=\"preserve\">{System.Security.SecurityElement.Escape(metin)}</t></is></c>";
+    internal static string XlsxHucresi(int sut, int sat, string metin, int stil)
+        => $"<c r=\"{SutunHarfi(sut)}{sat}\" t=\"inlineStr\" s=\"{stil}\"><is><t xml:space=\"preserve\">{System.Security.SecurityElement.Escape(metin)}</t></is></c>";
 
-    private static void mh(Sirket s, int ay,
-        (string Ad, string Durum, KSonuc Sonuc)[] a, ref ff b)
+    private static void OrnekSatirEkle(Sirket s, int ay,
+        (string Ad, string Durum, KSonuc Sonuc)[] asamalar, ref OrnekSatirlar ornekler)
     {
         var k = new KSatir(s, ay);
-        foreach (var (Ad, Durum, Sonuc) in a)
+        foreach (var (Ad, Durum, Sonuc) in asamalar)
             k.Asamalar.Add(new KAsama(Ad, Durum, Sonuc));
         // Only the last stage can become Siradaki, and only when its status starts with ○ or ⏳.
         // For example, a last stage ("İmza", "○ …") gives "İmza". An empty array gives "".
-        k.Siradaki = a.Length == 0
+        k.Siradaki = asamalar.Length == 0
             ? ""
-            : a[^1].Durum.StartsWith('○') || a[^1].Durum.StartsWith('⏳') ? a[^1].Ad : "";
-        b.l.Add(k);
+            : asamalar[^1].Durum.StartsWith('○') || asamalar[^1].Durum.StartsWith('⏳') ? asamalar[^1].Ad : "";
+        ornekler.Satirlar.Add(k);
     }
 
     internal sealed class TSatir

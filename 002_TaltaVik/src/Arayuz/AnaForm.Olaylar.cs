@@ -30,24 +30,24 @@ public partial class AnaForm {
         internal void GostergeCizimi(object? sender, PaintEventArgs e)
         {
             using (var kalem = new Pen(Tema.Cizgi2))
-                e.Graphics.DrawLine(kalem, 0, 0, awm._gosterge.Width, 0);
+                e.Graphics.DrawLine(kalem, 0, 0, ekran._gosterge.Width, 0);
             using var normal = new Font("Segoe UI", 8f);
             using var kalin = new Font("Segoe UI", 8f, FontStyle.Bold);
-            float yukseklik = GostergeCiz(e.Graphics, new RectangleF(2f, 8f, awm._gosterge.Width - 4, 60f), normal, kalin);
+            float yukseklik = GostergeCiz(e.Graphics, new RectangleF(2f, 8f, ekran._gosterge.Width - 4, 60f), normal, kalin);
             // Example: a drawn height of 40 gives a target of 46, so a control 47 high is left
             // alone, while one 60 high becomes 46.
-            if (Math.Abs(yukseklik + 6f - awm._gosterge.Height) > 2f)
-                awm._gosterge.Height = (int)yukseklik + 6;
+            if (Math.Abs(yukseklik + 6f - ekran._gosterge.Height) > 2f)
+                ekran._gosterge.Height = (int)yukseklik + 6;
         }
 
-        internal void GostergeYenile(object? sender, EventArgs e) => awm._gosterge.Invalidate();
+        internal void GostergeYenile(object? sender, EventArgs e) => ekran._gosterge.Invalidate();
 
         internal void NotListesiBoyutlandi(object? sender, EventArgs e)
         {
             // The last column gets the client width minus 385, but never less than 200. A client
             // width of 700 gives 315, and 500 gives 200.
-            if (awm._notListesi.Columns.Count == 4)
-                awm._notListesi.Columns[3].Width = Math.Max(200, awm._notListesi.ClientSize.Width - 385);
+            if (ekran._notListesi.Columns.Count == 4)
+                ekran._notListesi.Columns[3].Width = Math.Max(200, ekran._notListesi.ClientSize.Width - 385);
         }
 
         /// <summary>
@@ -57,10 +57,10 @@ public partial class AnaForm {
         /// </summary>
         internal void AdimSeciminiAktar()
         {
-            awm._adimSec.Secili.Clear();
+            ekran._adimSec.Secili.Clear();
             for (int i = 0; i < 4; i++)
-                if (adimlar[i].Checked) awm._adimSec.Secili.Add(i);
-            awm._adimSec.Invalidate();
+                if (adimlar[i].Checked) ekran._adimSec.Secili.Add(i);
+            ekran._adimSec.Invalidate();
         }
 
         internal void AdimKutusuDegisti(object? sender, EventArgs e) => AdimSeciminiAktar();
@@ -69,21 +69,21 @@ public partial class AnaForm {
         /// The step selector is enabled or disabled together with step 1.
         /// </summary>
         internal void Adim1EtkinlikDegisti(object? sender, EventArgs e) =>
-            awm._adimSec.Enabled = awm._adim1.Enabled;
+            ekran._adimSec.Enabled = ekran._adim1.Enabled;
 
         internal void AdimKutulariniDoldur()
         {
             for (int i = 0; i < 4; i++)
-                adimlar[i].Checked = awm._adimSec.Secili.Contains(i);
+                adimlar[i].Checked = ekran._adimSec.Secili.Contains(i);
         }
 
         internal void GunlukTikla(object? sender, EventArgs e)
         {
-            awm._logPanel.Visible = !awm._logPanel.Visible;
-            awm._gunluk.Text = awm._logPanel.Visible ? "Günlüğü gizle" : "Günlük";
+            ekran._logPanel.Visible = !ekran._logPanel.Visible;
+            ekran._gunluk.Text = ekran._logPanel.Visible ? "Günlüğü gizle" : "Günlük";
         }
 
-        internal void FiltreDegisti(object? sender, EventArgs e) => awm.FiltreUygula();
+        internal void FiltreDegisti(object? sender, EventArgs e) => ekran.FiltreUygula();
 
         /// <summary>
         /// Every row's period is recomputed before a single repaint, so the table never shows some
@@ -91,9 +91,9 @@ public partial class AnaForm {
         /// </summary>
         internal void DonemleriYenile(object? sender, EventArgs e)
         {
-            foreach (TSatir satir in awm._satirlar)
-                awm.DonemHesapla(satir);
-            awm._tablo.Invalidate();
+            foreach (TSatir satir in ekran._satirlar)
+                ekran.DonemHesapla(satir);
+            ekran._tablo.Invalidate();
         }
     }
 
@@ -203,7 +203,7 @@ public partial class AnaForm {
             {
                 g.DrawString(TakipBaslik(t), baslikF, siyah, m.Left, y);
                 y += 26f;
-                g.DrawString(string.Join("     ", TakipSayilar(t).Select(x => $"{x.Item1}: {x.Item2}")), normal, gri, m.Left, y);
+                g.DrawString(string.Join("     ", TakipSayilar(t).Select(x => $"{x.Etiket}: {x.Sayi}")), normal, gri, m.Left, y);
                 y += 20f;
                 y += GostergeCiz(g, new RectangleF(m.Left, y, m.Width, 40f), normal, kalin) + 6f;
             }
@@ -230,10 +230,10 @@ public partial class AnaForm {
                     g.DrawString(satir.S.Kimlik, kucuk, gri, m.Left + 2, y + 15f);
                     for (int ay = 0; ay < 12; ay++)
                         HucreCiz(g, new RectangleF(m.Left + adGen + ay * ayGen, y, ayGen, satirY), satir.Aylar[ay].Tur, satir.Aylar[ay].Harf, kalin, 2.5f);
-                    // Next-step text containing "düzelt" takes the colour of Turler[5], "Tamam"
-                    // takes Turler[0], and anything else is dark grey.
-                    using var firca = new SolidBrush(satir.Siradaki.Contains("düzelt") ? Turler[5].Item3
-                        : satir.Siradaki == "Tamam" ? Turler[0].Item3
+                    // Next-step text containing "düzelt" takes the colour of Turler[(int)HTur.Hata], "Tamam"
+                    // takes Turler[(int)HTur.Tamam], and anything else is dark grey.
+                    using var firca = new SolidBrush(satir.Siradaki.Contains("düzelt") ? Turler[(int)HTur.Hata].Yazi
+                        : satir.Siradaki == "Tamam" ? Turler[(int)HTur.Tamam].Yazi
                         : Color.FromArgb(60, 60, 58));
                     g.DrawString(satir.Siradaki, normal, firca, new RectangleF(m.Left + adGen + 12f * ayGen + 6f, y + 6f, siraGen - 6f, 14f));
                     y += satirY;
@@ -262,7 +262,7 @@ public partial class AnaForm {
                     // page.
                     if (y + yukseklik > m.Bottom) break;
                     HucreCiz(g, new RectangleF(m.Left, y - 1f, 26f, 17f), not.Tur, not.No, kalin, 1f);
-                    using var firca = new SolidBrush(Turler[(int)not.Tur].Item3);
+                    using var firca = new SolidBrush(Turler[(int)not.Tur].Yazi);
                     g.DrawString(metin, normal, firca, new RectangleF(m.Left + 34, y, m.Width - 40, yukseklik));
                     y += yukseklik + 4f;
                     notSira++;
@@ -286,13 +286,13 @@ public partial class AnaForm {
         /// <summary>
         /// Finds the existing row for the company and month; First throws when there is none.
         /// </summary>
-        public AkisSatiri Baski(TaltaVik.Servis.Sirket s, int ay) =>
+        public AkisSatiri AkisSatiriBul(TaltaVik.Servis.Sirket s, int ay) =>
             Satirlar.First(x => x.S.Kimlik == s.Kimlik && x.Ay == ay);
         /// <summary>
         /// Keeps companies never dropped, or dropped in a later month. A company dropped at month 3
         /// is kept for months 1 and 2 and excluded from 3 on.
         /// </summary>
-        public List<TaltaVik.Servis.Sirket> DushedenGecenler(int ay) =>
+        public List<TaltaVik.Servis.Sirket> Dusmeyenler(int ay) =>
             Secili.Where(s => !Dustu.TryGetValue(s.Kimlik, out int d) || ay < d).ToList();
         public void Dusur(TaltaVik.Servis.Sirket s, int ay, int adim, string neden)
         {
@@ -300,12 +300,12 @@ public partial class AnaForm {
             // slot, shown as the company status, and marked on the month as an error with the
             // leading marks and spaces trimmed.
             if (!Dustu.ContainsKey(s.Kimlik) || Dustu[s.Kimlik] > ay) Dustu[s.Kimlik] = ay;
-            Baski(s, ay).Adim[adim] = neden;
+            AkisSatiriBul(s, ay).Adim[adim] = neden;
             Ekran.SirketDurumu(s, $"{ay:00}: {neden}");
             Ekran.AyDurumu(s, ay, HTur.Hata, neden.TrimStart('✖', '⛔', ' '));
         }
-        public bool DushedenGectiMi(AkisSatiri x) =>
-            DushedenGecenler(x.Ay).Any(s => s.Kimlik == x.S.Kimlik);
+        public bool DusmediMi(AkisSatiri x) =>
+            Dusmeyenler(x.Ay).Any(s => s.Kimlik == x.S.Kimlik);
         /// <summary>
         /// A row is a problem when its company was dropped in that month or earlier, or when any
         /// step text starts with ✖, ⛔ or ⏳.

@@ -27,12 +27,12 @@ public partial class AnaForm : Form
         {
             return (new("GİB Portal", "⏳ GİB'de var, işleniyor", KSonuc.Gecti), null);
         }
-        var sorulamayan = s.FirstOrDefault(x => x.Durum is { } m && !m.Islendi && !m.Isleniyor && m.Kod != 305 && !GeciciGibDurumu(m));
-        if (sorulamayan.Durum is { } d)
+        var reddedilen = s.FirstOrDefault(x => x.Durum is { } m && !m.Islendi && !m.Isleniyor && m.Kod != 305 && !GeciciGibDurumu(m));
+        if (reddedilen.Durum is { } d)
         {
             var gecersiz = Regex.Replace(d.Aciklama, @"\s+", " ").Trim();
             var silinmis = gecersiz.Contains("silme gerek", StringComparison.OrdinalIgnoreCase);
-            return (new KAsama("GİB Portal", $"✖ GİB {(silinmis ? "paketi silinmiş" : "reddetti")} ({Liste([sorulamayan.Etiket])}): {gecersiz.Truncate(220)}", KSonuc.Takildi), null);
+            return (new KAsama("GİB Portal", $"✖ GİB {(silinmis ? "paketi silinmiş" : "reddetti")} ({Liste([reddedilen.Etiket])}): {gecersiz.Truncate(220)}", KSonuc.Takildi), null);
         }
         if (s.Any(x => x.Durum?.Kod == 305))
         {
@@ -44,14 +44,14 @@ public partial class AnaForm : Form
         }
         var eksik = s.Where(x => x.Durum is { } n && !n.Islendi && !n.Isleniyor || x.Hata != null).ToList();
         var aciklama = eksik[0].Durum?.Aciklama is { Length: > 0 } a ? a : eksik[0].Hata ?? "";
-        var reddedilmis = s.Any(x => x.Durum?.Islendi == true);
-        var not_ = reddedilmis ? "✖ GİB'de eksik: " + Liste(eksik.Select(x => x.Etiket)) + " yok" : "✖ GİB'de yok";
-        not_ += aciklama.Length > 0 ? $" ({aciklama})" : "";
-        if (!beklenen && !reddedilmis)
+        var onayliVar = s.Any(x => x.Durum?.Islendi == true);
+        var durum = onayliVar ? "✖ GİB'de eksik: " + Liste(eksik.Select(x => x.Etiket)) + " yok" : "✖ GİB'de yok";
+        durum += aciklama.Length > 0 ? $" ({aciklama})" : "";
+        if (!beklenen && !onayliVar)
         {
-            return (new("GİB Portal", not_.Replace("✖", "○") + " — henüz gönderilmemiş", KSonuc.Gecti), null);
+            return (new("GİB Portal", durum.Replace("✖", "○") + " — henüz gönderilmemiş", KSonuc.Gecti), null);
         }
-        return (new("GİB Portal", not_, KSonuc.Takildi), null);
+        return (new("GİB Portal", durum, KSonuc.Takildi), null);
     }
 
 
@@ -100,7 +100,7 @@ public partial class AnaForm : Form
     private void KontrolKaydet(List<KSatir> l, Takip t, List<int> aylar, string tur, IWin32Window? sahip)
     {
         var taban = $"Takip_{t.Yil}_{DateTime.Now:yyyyMMdd_HHmm}";
-        (string Filtre, string Uzanti) = tur switch
+        (string filtre, string uzanti) = tur switch
         {
             "pdf" => ("PDF (*.pdf)|*.pdf", ".pdf"),
             "xlsx" => ("Excel (*.xlsx)|*.xlsx", ".xlsx"),
@@ -108,8 +108,8 @@ public partial class AnaForm : Form
         };
         using var d = new SaveFileDialog
         {
-            FileName = (tur == "txt" ? $"Kontrol_Ayrinti_{t.Yil}_{DateTime.Now:yyyyMMdd_HHmm}" : taban) + Uzanti,
-            Filter = Filtre,
+            FileName = (tur == "txt" ? $"Kontrol_Ayrinti_{t.Yil}_{DateTime.Now:yyyyMMdd_HHmm}" : taban) + uzanti,
+            Filter = filtre,
             InitialDirectory = Directory.Exists(_ayarlar.CiktiKlasoru) ? _ayarlar.CiktiKlasoru : null,
         };
         if (d.ShowDialog(sahip) != DialogResult.OK)
@@ -145,7 +145,7 @@ public partial class AnaForm : Form
     /// <summary>Paket adları: KKKK-YYYYAA-KB|YB-parça. Ay aralığında her ay için.</summary>
     internal static List<string> PaketAdlari(string kimlik, DateTime bas, DateTime bit, IEnumerable<string> parcalar, IEnumerable<string> turler)
     {
-        var ada = new List<string>();
+        var adlar = new List<string>();
         var p = parcalar.ToList();
         var tu = turler.ToList();
         for (var ay = new DateTime(bas.Year, bas.Month, 1); ay <= new DateTime(bit.Year, bit.Month, 1); ay = ay.AddMonths(1))
@@ -154,11 +154,11 @@ public partial class AnaForm : Form
             {
                 foreach (var tur in tu)
                 {
-                    ada.Add($"{kimlik}-{ay:yyyyMM}-{tur}-{parca}");
+                    adlar.Add($"{kimlik}-{ay:yyyyMM}-{tur}-{parca}");
                 }
             }
         }
-        return ada;
+        return adlar;
     }
 
     /// <summary>"000, 1, 0002 3" → birer kez: 000000, 000001, 000002, 000003.</summary>

@@ -49,9 +49,9 @@ public partial class AnaForm : Form
         if (imzaci == null) return;
 
         // Both lists are filled inside the scan lambda and read after it returns: adaylar holds
-        // found months, duraklar one line per company whose scan threw EDefterHatasi.
+        // found months, taranamayanlar one line per company whose scan threw EDefterHatasi.
         var adaylar = new List<SahipsizAy>();
-        var duraklar = new List<string>();
+        var taranamayanlar = new List<string>();
         await Calistir("Sahipsiz defter taraması", async (ilerleme, iptal) =>
         {
             using (imzaci)
@@ -60,8 +60,8 @@ public partial class AnaForm : Form
                 foreach (var s in secili)
                 {
                     // Each company is wrapped separately, so an EDefterHatasi records only that
-                    // company in duraklar and the loop moves on; other exception types are not
-                    // caught here.
+                    // company in taranamayanlar and the loop moves on; other exception types are
+                    // not caught here.
                     try
                     {
                         // SahipsizTara returns the found months plus an optional note; a non-null
@@ -70,7 +70,7 @@ public partial class AnaForm : Form
                         adaylar.AddRange(bulunan);
                         if (gibNotu != null) Log.Detay($"{s.KisaAd}: tarama {gibNotu} — bu ay ve öncesi silinmez.");
                     }
-                    catch (EDefterHatasi e) { duraklar.Add($"{s.KisaAd}: {e.Message}"); Log.Hata($"{s.KisaAd}: tarama yapılamadı: {e.Message}"); }
+                    catch (EDefterHatasi e) { taranamayanlar.Add($"{s.KisaAd}: {e.Message}"); Log.Hata($"{s.KisaAd}: tarama yapılamadı: {e.Message}"); }
                 }
                 Log.Bilgi($"Tarama bitti: {adaylar.Count} sahipsiz ay bulundu.");
             }
@@ -80,7 +80,7 @@ public partial class AnaForm : Form
         if (adaylar.Count == 0)
         {
             MessageBox.Show(this, "Garbebex'da klasörde ve GİB'de karşılığı olmayan e-defter kaydı bulunamadı." +
-                (duraklar.Count > 0 ? "\n\nTaranamayan şirketler:\n" + string.Join("\n", duraklar) : ""), Text);
+                (taranamayanlar.Count > 0 ? "\n\nTaranamayan şirketler:\n" + string.Join("\n", taranamayanlar) : ""), Text);
             return;
         }
 
@@ -162,12 +162,12 @@ public partial class AnaForm : Form
             string ayKlasoru = DefterIsleyici.AyKlasoru(ayarlar.CiktiKlasoru, s, yil, ay);
             if (Directory.Exists(ayKlasoru) && Directory.EnumerateFileSystemEntries(ayKlasoru).Any())
             {
-                // damgali is the name of the month folder's parent directory, reused under _arsiv
-                // and the company's Kimlik so archived months keep that grouping.
-                string damgali = Path.GetFileName(Path.GetDirectoryName(ayKlasoru)!)!;
+                // donemKlasoru is the name of the month folder's parent directory, reused under
+                // _arsiv and the company's Kimlik so archived months keep that grouping.
+                string donemKlasoru = Path.GetFileName(Path.GetDirectoryName(ayKlasoru)!)!;
                 // The timestamp suffix keeps repeated deletions of the same month apart; month 3
                 // becomes 03-silindi- followed by the local time to the second.
-                string yer = Path.Combine(ayarlar.CiktiKlasoru, "_arsiv", s.Kimlik, damgali, $"{ay:00}-silindi-{DateTime.Now:yyyyMMdd-HHmmss}");
+                string yer = Path.Combine(ayarlar.CiktiKlasoru, "_arsiv", s.Kimlik, donemKlasoru, $"{ay:00}-silindi-{DateTime.Now:yyyyMMdd-HHmmss}");
                 Directory.CreateDirectory(Path.GetDirectoryName(yer)!);
                 // Every file, subfolders included, has its attributes set to Normal before the
                 // folder is moved.
@@ -286,12 +286,12 @@ public partial class AnaForm : Form
             var sec = secilen.Where(x => x.S.Kimlik == g.Key.Kimlik && x.S.DonemId == g.Key.DonemId).Select(x => x.Ay).ToHashSet();
             if (sec.Count == 0) continue;
             int enKucuk = sec.Min();
-            // es holds candidate months after the smallest chosen one that were left unchecked;
-            // with candidates 9 to 12 and 10 and 12 chosen, enKucuk is 10 and es is [11], so the
-            // selection is rejected.
-            var es = g.Where(x => x.Ay > enKucuk && !sec.Contains(x.Ay)).Select(x => x.Ay).OrderBy(a => a).ToList();
-            if (es.Count > 0)
-                return $"{g.First().S.KisaAd}: {enKucuk:00}. ayı silmek için ondan sonraki {AyAraligi(es)} ayları da seçilmeli (Garbebex yalnızca son ayı siler).";
+            // eksikAylar holds candidate months after the smallest chosen one that were left
+            // unchecked; with candidates 9 to 12 and 10 and 12 chosen, enKucuk is 10 and eksikAylar
+            // is [11], so the selection is rejected.
+            var eksikAylar = g.Where(x => x.Ay > enKucuk && !sec.Contains(x.Ay)).Select(x => x.Ay).OrderBy(a => a).ToList();
+            if (eksikAylar.Count > 0)
+                return $"{g.First().S.KisaAd}: {enKucuk:00}. ayı silmek için ondan sonraki {AyAraligi(eksikAylar)} ayları da seçilmeli (Garbebex yalnızca son ayı siler).";
         }
         // Null also covers an empty selection, since every group is then skipped.
         return null;
@@ -311,7 +311,7 @@ public partial class AnaForm : Form
     private static readonly Color CiftZemin = Color.FromArgb(0xFA, 0xFB, 0xFC);
 
     // durum simgesi: (metin, zemin, yazı, açıklama)
-    internal static readonly (string Etiket, Color Arka, Color Harf, string Ad)[] Turler =
+    internal static readonly (string Etiket, Color Arka, Color Yazi, string Ad)[] Turler =
     {
         ("✓", Color.FromArgb(0xE6, 0xF4, 0xEA), Color.FromArgb(0x1E, 0x6B, 0x3A), "Tamam"),
         ("L", Color.FromArgb(0xE8, 0xF0, 0xFB), Color.FromArgb(0x1F, 0x4E, 0x8C), "Garbebex'ya yazılacak"),

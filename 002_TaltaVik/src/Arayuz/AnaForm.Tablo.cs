@@ -11,7 +11,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Windows.Forms;
-using DataConstants = System.Windows.Forms.DataGridViewContentAlignment;
 using TaltaVik.Core;
 using TaltaVik.Defter;
 using TaltaVik.Servis;
@@ -54,7 +53,7 @@ public partial class AnaForm : Form
         t.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Berat dönemi", Width = 118, ReadOnly = true, SortMode = DataGridViewColumnSortMode.NotSortable });
         // Month m lands in column m + 2, so column index minus 3 gives the Aylar index. For
         // example, column 3 is header "01" and reads Aylar[0].
-        for (int m = 1; m <= 12; m++) t.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = m.ToString("00"), Width = 46, ReadOnly = true, SortMode = DataGridViewColumnSortMode.NotSortable, HeaderCell = { Style = { Alignment = DataConstants.MiddleCenter } } });
+        for (int m = 1; m <= 12; m++) t.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = m.ToString("00"), Width = 46, ReadOnly = true, SortMode = DataGridViewColumnSortMode.NotSortable, HeaderCell = { Style = { Alignment = DataGridViewContentAlignment.MiddleCenter } } });
         t.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Sıradaki", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, MinimumWidth = 140, ReadOnly = true, SortMode = DataGridViewColumnSortMode.NotSortable });
 
         // Checkbox'a tek tıkla değer geçer; yoksa hücreden çıkıp girmek gerekirdi.
@@ -102,8 +101,8 @@ public partial class AnaForm : Form
             {
                 // The "düzelt" check comes first, so it wins over the exact match on "Tamam". Any
                 // other text uses the secondary text colour.
-                Color renk = s.Siradaki.Contains("düzelt") ? Turler[5].Item3
-                           : s.Siradaki == "Tamam" ? Turler[0].Item3 : YaziIkinci;
+                Color renk = s.Siradaki.Contains("düzelt") ? Turler[(int)HTur.Hata].Yazi
+                           : s.Siradaki == "Tamam" ? Turler[(int)HTur.Tamam].Yazi : YaziIkinci;
                 e.CellStyle.ForeColor = renk;
                 e.CellStyle.SelectionForeColor = renk;
                 // Column 15 never receives a value when rows are added, so its text is supplied
@@ -154,8 +153,8 @@ public partial class AnaForm : Form
                 // The cell is split into halves: KisaAd sits bottom-aligned in the upper half in
                 // bold, and Kimlik sits in the lower half in a smaller, faded font.
                 TextRenderer.DrawText(e.Graphics, s.S.KisaAd, kalin, new Rectangle(b.X + 6, b.Y + 2, b.Width - 8, b.Height / 2), YaziAna, TextFormatFlags.Bottom | TextFormatFlags.EndEllipsis);
-                using var cerceve = new Font(Font.FontFamily, 7f);
-                TextRenderer.DrawText(e.Graphics, s.S.Kimlik, cerceve, new Rectangle(b.X + 6, b.Y + b.Height / 2 + 1, b.Width - 8, b.Height / 2 - 2), YaziSoluk, TextFormatFlags.EndEllipsis);
+                using var kucuk = new Font(Font.FontFamily, 7f);
+                TextRenderer.DrawText(e.Graphics, s.S.Kimlik, kucuk, new Rectangle(b.X + 6, b.Y + b.Height / 2 + 1, b.Width - 8, b.Height / 2 - 2), YaziSoluk, TextFormatFlags.EndEllipsis);
                 e.Handled = true;
             }
         };

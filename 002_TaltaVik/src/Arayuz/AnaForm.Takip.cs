@@ -206,11 +206,11 @@ public partial class AnaForm : Form
         var (tur, isMetni, not) = Sinifla(k);
         // The tooltip's first line is month/year and the type name. Then come stages, warnings and
         // infos, one per line, with their internal newlines flattened to spaces.
-        string ipucu = $"{k.Ay:00}/{yil} — {Turler[(int)tur].Item4}\n"
+        string ipucu = $"{k.Ay:00}/{yil} — {Turler[(int)tur].Ad}\n"
             + string.Join("\n", k.Asamalar.Select(a => a.Ad + ": " + a.Durum)
                 .Concat(k.Uyarilar.Select(u => "uyarı: " + u.Replace('\n', ' ')))
                 .Concat(k.Bilgiler.Select(u => "bilgi: " + u.Replace('\n', ' '))));
-        return new Hucre(tur, Turler[(int)tur].Item1, ipucu, isMetni, not);
+        return new Hucre(tur, Turler[(int)tur].Etiket, ipucu, isMetni, not);
     }
 
     internal static List<TNot> NotlariUret(List<TSatir> satirlar)
@@ -259,16 +259,16 @@ public partial class AnaForm : Form
         => $"e-Defter 12 aylık takip — {t.Yil} — {DateTime.Now:dd.MM.yyyy HH:mm}";
 
     /// <summary>
-    /// Colours come from fixed Turler positions 0, 1, 5 and 6. The queued group uses entry 1's
-    /// colour for all four of its types.
+    /// Colours come from the Turler entries of Tamam, LucayaYaz, Hata and Yetki. The queued group uses
+    /// the LucayaYaz colour for all four of its types.
     /// </summary>
     internal static (string Etiket, int Sayi, Color)[] TakipSayilar(Takip t) => new[]
     {
-        ("Tamamlanan", t.Say(new[] { HTur.Tamam }), Turler[0].Item3),
-        ("Sırada (D, İ, G, L)", t.Say(new[] { HTur.Olustur, HTur.Imzala, HTur.Gib, HTur.LucayaYaz }), Turler[1].Item3),
-        ("Hatalı", t.Say(new[] { HTur.Hata }), Turler[5].Item3),
-        ("Başka imza", t.Say(new[] { HTur.Yetki }), Turler[6].Item3),
-        ("Önceki ayı bekleyen", t.Say(new[] { HTur.Bekliyor }), Color.DimGray),
+        ("Tamamlanan", t.Say(HTur.Tamam), Turler[(int)HTur.Tamam].Yazi),
+        ("Sırada (D, İ, G, L)", t.Say(HTur.Olustur, HTur.Imzala, HTur.Gib, HTur.LucayaYaz), Turler[(int)HTur.LucayaYaz].Yazi),
+        ("Hatalı", t.Say(HTur.Hata), Turler[(int)HTur.Hata].Yazi),
+        ("Başka imza", t.Say(HTur.Yetki), Turler[(int)HTur.Yetki].Yazi),
+        ("Önceki ayı bekleyen", t.Say(HTur.Bekliyor), Color.DimGray),
     };
 
     internal static void HucreCiz(Graphics g, RectangleF r, HTur tur, string harf, Font font, float bosluk = 3f)

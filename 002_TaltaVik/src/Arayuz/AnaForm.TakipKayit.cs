@@ -20,8 +20,8 @@ namespace TaltaVik.Arayuz;
 public partial class AnaForm : Form
 {
     /// <summary>
-    /// Rebuilds the notes list from _notlar, colouring each row from Turler by note type (Item3
-    /// text, Item2 background).
+    /// Rebuilds the notes list from _notlar, colouring each row from Turler by note type (Yazi
+    /// text, Arka background).
     /// </summary>
     private void NotlariGoster()
     {
@@ -31,8 +31,8 @@ public partial class AnaForm : Form
         {
             _notListesi.Items.Add(new ListViewItem(new string[] { n.No, n.Sirket, n.Aylar, n.Metin })
             {
-                ForeColor = Turler[(int)n.Tur].Item3,
-                BackColor = Turler[(int)n.Tur].Item2,
+                ForeColor = Turler[(int)n.Tur].Yazi,
+                BackColor = Turler[(int)n.Tur].Arka,
                 ToolTipText = n.Metin,
             });
         }
@@ -98,13 +98,13 @@ public partial class AnaForm : Form
         var satir = SatirBul(s);
         // An unknown company or a month outside 1–12 is ignored silently.
         if (satir == null || ay < 1 || ay > 12) return;
-        // The letter comes from Turler.Item1 and the tooltip reads e.g. "03/{Yil} — label" plus
+        // The letter comes from Turler's Etiket and the tooltip reads e.g. "03/{Yil} — label" plus
         // the summary. A note is kept only for Hata, falling back to the summary when none is
         // given.
         satir.Aylar[ay - 1] = new Hucre(
             tur,
-            Turler[(int)tur].Item1,
-            $"{ay:00}/{Yil} — {Turler[(int)tur].Item4}\n{ozet}",
+            Turler[(int)tur].Etiket,
+            $"{ay:00}/{Yil} — {Turler[(int)tur].Ad}\n{ozet}",
             IsMetni(tur),
             tur == HTur.Hata ? not ?? ozet : null);
         TabloYenile();
@@ -159,7 +159,7 @@ public partial class AnaForm : Form
             // Entries from the previous file for companies not in the current table are carried
             // over, so saving a partial list does not drop them. Entries for listed companies are
             // replaced by the current cells.
-            var onceki = Oku(Yil);
+            var onceki = TakipOku(Yil);
             if (onceki != null)
             {
                 var mevcut = _satirlar.Select(s => s.S.Kimlik).ToHashSet();
@@ -176,7 +176,7 @@ public partial class AnaForm : Form
         }
     }
 
-    private static TakipKaydi? Oku(int yil)
+    private static TakipKaydi? TakipOku(int yil)
     {
         try
         {
@@ -193,7 +193,7 @@ public partial class AnaForm : Form
 
     private void TakipYukle()
     {
-        var kayit = Oku(Yil);
+        var kayit = TakipOku(Yil);
         _sonKontrolZamani = kayit?.Zaman;
         // Every cell is reset to the year's blank state first, so months absent from the file
         // never keep stale values.
@@ -210,7 +210,7 @@ public partial class AnaForm : Form
                 if (satir == null || h.Ay < 1 || h.Ay > 12) continue;
                 // Saved cells for months outside the company's period are dropped.
                 if (OnKontrol.AyDonemde(satir.S, Yil, h.Ay))
-                    satir.Aylar[h.Ay - 1] = new Hucre(h.Tur, Turler[(int)h.Tur].Item1, h.Ipucu, h.Is, h.Not);
+                    satir.Aylar[h.Ay - 1] = new Hucre(h.Tur, Turler[(int)h.Tur].Etiket, h.Ipucu, h.Is, h.Not);
             }
         }
         _notlar = NotlariUret(_satirlar);

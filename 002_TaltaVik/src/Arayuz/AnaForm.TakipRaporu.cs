@@ -96,7 +96,7 @@ public partial class AnaForm
             // Row values follow the column order. The tooltip loop and the painter index Aylar
             // from 0 to 11, so each row needs at least twelve month entries.
             var dizi = new List<object> { satir.S.KisaAd };
-            dizi.AddRange(satir.Aylar.Select(h => (object)h.Harf));
+            dizi.AddRange(satir.Aylar.Select(h => h.Harf));
             dizi.Add(satir.Siradaki);
             var no = dg.Rows.Add(dizi.ToArray());
             var row = dg.Rows[no];
@@ -107,10 +107,10 @@ public partial class AnaForm
             for (var a = 0; a < 12; a++)
                 row.Cells[a + 1].ToolTipText = satir.Aylar[a].Ipucu;
             // The next-step colour is chosen by text: anything containing "düzelt" takes
-            // Turler[5].Harf, exactly "Tamam" takes Turler[0].Harf, and everything else is dark
+            // the Hata colour, exactly "Tamam" takes the Tamam colour, and everything else is dark
             // grey. "Mart düzelt", for example, takes the first branch.
-            row.Cells[13].Style.ForeColor = satir.Siradaki.Contains("düzelt") ? Turler[5].Harf
-                : satir.Siradaki == "Tamam" ? Turler[0].Harf : Color.FromArgb(60, 60, 58);
+            row.Cells[13].Style.ForeColor = satir.Siradaki.Contains("düzelt") ? Turler[(int)HTur.Hata].Yazi
+                : satir.Siradaki == "Tamam" ? Turler[(int)HTur.Tamam].Yazi : Color.FromArgb(60, 60, 58);
         }
 
         dg.CellPainting += (_, e) =>
@@ -176,11 +176,11 @@ public partial class AnaForm
         noLs.Columns.Add("Açıklama", 780);
         // With no notes, a single placeholder row fills the Açıklama column.
         if (t.Notlar.Count == 0)
-            noLs.Items.Add(new ListViewItem(["", "", "", "Hata yok."]) { ForeColor = Turler[0].Harf });
+            noLs.Items.Add(new ListViewItem(["", "", "", "Hata yok."]) { ForeColor = Turler[(int)HTur.Tamam].Yazi });
         // Each note's colours come from Turler[(int)n.Tur], so every Tur value must be a valid
         // index into Turler.
         foreach (var n in t.Notlar)
-            noLs.Items.Add(new ListViewItem([n.No, n.Sirket, n.Aylar, n.Metin]) { ForeColor = Turler[(int)n.Tur].Harf, BackColor = Turler[(int)n.Tur].Arka, ToolTipText = n.Metin });
+            noLs.Items.Add(new ListViewItem([n.No, n.Sirket, n.Aylar, n.Metin]) { ForeColor = Turler[(int)n.Tur].Yazi, BackColor = Turler[(int)n.Tur].Arka, ToolTipText = n.Metin });
 
         var notBaslik = new Label { Text = "Notlar", Dock = DockStyle.Bottom, Height = 24, Padding = new Padding(10, 5, 0, 0), ForeColor = Color.DimGray, Font = kalin };
         // Right-to-left flow puts the first button added, Kapat, at the right edge, and each later
@@ -326,7 +326,7 @@ public partial class AnaForm
                     for (var a = 0; a < 12; a++)
                         HucreCiz(g, new RectangleF(z.Left + sirket + a * ay, y, ay, hucre), s.Aylar[a].Tur, s.Aylar[a].Harf, kalin, 2.5f);
                     // Same colour rule as the grid's next-step column.
-                    using var durumR = new SolidBrush(s.Siradaki.Contains("düzelt") ? Turler[5].Harf : s.Siradaki == "Tamam" ? Turler[0].Harf : Color.FromArgb(60, 60, 58));
+                    using var durumR = new SolidBrush(s.Siradaki.Contains("düzelt") ? Turler[(int)HTur.Hata].Yazi : s.Siradaki == "Tamam" ? Turler[(int)HTur.Tamam].Yazi : Color.FromArgb(60, 60, 58));
                     g.DrawString(s.Siradaki, normal, durumR, new RectangleF(z.Left + sirket + 12 * ay + 6, y + 6, sonuc - 6, 14));
                     y += hucre;
                     g.DrawLine(cizgi, z.Left, y, z.Right, y);
@@ -349,7 +349,7 @@ public partial class AnaForm
                     var yukseklik = g.MeasureString(satir, normal, z.Width - 40).Height;
                     if (y + yukseklik > z.Bottom) break;
                     HucreCiz(g, new RectangleF(z.Left, y - 1, 26, 17), n.Tur, n.No, kalin, 1f);
-                    using var brush = new SolidBrush(Turler[(int)n.Tur].Harf);
+                    using var brush = new SolidBrush(Turler[(int)n.Tur].Yazi);
                     g.DrawString(satir, normal, brush, new RectangleF(z.Left + 34, y, z.Width - 40, yukseklik));
                     y += yukseklik + 4;
                     notSira++;
@@ -361,19 +361,19 @@ public partial class AnaForm
         belge.Print();
         if (onizleme is not null)
         {
-            var eksen = 0;
+            var sayfaNo = 0;
             // Each preview page is redrawn onto a white bitmap of its physical size and saved as
             // the prefix plus a 1-based number, so prefix "onz" gives onz1.png, onz2.png and so
             // on.
-            foreach (var sayfa2 in onizleyici.GetPreviewPageInfo())
+            foreach (var onizlemeSayfasi in onizleyici.GetPreviewPageInfo())
             {
-                using var resim = new Bitmap(sayfa2.PhysicalSize.Width, sayfa2.PhysicalSize.Height);
+                using var resim = new Bitmap(onizlemeSayfasi.PhysicalSize.Width, onizlemeSayfasi.PhysicalSize.Height);
                 using (var g = Graphics.FromImage(resim))
                 {
                     g.Clear(Color.White);
-                    g.DrawImage(sayfa2.Image, 0, 0, resim.Width, resim.Height);
+                    g.DrawImage(onizlemeSayfasi.Image, 0, 0, resim.Width, resim.Height);
                 }
-                resim.Save($"{onizleme}{++eksen}.png");
+                resim.Save($"{onizleme}{++sayfaNo}.png");
             }
             return;
         }

@@ -63,7 +63,7 @@ public partial class AnaForm : Form
     private readonly ListView _notListesi = new();
     private readonly Label _notBaslik = new();
     private readonly Panel _logPanel = new(), _gosterge = new();
-    private readonly Button _disa = new(), _gunluk = new(), _ayarBtn = new();
+    private readonly Button _disaAktar = new(), _gunluk = new(), _ayarBtn = new();
     private Bitmap? _metal;
 
     private readonly Button _kontrol = new();
@@ -136,12 +136,12 @@ public partial class AnaForm : Form
             // Step 1 runs month by month in order; a company dropped in one month (Istek.Dusur)
             // is left out of every later month.
             if (a1) foreach (var dAy in aylar)
-                    await AkisGarbebexHazirlik(ist.DushedenGecenler(dAy), yil, dAy, ist.Baski, ist.Dusur, ilerleme, iptal);
+                    await AkisGarbebexHazirlik(ist.Dusmeyenler(dAy), yil, dAy, ist.AkisSatiriBul, ist.Dusur, ilerleme, iptal);
             if (ist.Dustu.Count > 0 && (a2 || a3 || a4) && !AkisRaporu(satirlar.Where(ist.SorunluMu).ToList(), "Fiş hatası olan şirketler",
                 "Bu şirketler 1. adımda takıldı ve sonraki adımlarda atlanacak. Diğer şirketlerle devam edilsin mi?", soru: true)) return;
             if (a2) await AkisDefterOlustur(ist, ilerleme, iptal);
             // Step 3 gets only the rows of companies not dropped by then.
-            if (a3) await AkisGibGonderIndir(satirlar.Where(ist.DushedenGectiMi).ToList(), yil, imzaci!, ilerleme, iptal);
+            if (a3) await AkisGibGonderIndir(satirlar.Where(ist.DusmediMi).ToList(), yil, imzaci!, ilerleme, iptal);
             // Step 4 runs for the months whose GİB-approved berats are all in the month folder.
             if (a4) foreach (var x in satirlar.Where(x => BeratlarIndi(DefterIsleyici.AyKlasoru(_ayarlar.CiktiKlasoru, x.S, yil, x.Ay))))
             {
@@ -165,7 +165,7 @@ public partial class AnaForm : Form
         var isleyici = new DefterIsleyici(_garbebex!, ist.Imzaci, zaman, _ayarlar);
         _sonHazirlanan.Clear();
         // Satirlar is read lazily, so a month dropped here also leaves out the company's later months.
-        foreach (var x in ist.Satirlar.Where(ist.DushedenGectiMi))
+        foreach (var x in ist.Satirlar.Where(ist.DusmediMi))
         {
             iptal.ThrowIfCancellationRequested();
             if (await GibdeVarMi(gib, x.S, ist.Yil, x.Ay, iptal) is { } atla)
@@ -198,15 +198,15 @@ public partial class AnaForm : Form
         foreach (var s in aktif)
         {
             iptal.ThrowIfCancellationRequested();
-            var sirket = bulgular.Where(b => b.Anahtar == s.Kimlik).ToList();
-            var engel = sirket.FirstOrDefault(b => b.Seviye == Defter.KontrolSeviye.Engel);
+            var sirketBulgulari = bulgular.Where(b => b.Anahtar == s.Kimlik).ToList();
+            var engel = sirketBulgulari.FirstOrDefault(b => b.Seviye == Defter.KontrolSeviye.Engel);
             // An Engel finding with code "HAZIR" means the ledger already exists; creation is
             // skipped and the step counts as done.
             if (engel?.Kod == "HAZIR")
             { satir(s, ay).Adim[1] = "✔ zaten var"; continue; }
             // Warnings are logged, except those that start with "Önceki ayın"; an Engel finding
             // still drops the company.
-            foreach (var ub in sirket.Where(b => b.Seviye == Defter.KontrolSeviye.Uyari
+            foreach (var ub in sirketBulgulari.Where(b => b.Seviye == Defter.KontrolSeviye.Uyari
                 && !b.Mesaj.StartsWith("Önceki ayın")))
                 Log.Uyari($"{s.KisaAd} {ay:00}/{yil}: {ub.Mesaj}");
             if (engel != null) { dusur(s, ay, 1, "⛔ " + engel.Mesaj); continue; }
@@ -277,40 +277,40 @@ public partial class AnaForm : Form
         var gib = new Gib.GibIstemci(imzaci);
         var hata = new Dictionary<AkisSatiri, string>();
         var bekleyen = new Dictionary<AkisSatiri, string>();
-        var klasorOf = new Dictionary<AkisSatiri, string>();
+        var ayKlasorleri = new Dictionary<AkisSatiri, string>();
         var sadeceSorgu = new HashSet<AkisSatiri>(); // yalnız durumu sorgulanacak önceki aylar — gönderilmez
         var zincirler = new List<Queue<AkisSatiri>>();
         // Each group is one company period; its months become one queue, processed strictly in
         // month order.
-        foreach (var el in satirlar.GroupBy(x => (x.S.Kimlik, x.S.DonemId)))
+        foreach (var grup in satirlar.GroupBy(x => (x.S.Kimlik, x.S.DonemId)))
         {
-            var gun = el.OrderBy(x => x.Ay).ToList();
+            var sirketAylari = grup.OrderBy(x => x.Ay).ToList();
             // Önceki ayın klasöründe beratı henüz indirilmemiş paket varsa o ay da zincirin
             // başına yalnız durum sorgusu için eklenir.
-            if (gun[0].Ay > 1)
+            if (sirketAylari[0].Ay > 1)
             {
-                var onceki = new AkisSatiri(gun[0].S, gun[0].Ay - 1);
+                var onceki = new AkisSatiri(sirketAylari[0].S, sirketAylari[0].Ay - 1);
                 var oncekiKlasor = Defter.DefterIsleyici.AyKlasoru(_ayarlar.CiktiKlasoru, onceki.S, yil, onceki.Ay);
                 if (Directory.Exists(oncekiKlasor)
                     && BeratPaketleri(oncekiKlasor).Any(f => !Gib.GibKayit.BeratIndiMi(f)))
                 {
-                    gun.Insert(0, onceki);
+                    sirketAylari.Insert(0, onceki);
                     sadeceSorgu.Add(onceki);
                 }
             }
-            foreach (var s in gun)
+            foreach (var s in sirketAylari)
             {
-                klasorOf[s] = Defter.DefterIsleyici.AyKlasoru(_ayarlar.CiktiKlasoru, s.S, yil, s.Ay);
-                Gib.GibKayit.EskiIsaretleriTasi(klasorOf[s]);
+                ayKlasorleri[s] = Defter.DefterIsleyici.AyKlasoru(_ayarlar.CiktiKlasoru, s.S, yil, s.Ay);
+                Gib.GibKayit.EskiIsaretleriTasi(ayKlasorleri[s]);
             }
             // Once a chain is built, its months are visited only in queue order; the head must
             // finish before the next month is considered.
-            zincirler.Add(new Queue<AkisSatiri>(gun));
+            zincirler.Add(new Queue<AkisSatiri>(sirketAylari));
         }
 
         // All sendable packages are gathered up front so the submission pre-check sees every one
         // before anything is sent.
-        var tumPaketler = klasorOf.Where(kv => Directory.Exists(kv.Value))
+        var tumPaketler = ayKlasorleri.Where(kv => Directory.Exists(kv.Value))
             .SelectMany(kv => Directory.GetFiles(kv.Value, "*.zip").Where(GonderilecekPaket)).ToList();
         // Engel findings are keyed by Anahtar, and AyiGonder looks them up by full file path, so
         // that key must match the paths returned by GetFiles.
@@ -330,7 +330,7 @@ public partial class AnaForm : Form
                 {
                     iptal.ThrowIfCancellationRequested();
                     var s = q.Peek();
-                    var klasor = klasorOf[s];
+                    var klasor = ayKlasorleri[s];
                     // A missing month folder ends that chain's current month, and whatever is left
                     // of the queue goes to AkisHataDevam.
                     if (!Directory.Exists(klasor))
@@ -339,10 +339,10 @@ public partial class AnaForm : Form
                         if (q.Count > 0) AkisHataDevam(q, s);
                         break;
                     }
-                    bool bakiyaYok = sadeceSorgu.Contains(s); // yalnız durum sorgusu — gönderilmez
+                    bool yalnizSorgu = sadeceSorgu.Contains(s); // yalnız durum sorgusu — gönderilmez
                     // Add returns false when the month was sent in an earlier round, so later
                     // rounds only poll its status.
-                    if (!bakiyaYok && gonderilenAy.Add(s))
+                    if (!yalnizSorgu && gonderilenAy.Add(s))
                     {
                         var hataMesaj = await AyiGonder(gib, klasor, engeller, ilerleme, iptal);
                         if (hataMesaj != null)
@@ -353,9 +353,9 @@ public partial class AnaForm : Form
                             break;
                         }
                     }
-                    // For months added only for a status check, bakiyaYok is passed so the status
+                    // For months added only for a status check, yalnizSorgu is passed so the status
                     // query knows nothing was sent.
-                    var (durum, mesaj) = await AyGibDurumu(gib, klasor, bakiyaYok, yenidenGonderilen, ilerleme, iptal);
+                    var (durum, mesaj) = await AyGibDurumu(gib, klasor, yalnizSorgu, yenidenGonderilen, ilerleme, iptal);
                     if (durum == AyGib.Bitti) q.Dequeue();
                     else if (durum == AyGib.Isleniyor) { suren++; break; } // sıradaki tur
                     else
@@ -383,19 +383,19 @@ public partial class AnaForm : Form
         foreach (var q in zincirler)
             foreach (var s in q.Skip(1))
                 if (!gonderilenAy.Contains(s)) bekleyen[s] = $"Önceki ay GİB'de hâlâ işlendiği için henüz gönderilmedi; sonra yeniden başlatın.";
-        foreach (var (s, klasor) in klasorOf)
+        foreach (var (s, klasor) in ayKlasorleri)
         {
             // Approved receipts are recognised by "GIB-" files of type KB and YB in the month
             // folder; only when both exist does the month count as done.
-            bool dg = Directory.Exists(klasor) && Directory.GetFiles(klasor, "GIB-*-KB-*.zip").Length > 0;
-            bool dn = Directory.Exists(klasor) && Directory.GetFiles(klasor, "GIB-*-YB-*.zip").Length > 0;
+            bool kbIndi = Directory.Exists(klasor) && Directory.GetFiles(klasor, "GIB-*-KB-*.zip").Length > 0;
+            bool ybIndi = Directory.Exists(klasor) && Directory.GetFiles(klasor, "GIB-*-YB-*.zip").Length > 0;
             // A waiting status is used only when the month has no recorded error; an error always
             // takes precedence.
-            if (bekleyen.TryGetValue(s, out var noxt) && !hata.ContainsKey(s))
-            { s.Adim[3] = $"⏸ {noxt}"; SirketDurumu(s.S, $"{s.Ay:00}: {s.Adim[3]}");
-              AyDurumu(s.S, s.Ay, HTur.Bekliyor, noxt); continue; }
+            if (bekleyen.TryGetValue(s, out var beklemeNedeni) && !hata.ContainsKey(s))
+            { s.Adim[3] = $"⏸ {beklemeNedeni}"; SirketDurumu(s.S, $"{s.Ay:00}: {s.Adim[3]}");
+              AyDurumu(s.S, s.Ay, HTur.Bekliyor, beklemeNedeni); continue; }
             s.Adim[3] = hata.TryGetValue(s, out var m) ? "✖ " + m :
-                dg && dn ? "✔ onaylı berat indi" :
+                kbIndi && ybIndi ? "✔ onaylı berat indi" :
                 !Directory.Exists(klasor) ? "– klasör yok (2. adım yapılmamış)" :
                 "⏳ GİB hâlâ işliyor; sonra yeniden çalıştırın";
             SirketDurumu(s.S, $"{s.Ay:00}: {s.Adim[3]}");
