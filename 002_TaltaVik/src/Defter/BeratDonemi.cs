@@ -62,10 +62,10 @@ public static class BeratDonemi
     /// <summary>Yükleme ekranında/ayarlarda gösterilen dönem metni (dönem + hangi pencereyle gönderileceği).</summary>
     public static string Metin(BeratPeriyodu p, bool tahmin, int ay)
     {
-        var gunler = Tr.DateTimeFormat.AbbreviatedMonthNames;
+        var aylar = Tr.DateTimeFormat.AbbreviatedMonthNames;
         // (ay - 1) / 3 * 3 gives the 0-based index of the quarter's first month. For ay = 5, 4 / 3
         // * 3 = 3, so the names at index 3 and 5 are shown. Monthly periods ignore ay.
-        var metin = p == BeratPeriyodu.Aylik ? "Aylık" : $"3 Aylık · {gunler[(ay - 1) / 3 * 3]}–{gunler[(ay - 1) / 3 * 3 + 2]}";
+        var metin = p == BeratPeriyodu.Aylik ? "Aylık" : $"3 Aylık · {aylar[(ay - 1) / 3 * 3]}–{aylar[(ay - 1) / 3 * 3 + 2]}";
         return tahmin ? metin + " (tahmin)" : metin;
     }
 

@@ -16,7 +16,7 @@ using TaltaVik.Servis;
 namespace TaltaVik.Defter;
 
 /// <summary>
-/// Akıştaki 5-7. adımlar: Garbebex'nın ürettiği ham XML'ler → imzalı defter ve berat
+/// Garbebex'nın ürettiği ham XML'ler → imzalı defter ve berat
 /// → GİB'e gönderilecek ZIP'ler.
 /// </summary>
 public class DefterIsleyici
@@ -238,12 +238,12 @@ public class DefterIsleyici
         var kural = SchematronDogrulayici.Dogrula(metin, tur, System.IO.Path.GetFileName(yol));
         // Messages starting with "[kural hatası]" are only logged. Every other message counts as a
         // violation and throws.
-        var uyari = kural.Where(h => !h.StartsWith("[kural hatası]")).ToList();
-        foreach (var h in kural.Except(uyari))
+        var ihlaller = kural.Where(h => !h.StartsWith("[kural hatası]")).ToList();
+        foreach (var h in kural.Except(ihlaller))
             Log.Uyari(System.IO.Path.GetFileName(yol) + ": " + h);
-        if (uyari.Count > 0)
+        if (ihlaller.Count > 0)
             throw new EDefterHatasi(System.IO.Path.GetFileName(yol) + " GİB kurallarına (Schematron) uymuyor:\n  " +
-                                    string.Join("\n  ", uyari.Take(5)));
+                                    string.Join("\n  ", ihlaller.Take(5)));
     }
 
     /// <summary>Var olan dosyanın üzerine yazılırsa eskisi yedeklenir.</summary>
@@ -280,7 +280,7 @@ public class DefterIsleyici
 }
 
 /// <summary>
-/// 7. adım — imzalı dosyalardan ZIP'ler: her dosya için ayrı ZIP (beratlara gerektiğinde
+/// İmzalı dosyalardan ZIP'ler: her dosya için ayrı ZIP (beratlara gerektiğinde
 /// defteri de eklenir) ile Kebirler.zip, Yevmiyeler.zip ve Beratlar.zip.
 /// </summary>
 public static class Paketleyici
@@ -306,16 +306,16 @@ public static class Paketleyici
         {
             // Each file gets a same-named .zip beside it, so a name ending in -YB-….xml becomes
             // -YB-….zip.
-            var ek = Path.ChangeExtension(d.Yol, ".zip");
+            var zipYolu = Path.ChangeExtension(d.Yol, ".zip");
             var icerik = new List<string> { d.Yol };
             // YB and EB always carry their ledger. KB does so only when Coz parses the path and
             // its period comes before kebirTekBasinaIlkDonem; if Coz returns null, the KB ZIP
             // holds the certificate alone.
-            var kebirBeratli = d.Tur == DefterTuru.YB || d.Tur == DefterTuru.EB ||
+            var defterEklenir = d.Tur == DefterTuru.YB || d.Tur == DefterTuru.EB ||
                                (d.Tur == DefterTuru.KB &&
                                 DefterTuruYardimci.Coz(d.Yol) is (_, var kDonem, _, _)
                                 && kDonem < kebirTekBasinaIlkDonem);
-            if (kebirBeratli)
+            if (defterEklenir)
             {
                 var (defterOnEk, beratOnEk) = d.Tur switch
                 {
@@ -326,13 +326,13 @@ public static class Paketleyici
                 // The ledger path is derived by swapping the certificate marker for the ledger
                 // marker. If that ledger is missing, a warning is logged and the ZIP holds only
                 // the certificate.
-                var karBul = d.Yol.Replace(beratOnEk, defterOnEk);
-                if (File.Exists(karBul)) icerik.Add(karBul);
-                else Log.Uyari(Path.GetFileName(d.Yol) + " paketine eklenecek defter bulunamadı: " + Path.GetFileName(karBul));
+                var defterYolu = d.Yol.Replace(beratOnEk, defterOnEk);
+                if (File.Exists(defterYolu)) icerik.Add(defterYolu);
+                else Log.Uyari(Path.GetFileName(d.Yol) + " paketine eklenecek defter bulunamadı: " + Path.GetFileName(defterYolu));
             }
-            ZipYaz(ek, icerik);
+            ZipYaz(zipYolu, icerik);
             // Ledger ZIPs are written too but are not returned.
-            if (DefterTuruUzanti.BeratMi(d.Tur) || d.Tur == DefterTuru.DR) paketler.Add(ek);
+            if (DefterTuruUzanti.BeratMi(d.Tur) || d.Tur == DefterTuru.DR) paketler.Add(zipYolu);
         }
 
         // Kebirler / Yevmiyeler / Beratlar

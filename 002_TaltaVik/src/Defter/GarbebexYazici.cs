@@ -55,29 +55,29 @@ public static class GarbebexYazici
 
             foreach (var (tur, def) in new[] { ("K", kDef), ("Y", yDef) })
             {
-                var defterImza = Bul(klasor, $"-{tur}B-{ek}.xml");
+                var beratYolu = Bul(klasor, $"-{tur}B-{ek}.xml");
                 // Same suffix, but only a GIB-prefixed name matches, which selects the returned
                 // copy.
                 var gibBerat = Bul(klasor, $"-{tur}B-{ek}.xml", gib: true);
 
-                var hDef = ImzaDegeri(def) ?? throw new EDefterHatasi(Path.GetFileName(def) + " imzasız.");
-                var ti = ImzaDegeri(defterImza) ?? throw new EDefterHatasi(Path.GetFileName(defterImza) + " imzasız.");
-                var ki = KarsiImzaDegeri(gibBerat)
+                var defterImzasi = ImzaDegeri(def) ?? throw new EDefterHatasi(Path.GetFileName(def) + " imzasız.");
+                var beratImzasi = ImzaDegeri(beratYolu) ?? throw new EDefterHatasi(Path.GetFileName(beratYolu) + " imzasız.");
+                var gibKarsiImza = KarsiImzaDegeri(gibBerat)
                          ?? throw new EDefterHatasi(Path.GetFileName(gibBerat) + " içinde GİB imzası (CounterSignature) yok.");
 
                 // All whitespace is removed from the whole certificate text so that line wrapping
                 // cannot hide a match. A miss only adds a warning.
-                if (!Normal(File.ReadAllText(defterImza)).Contains(hDef))
-                    uyarilar.Add(Path.GetFileName(defterImza) + " bu klasördeki defterin imzasını taşımıyor (defter sonradan değişmiş olabilir).");
+                if (!Normal(File.ReadAllText(beratYolu)).Contains(defterImzasi))
+                    uyarilar.Add(Path.GetFileName(beratYolu) + " bu klasördeki defterin imzasını taşımıyor (defter sonradan değişmiş olabilir).");
                 var gibImza = ImzaDegeri(gibBerat);
                 // A returned copy without a readable Signature skips this comparison.
-                if (gibImza is not null && gibImza != ti)
+                if (gibImza is not null && gibImza != beratImzasi)
                     uyarilar.Add(Path.GetFileName(gibBerat) + " bu klasördeki beratla eşleşmiyor.");
 
                 // Row types are the kind plus a letter, so "K" with "S" gives "KS".
-                sonuc.Add(new GarbebexOzet(d.PartNo, tur + "S", hDef, Path.GetFileName(def)));
-                sonuc.Add(new GarbebexOzet(d.PartNo, tur + "B", ti, Path.GetFileName(defterImza)));
-                sonuc.Add(new GarbebexOzet(d.PartNo, tur + "G", ki, Path.GetFileName(gibBerat)));
+                sonuc.Add(new GarbebexOzet(d.PartNo, tur + "S", defterImzasi, Path.GetFileName(def)));
+                sonuc.Add(new GarbebexOzet(d.PartNo, tur + "B", beratImzasi, Path.GetFileName(beratYolu)));
+                sonuc.Add(new GarbebexOzet(d.PartNo, tur + "G", gibKarsiImza, Path.GetFileName(gibBerat)));
             }
         }
 
@@ -85,9 +85,9 @@ public static class GarbebexYazici
         var dr = Directory.GetFiles(klasor, "*-DR-*.xml").FirstOrDefault(f => !Path.GetFileName(f).StartsWith("GIB-"));
         if (dr is not null)
         {
-            var liste = ImzaDegeri(dr);
-            if (liste is not null)
-                sonuc.Add(new GarbebexOzet(yil * 100 + ay, "DR", liste, Path.GetFileName(dr), parcalar.Select(p => p.PartNo).DefaultIfEmpty(ay).Last()));
+            var drImzasi = ImzaDegeri(dr);
+            if (drImzasi is not null)
+                sonuc.Add(new GarbebexOzet(yil * 100 + ay, "DR", drImzasi, Path.GetFileName(dr), parcalar.Select(p => p.PartNo).DefaultIfEmpty(ay).Last()));
         }
 
         return sonuc;

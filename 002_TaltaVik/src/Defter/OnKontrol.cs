@@ -23,7 +23,7 @@ public static class OnKontrol
         DateTime.TryParseExact(t?.Trim(), TarihBicimleri, System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.None, out var d) ? d : null;
 
-    private static Bulgu B(TaltaVik.Servis.Sirket s, KontrolSeviye v, string m, string? kod = null) => new(s.Kimlik, s.KisaAd, v, m, kod);
+    private static Bulgu SirketBulgusu(TaltaVik.Servis.Sirket s, KontrolSeviye v, string m, string? kod = null) => new(s.Kimlik, s.KisaAd, v, m, kod);
 
     /// <summary>Çıktı klasörü kontrolü: yazılabilirlik, disk.</summary>
     public static List<Bulgu> Klasor(string cikti)
@@ -62,16 +62,16 @@ public static class OnKontrol
     {
         var ayBit = new DateTime(yil, ay, 1).AddMonths(1).AddDays(-1);
         if (!AyDonemde(s, yil, ay))
-            l.Add(B(s, KontrolSeviye.Engel, $"{ay:00}/{yil}, şirketin mali dönemi ({s.DonemBas} - {s.DonemBit}) dışında."));
+            l.Add(SirketBulgusu(s, KontrolSeviye.Engel, $"{ay:00}/{yil}, şirketin mali dönemi ({s.DonemBas} - {s.DonemBit}) dışında."));
         if (DateTime.Today <= ayBit)
-            l.Add(B(s, KontrolSeviye.Uyari, $"{ay:00}/{yil} ayı henüz bitmedi. {bitmemisUyarisi}"));
+            l.Add(SirketBulgusu(s, KontrolSeviye.Uyari, $"{ay:00}/{yil} ayı henüz bitmedi. {bitmemisUyarisi}"));
     }
 
     /// <summary>Önceki ayı (oYil/oAy) verir; bu ay şirketin mali dönemi içindeyse true.</summary>
     private static bool OncekiAyDonemde(TaltaVik.Servis.Sirket s, int yil, int ay, out int oYil, out int oAy)
     {
-        var onceki = (DateTime?)new DateTime(yil, ay, 1).AddMonths(-1);
-        (oYil, oAy) = (onceki!.Value.Year, onceki.Value.Month);
+        var onceki = new DateTime(yil, ay, 1).AddMonths(-1);
+        (oYil, oAy) = (onceki.Year, onceki.Month);
         var basl = Tarih(s.DonemBas);
         return basl == null || onceki >= new DateTime(basl.Value.Year, basl.Value.Month, 1);
     }
@@ -95,38 +95,38 @@ public static class OnKontrol
                 // Bu ay zaten oluşturulmuş mu?
                 var partlar = await garbebex.AyinParcalari(s.DonemId, yil, ay);
                 if (partlar.Any(d => d.EnvanterDefteri == null))
-                    l.Add(B(s, KontrolSeviye.Engel, $"{ay:00}/{yil} defteri Garbebex'da zaten oluşturulmuş; doğrudan 2. adım yapılabilir.", "HAZIR"));
+                    l.Add(SirketBulgusu(s, KontrolSeviye.Engel, $"{ay:00}/{yil} defteri Garbebex'da zaten oluşturulmuş; doğrudan 2. adım yapılabilir.", "HAZIR"));
                 else
                 {
                     // Önceki ayın defteri oluşturulmamışsa uyar (şirket e-deftere bu ay geçtiyse engel değil).
                     if (OncekiAyDonemde(s, yil, ay, out var oy, out var oa) && (oy != yil || oa != ay)
                         && (await garbebex.AyinParcalari(s.DonemId, oy, oa)).Count == 0)
-                        l.Add(B(s, KontrolSeviye.Uyari, $"Önceki ayın ({oa:00}/{oy}) defteri Garbebex'da oluşturulmamış. " +
+                        l.Add(SirketBulgusu(s, KontrolSeviye.Uyari, $"Önceki ayın ({oa:00}/{oy}) defteri Garbebex'da oluşturulmamış. " +
                             $"e-Defter aylar sırayla oluşturulmalıdır (şirket e-deftere bu ay geçtiyse bu uyarıyı geçebilirsiniz)."));
 
                     try
                     {
-                        var (_, boyutNo, bosAlis, bozuk) = await garbebex.SonPartBilgi(s.DonemId, ayBas, ayBit);
-                        if (boyutNo == 0) l.Add(B(s, KontrolSeviye.Uyari, $"Bu ay için Garbebex'da fiş görünmüyor; boş defter oluşacak."));
-                        if (bosAlis > 0) l.Add(B(s, KontrolSeviye.Uyari, $"Ayın ilk gününde numaralandırılmamış {bosAlis} fiş var."));
-                        if (!string.IsNullOrWhiteSpace(bozuk)) l.Add(B(s, SorunluMesajMi(bozuk) ? KontrolSeviye.Uyari : KontrolSeviye.Bilgi, "Garbebex: " + bozuk.Trim()));
+                        var (_, fisSayisi, ilkGunNumarasiz, garbebexMesaji) = await garbebex.SonPartBilgi(s.DonemId, ayBas, ayBit);
+                        if (fisSayisi == 0) l.Add(SirketBulgusu(s, KontrolSeviye.Uyari, $"Bu ay için Garbebex'da fiş görünmüyor; boş defter oluşacak."));
+                        if (ilkGunNumarasiz > 0) l.Add(SirketBulgusu(s, KontrolSeviye.Uyari, $"Ayın ilk gününde numaralandırılmamış {ilkGunNumarasiz} fiş var."));
+                        if (!string.IsNullOrWhiteSpace(garbebexMesaji)) l.Add(SirketBulgusu(s, SorunluMesajMi(garbebexMesaji) ? KontrolSeviye.Uyari : KontrolSeviye.Bilgi, "Garbebex: " + garbebexMesaji.Trim()));
                     }
                     catch (TaltaVik.Core.EDefterHatasi hata) when (hata.Message.Contains("başlatılabilir"))
                     {
                         // Önceki ay henüz oluşturulmamış; Garbebex'nın mesajındaki tarihten önerilen ay çıkarılır.
                         var mAy = Regex.Match(hata.Message, @"(\d{2})/(\d{2})/(\d{4}) tarihinde başlatılabilir");
                         var oneri = mAy.Success ? $"Önce {mAy.Groups[2].Value}/{mAy.Groups[3].Value} defteri oluşturulmalı" : "Önceki ay(lar) önce oluşturulmalı";
-                        l.Add(B(s, KontrolSeviye.Engel, oneri + " (Garbebex: " + hata.Message.Replace(" (Garbebex hata kodu: 900)", "") + ")"));
+                        l.Add(SirketBulgusu(s, KontrolSeviye.Engel, oneri + " (Garbebex: " + hata.Message.Replace(" (Garbebex hata kodu: 900)", "") + ")"));
                     }
                     catch (EDefterHatasi ex)
                     {
-                        l.Add(B(s, KontrolSeviye.Uyari, "Garbebex fiş sayısı bilgisini vermedi (" + ex.Message + "); fiş kontrolü defter oluşturulurken Garbebex tarafından yapılacak."));
+                        l.Add(SirketBulgusu(s, KontrolSeviye.Uyari, "Garbebex fiş sayısı bilgisini vermedi (" + ex.Message + "); fiş kontrolü defter oluşturulurken Garbebex tarafından yapılacak."));
                     }
                 }
             }
             catch (EDefterHatasi ex)
             {
-                l.Add(B(s, KontrolSeviye.Engel, "Garbebex'dan bilgi alınamadı: " + ex.Message));
+                l.Add(SirketBulgusu(s, KontrolSeviye.Engel, "Garbebex'dan bilgi alınamadı: " + ex.Message));
             }
         }
         return l;
@@ -155,16 +155,16 @@ public static class OnKontrol
                         && GibKayit.GonderildiMi(f)).ToList();
                 if (onayli)
                 {
-                    l.Add(B(s, KontrolSeviye.Engel, "Bu ayın beratları GİB'den alınmış (GIB-KB/GIB-YB dosyaları var). Onaylanmış defter yeniden imzalanmaz.", "HAZIR"));
+                    l.Add(SirketBulgusu(s, KontrolSeviye.Engel, "Bu ayın beratları GİB'den alınmış (GIB-KB/GIB-YB dosyaları var). Onaylanmış defter yeniden imzalanmaz.", "HAZIR"));
                     continue;
                 }
                 if (gonderimde.Count > 0)
                 {
-                    l.Add(B(s, KontrolSeviye.Engel, "Bu ayın beratları GİB'e gönderilmiş, onay bekleniyor. Yeniden imzalanmaz; 3. adım onayı bekleyip beratı indirir.", "HAZIR"));
+                    l.Add(SirketBulgusu(s, KontrolSeviye.Engel, "Bu ayın beratları GİB'e gönderilmiş, onay bekleniyor. Yeniden imzalanmaz; 3. adım onayı bekleyip beratı indirir.", "HAZIR"));
                     continue;
                 }
                 if (Directory.GetFiles(klasor, "*.xml").Length > 0)
-                    l.Add(B(s, KontrolSeviye.Bilgi, "Klasörde önceden hazırlanmış dosyalar var; yeniden imzalanacak, eskileri yedeklenecek."));
+                    l.Add(SirketBulgusu(s, KontrolSeviye.Bilgi, "Klasörde önceden hazırlanmış dosyalar var; yeniden imzalanacak, eskileri yedeklenecek."));
             }
 
             // Önceki ayın klasörü varsa ama GİB beratı yoksa uyar.
@@ -172,18 +172,18 @@ public static class OnKontrol
             {
                 var oncekiKlasor = DefterIsleyici.AyKlasoru(ayarlar.CiktiKlasoru, s, oy, oa);
                 if (Directory.Exists(oncekiKlasor) && !Directory.GetFiles(oncekiKlasor, "GIB-*").Any())
-                    l.Add(B(s, KontrolSeviye.Uyari, $"Önceki ayın ({oa:00}/{oy}) GİB beratı bu bilgisayarda görünmüyor; gönderildiğinden emin olun."));
+                    l.Add(SirketBulgusu(s, KontrolSeviye.Uyari, $"Önceki ayın ({oa:00}/{oy}) GİB beratı bu bilgisayarda görünmüyor; gönderildiğinden emin olun."));
             }
 
             try
             {
                 var partlar = await garbebex.AyinParcalari(s.DonemId, yil, ay);
                 if (!partlar.Any(d => d.EnvanterDefteri == null))
-                    l.Add(B(s, KontrolSeviye.Engel, $"{ay:00}/{yil} defteri Garbebex'da oluşturulmamış. Önce 'Garbebex'da Defter Oluştur'a basın."));
+                    l.Add(SirketBulgusu(s, KontrolSeviye.Engel, $"{ay:00}/{yil} defteri Garbebex'da oluşturulmamış. Önce 'Garbebex'da Defter Oluştur'a basın."));
             }
             catch (EDefterHatasi ex)
             {
-                l.Add(B(s, KontrolSeviye.Engel, "Garbebex'dan defter listesi alınamadı: " + ex.Message));
+                l.Add(SirketBulgusu(s, KontrolSeviye.Engel, "Garbebex'dan defter listesi alınamadı: " + ex.Message));
             }
         }
         return l;

@@ -51,10 +51,10 @@ public static class OzTest
                  {(DefterTuru.K, DefterTuru.KB), (DefterTuru.Y, DefterTuru.YB), (DefterTuru.DR, null)})
         {
             // Örnek defterlerden; GIB- ile başlayan dosyaları atla
-            var kb = Directory.GetFiles(kaynakKlasor, $"*-{tur}-*.xml").FirstOrDefault(f => !Path.GetFileName(f).StartsWith("GIB-"));
-            if (kb == null) { Console.WriteLine($"  ({tur} dosyası yok, atlandı)"); continue; }
-            var ad = Path.GetFileName(kb);
-            var kaynak = File.ReadAllText(kb);
+            var kaynakYolu = Directory.GetFiles(kaynakKlasor, $"*-{tur}-*.xml").FirstOrDefault(f => !Path.GetFileName(f).StartsWith("GIB-"));
+            if (kaynakYolu == null) { Console.WriteLine($"  ({tur} dosyası yok, atlandı)"); continue; }
+            var ad = Path.GetFileName(kaynakYolu);
+            var kaynak = File.ReadAllText(kaynakYolu);
             var bas = kaynak.IndexOf("<xbrli:xbrl", StringComparison.Ordinal);
             var son = kaynak.LastIndexOf("</xbrli:xbrl>", StringComparison.Ordinal) + "</xbrli:xbrl>".Length;
             var kok = "\n" + kaynak[bas..son] + "\n";
@@ -84,10 +84,10 @@ public static class OzTest
                 hazir.Add(new HazirDosya(bt, Path.Combine(hedefKlasor, beratAd)));
 
                 // imzadan sonra değiştirildiğinde tespit ediliyor mu?
-                var kirpik = imzali.Replace("<gl-cor:amount", "<gl-cor:amount ");
-                var altered = kirpik != imzali ? Regex.Replace(imzali, @"(<gl-cor:amount[^>]*>)(\d)",
+                var bosluklu = imzali.Replace("<gl-cor:amount", "<gl-cor:amount ");
+                var degistirilmis = bosluklu != imzali ? Regex.Replace(imzali, @"(<gl-cor:amount[^>]*>)(\d)",
                     m => m.Groups[1].Value + (m.Groups[2].Value == "9" ? "8" : "9"), RegexOptions.None, TimeSpan.FromSeconds(5)) : imzali;
-                var reddedilmis = ImzaDogrulayici.Dogrula(altered, false);
+                var reddedilmis = ImzaDogrulayici.Dogrula(degistirilmis, false);
                 Console.WriteLine($"  Kurcalama testi ({tur}): {(reddedilmis.Gecerli ? "BAŞARISIZ – değişiklik fark edilmedi" : "başarılı – değişiklik yakalandı")}");
                 if (reddedilmis.Gecerli) hata++;
             }
@@ -376,13 +376,13 @@ public static class OzTest
         // GİB beratları varsa Garbebex'ya yazılacak değerleri hesapla
         if (Directory.GetFiles(kaynakKlasor, "GIB-*-KB-*.xml").Length > 0)
         {
-            var kkb = Path.GetFileNameWithoutExtension(Directory.GetFiles(kaynakKlasor, "*-K-*.xml")[0]).Split('-');
-            var yil = kkb[^1];
+            var kAdiParcalari = Path.GetFileNameWithoutExtension(Directory.GetFiles(kaynakKlasor, "*-K-*.xml")[0]).Split('-');
+            var siraNo = kAdiParcalari[^1];
             var donem = int.Parse(Path.GetFileName(Path.GetFullPath(kaynakKlasor).TrimEnd(Path.DirectorySeparatorChar, '/')));
             var beratNotlari = new List<string>();
             try
             {
-                var degerler = GarbebexYazici.Hesapla(kaynakKlasor, [new DefterNo(0, 0, donem, long.Parse(yil), "", "", null)], 2026, donem, beratNotlari);
+                var degerler = GarbebexYazici.Hesapla(kaynakKlasor, [new DefterNo(0, 0, donem, long.Parse(siraNo), "", "", null)], 2026, donem, beratNotlari);
                 var dogru = degerler.Count == 9 && beratNotlari.Count == 0 && degerler.All(x => x.Deger.Length > 20);
                 Console.WriteLine($"  Garbebex'ya yazılacak değerler: {degerler.Count} ({string.Join(",", degerler.Select(x => x.Tip))}) " +
                                   $"{(dogru ? "doğru" : "HATALI " + string.Join("; ", beratNotlari))}");

@@ -31,7 +31,7 @@ public class GarbebexIstemci
     /// Read on every access, so URL, client version and polling settings always come from the
     /// currently active profile.
     /// </summary>
-    private Core.Profil.GarbebexProfil P => Core.Profil.Aktif.Garbebex;
+    private Core.Profil.GarbebexProfil Profil => Core.Profil.Aktif.Garbebex;
     /// <summary>
     /// Set only by Giris; until then it is null, and Cagir then leaves the token field out of
     /// requests.
@@ -98,8 +98,8 @@ public class GarbebexIstemci
         icerik.Headers.Add("SOAPAction", "\"\"");
         Log.Detay($"Garbebex → {islem}");
         HttpResponseMessage cevap;
-        try { cevap = await _http.PostAsync(P.SoapUrl, icerik); }
-        catch (Exception e) { throw new EDefterHatasi($"Garbebex sunucusuna ulaşılamadı ({P.SoapUrl}): {e.Message}", e); }
+        try { cevap = await _http.PostAsync(Profil.SoapUrl, icerik); }
+        catch (Exception e) { throw new EDefterHatasi($"Garbebex sunucusuna ulaşılamadı ({Profil.SoapUrl}): {e.Message}", e); }
         // The response is released when this call returns or throws.
         using var kapanacak = cevap;
 
@@ -196,7 +196,7 @@ public class GarbebexIstemci
             ["parola"] = parola,
             ["yil"] = yil.ToString(),
             ["ay"] = ay.ToString("00"),
-            ["versiyon"] = P.IstemciSurumu
+            ["versiyon"] = Profil.IstemciSurumu
         });
         // Token is stored before the company list is parsed, so a later parse failure still leaves
         // the session token available.
@@ -274,7 +274,7 @@ public class GarbebexIstemci
     }
 
     /// <summary>Son defter parçasını ve en son numaralandırılmamış fiş sayısını verir (sonPartBilgi).</summary>
-    public async Task<(DefterNo? SonParca, int NumSizFisSayisi, int IlkGunNumSizFisSayisi, string? Mesaj)>
+    public async Task<(DefterNo? SonParca, int FisSayisi, int IlkGunNumSizFisSayisi, string? Mesaj)>
         SonPartBilgi(long donemId, DateTime bas, DateTime bit)
     {
         var y = await Cagir("sonPartBilgi", new()
@@ -347,14 +347,14 @@ public class GarbebexIstemci
             iptal.ThrowIfCancellationRequested();
             // defterDurum is called directly rather than through DefterDurum because the raw
             // basarili value is needed, including 2, which means failure.
-            var duzeltme = await Cagir("defterDurum", new()
+            var durum = await Cagir("defterDurum", new()
             {
                 ["donemId"] = donemId,
                 ["logId"] = logId
             }, cevapKoduKontrol: false);
-            var rc = Uzun(duzeltme, "responseCode", 0);
-            var basarili = UzunVeyaNull(duzeltme, "basarili");
-            var m = (Metin(duzeltme, "responseMessage") ?? "").Trim();
+            var rc = Uzun(durum, "responseCode", 0);
+            var basarili = UzunVeyaNull(durum, "basarili");
+            var m = (Metin(durum, "responseMessage") ?? "").Trim();
             Log.Detay($"Garbebex defterDurum: kod={rc} basarili={basarili?.ToString() ?? "-"} {m}");
             // A null basarili with code 0 and a neutral message is treated as still running.
             if (rc == 0 && basarili == 1) return;
@@ -418,26 +418,26 @@ public class GarbebexIstemci
     {
         // A new dictionary is built for each call because Cagir adds the token entry to the
         // dictionary it receives.
-        Dictionary<string, object?> deger() => new()
+        Dictionary<string, object?> Degerler() => new()
         {
             ["donemId"] = donemId,
             ["sirketId"] = sirket.SirketId,
             ["defterNo"] = partNo.ToString(),
             ["defterTipi"] = tip
         };
-        await Cagir("xmlOlustur", deger());
+        await Cagir("xmlOlustur", Degerler());
         // The delay comes before each status check, and the counter starts at 0, so up to
         // XmlDurumAzamiDeneme + 1 checks run before the timeout error.
         for (var deneme = 0; ; deneme++)
         {
             iptal.ThrowIfCancellationRequested();
-            await Task.Delay(TimeSpan.FromSeconds(P.XmlDurumBeklemeSn), iptal);
-            var y = await Cagir("xmlDurum", deger());
+            await Task.Delay(TimeSpan.FromSeconds(Profil.XmlDurumBeklemeSn), iptal);
+            var y = await Cagir("xmlDurum", Degerler());
             // A missing kod reads as -1.
             var kod = Uzun(y, "kod", -1);
             ilerleme?.Invoke(Metin(y, "durum") ?? kod.ToString());
-            if (kod == P.XmlHazirKodu) return;
-            if (deneme >= P.XmlDurumAzamiDeneme)
+            if (kod == Profil.XmlHazirKodu) return;
+            if (deneme >= Profil.XmlDurumAzamiDeneme)
                 throw new EDefterHatasi($"Garbebex {tip} XML'ini zamanında hazırlayamadı (son durum: {Metin(y, "durum")}, kod {kod}).");
         }
     }
@@ -449,7 +449,7 @@ public class GarbebexIstemci
     {
         // Rebuilt on each call for the same reason as in XmlDogrula: Cagir adds the token to the
         // dictionary it is given.
-        Dictionary<string, object?> deger() => new()
+        Dictionary<string, object?> Degerler() => new()
         {
             ["donemId"] = donemId,
             ["sirketId"] = sirket.SirketId,
@@ -464,17 +464,17 @@ public class GarbebexIstemci
             for (var bekleme = 0; ; bekleme++)
             {
                 iptal.ThrowIfCancellationRequested();
-                var y = await Cagir("xmlDurum", deger());
+                var y = await Cagir("xmlDurum", Degerler());
                 var kod = Uzun(y, "kod", -1);
                 ilerleme?.Report($"{tip} XML'i Garbebex'da hazırlanıyor: " + (Metin(y, "durum") ?? kod.ToString()));
-                await Task.Delay(TimeSpan.FromSeconds(P.XmlDurumBeklemeSn), iptal);
-                if (kod == P.XmlHazirKodu) return;
-                if (bekleme >= P.XmlDurumAzamiDeneme)
+                await Task.Delay(TimeSpan.FromSeconds(Profil.XmlDurumBeklemeSn), iptal);
+                if (kod == Profil.XmlHazirKodu) return;
+                if (bekleme >= Profil.XmlDurumAzamiDeneme)
                     throw new EDefterHatasi($"Garbebex {tip} XML'ini zamanında hazırlayamadı (son durum: {Metin(y, "durum")}, kod {kod}).");
             }
         }
 
-        await Cagir("xmlOlustur", deger());
+        await Cagir("xmlOlustur", Degerler());
         HttpResponseMessage? cevap = null;
         // At most four download attempts are made; the inner XmlDurumBekle runs again before each
         // one.
@@ -482,7 +482,7 @@ public class GarbebexIstemci
         {
             await XmlDurumBekle();
 
-            var url = $"{P.DownloadUrl}?token={Token}&sirketId={sirket.SirketId}&donemId={donemId}&defterNo={partNo}&defterTipi={tip}";
+            var url = $"{Profil.DownloadUrl}?token={Token}&sirketId={sirket.SirketId}&donemId={donemId}&defterNo={partNo}&defterTipi={tip}";
             Log.Detay($"Garbebex Download: sirketId={sirket.SirketId} donemId={donemId} defterNo={partNo} defterTipi={tip} (deneme {deneme})");
             // A not-ready response is disposed in the errmsg branch below; the final one is
             // disposed by the using block below.
@@ -504,9 +504,9 @@ public class GarbebexIstemci
                 ilerleme?.Report($"Garbebex {tip} dosyası henüz hazır değil ({msg}), yeniden deneniyor...");
                 // The wait grows linearly: with a 5-second setting, attempts 1, 2 and 3 wait 5, 10
                 // and 15 seconds.
-                await Task.Delay(TimeSpan.FromSeconds(P.XmlDurumBeklemeSn * deneme), iptal);
+                await Task.Delay(TimeSpan.FromSeconds(Profil.XmlDurumBeklemeSn * deneme), iptal);
                 // ikinci başarısız denemeden sonra XML yeniden oluşturulur
-                if (deneme == 2) await Cagir("xmlOlustur", deger());
+                if (deneme == 2) await Cagir("xmlOlustur", Degerler());
                 continue;
             }
             break;
