@@ -8,13 +8,13 @@ namespace TaltaVik.Dogrulama;
 
 public static class DefterTuruYardimci
 {
-    private static readonly Regex Ad = new(
+    private static readonly Regex DosyaAdiDeseni = new(
         @"^(GIB-)?(?<kimlik>\d{10,11})-(?<donem>\d{6})-(?<tur>YB|KB|EB|DR|Y|K|E)-(?<parca>\d{6})",
         RegexOptions.Compiled);
 
     public static DefterTuru?
         DosyaAdindan(string ad) =>
-        Ad.Match(Path.GetFileName(ad)) is { Success: true } m
+        DosyaAdiDeseni.Match(Path.GetFileName(ad)) is { Success: true } m
             ? Enum.Parse<DefterTuru>(m.Groups["tur"].Value)
             : null;
 
@@ -24,7 +24,7 @@ public static class DefterTuruYardimci
     /// </summary>
     public static
 (string Kimlik, int Donem, DefterTuru Tur, string Parca)? Coz(string ad) =>
-        Ad.Match(Path.GetFileName(ad)) is { Success: true } m
+        DosyaAdiDeseni.Match(Path.GetFileName(ad)) is { Success: true } m
             ? (m.Groups["kimlik"].Value, int.Parse(m.Groups["donem"].Value),
                 Enum.Parse<DefterTuru>(m.Groups["tur"].Value), m.Groups["parca"].Value)
             : null;

@@ -20,7 +20,7 @@ namespace TaltaVik.Dogrulama;
 /// <summary>Defter belgelerinin Schematron şemalarına göre denetimi.</summary>
 public static class SchematronDogrulayici
 {
-    private static readonly XNamespace Sch = (XNamespace)"http://purl.oclc.org/dsdl/schematron";
+    private static readonly XNamespace Sch = "http://purl.oclc.org/dsdl/schematron";
     /// <summary>
     /// Keyed by schema file name, so each rule set is parsed once per process; GetOrAdd may run the
     /// factory more than once under contention, but only one result is kept.
@@ -87,8 +87,7 @@ public static class SchematronDogrulayici
     {
         var k = Yukle(DefterTuruUzanti.SchematronDosyasi(tur));
         var hatalar = new List<string>();
-        var icDoc = new XPathDocument(new StringReader(metin));
-        var navigator = icDoc.CreateNavigator();
+        var navigator = new XPathDocument(new StringReader(metin)).CreateNavigator();
         var baseUri = "file:///" + (dosyaAdi ?? "dosya.xml").Replace('\\', '/');
 
         var degiskenler = new Dictionary<XmlQualifiedName, object>();

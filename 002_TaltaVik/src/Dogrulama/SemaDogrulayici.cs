@@ -8,22 +8,22 @@ namespace TaltaVik.Dogrulama;
 public static class SemaDogrulayici
 {
     private static readonly object Kilit = new();
-    private static XmlSchemaSet? _set;
+    private static XmlSchemaSet? _semaKumesi;
 
-    private static XmlSchemaSet Set()
+    private static XmlSchemaSet SemaKumesi()
     {
         lock (Kilit)
         {
-            if (_set is not null) return _set;
+            if (_semaKumesi is not null) return _semaKumesi;
 
             var cozucu = new KaynakCozucu();
-            var set = new XmlSchemaSet { XmlResolver = cozucu };
+            var kume = new XmlSchemaSet { XmlResolver = cozucu };
             using (var xs = XmlReader.Create(Kaynak.Ac("xsd/edefter.xsd"),
                 new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = cozucu, CloseInput = true },
                 "kaynak:///xsd/edefter.xsd"))
-                set.Add(null, xs);
-            set.Compile();
-            return _set = set;
+                kume.Add(null, xs);
+            kume.Compile();
+            return _semaKumesi = kume;
         }
     }
 
@@ -38,7 +38,7 @@ public static class SemaDogrulayici
         var ayar = new XmlReaderSettings
         {
             ValidationType = ValidationType.Schema,
-            Schemas = Set(),
+            Schemas = SemaKumesi(),
             DtdProcessing = DtdProcessing.Prohibit,
             ValidationFlags = XmlSchemaValidationFlags.ProcessIdentityConstraints | XmlSchemaValidationFlags.AllowXmlAttributes
                               | XmlSchemaValidationFlags.ReportValidationWarnings

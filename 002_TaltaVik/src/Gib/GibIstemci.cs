@@ -99,9 +99,8 @@ public class GibIstemci
             // For example, "cid:abc%40host" becomes "abc@host", which must match the part id that
             // Mime.Parcala reported.
             var href = Uri.UnescapeDataString(inc.GetAttribute("href").Replace("cid:", ""));
-            if (!yanit.Ekler.TryGetValue(href, out var eki))
+            if (!yanit.Ekler.TryGetValue(href, out bayt))
                 throw new EDefterHatasi("MTOM eki bulunamadı: " + href);
-            bayt = eki;
         }
         else bayt = Convert.FromBase64String(dataEl.InnerText);
 
@@ -160,8 +159,7 @@ public class GibIstemci
     private async Task<Cevap> Cagir(string islem, string soapAction,
         Action<XmlElement> govdeDoldur, CancellationToken iptal)
     {
-        var zarf = Zarf(islem, govdeDoldur);
-        var govde = zarf.OuterXml;
+        var govde = Zarf(islem, govdeDoldur).OuterXml;
         Log.Detay($"GİB {islem} isteği gönderiliyor ({govde.Length / 1024} KB)");
         // UTF-8 without a BOM, so the first byte on the wire is the XML markup.
         using var icerik = new StringContent(govde, new System.Text.UTF8Encoding(false));
@@ -311,7 +309,6 @@ public class GibIstemci
         // that is sent.
         var doc = new XmlDocument { PreserveWhitespace = true };
 
-        XmlElement Kim() => doc.CreateElement("soap", "Envelope", Soap);
         // For example, Kimlik("id") gives "ID-" followed by 32 uppercase hex digits, which is
         // unique for each element.
         string Kimlik(string onEk) => (onEk + "-" + Guid.NewGuid().ToString("N")).ToUpperInvariant();
@@ -323,7 +320,7 @@ public class GibIstemci
             return e;
         }
 
-        var env = Kim();
+        var env = doc.CreateElement("soap", "Envelope", Soap);
         env.SetAttribute("xmlns:soap", Soap);
         doc.AppendChild(env);
         var header = (XmlElement)env.AppendChild(doc.CreateElement("soap", "Header", Soap))!;
@@ -382,9 +379,9 @@ public class GibIstemci
         // SignedInfo uses exclusive canonicalization with the soap prefix in its inclusive list,
         // and this must match OzelC14n(si, "soap") below.
         var exc = (XmlElement)Algo(si, "CanonicalizationMethod",
-            "http://www.w3.org/2001/10/xml-exc-c14n#").AppendChild(doc.CreateElement("ec",
-                "InclusiveNamespaces", "http://www.w3.org/2001/10/xml-exc-c14n#"))!;
-        exc.SetAttribute("xmlns:ec", "http://www.w3.org/2001/10/xml-exc-c14n#");
+            C14n.Ozel).AppendChild(doc.CreateElement("ec",
+                "InclusiveNamespaces", C14n.Ozel))!;
+        exc.SetAttribute("xmlns:ec", C14n.Ozel);
         exc.SetAttribute("PrefixList", "soap");
         Algo(si, "SignatureMethod", ec
             ? "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha256"
@@ -392,19 +389,19 @@ public class GibIstemci
 
         // The body is digested with no inclusive prefixes and the timestamp with "wsse soap", and
         // both are already complete at this point.
-        var referanslar = new[] { (Govde: body, Kimlik: bodyId, Onekler: ""),
-                                  (Govde: ts, Kimlik: tsId, Onekler: "wsse soap") };
-        foreach (var (govde, kimlik, onekler) in referanslar)
+        var referanslar = new[] { (Hedef: body, Kimlik: bodyId, Onekler: ""),
+                                  (Hedef: ts, Kimlik: tsId, Onekler: "wsse soap") };
+        foreach (var (hedef, kimlik, onekler) in referanslar)
         {
             var r = (XmlElement)si.AppendChild(doc.CreateElement("ds", "Reference", Ds))!;
             r.SetAttribute("URI", "#" + kimlik);
             var tr = Algo((XmlElement)r.AppendChild(doc.CreateElement("ds", "Transforms", Ds))!,
-                "Transform", "http://www.w3.org/2001/10/xml-exc-c14n#");
+                "Transform", C14n.Ozel);
             if (onekler.Length > 0)
             {
                 var inc = (XmlElement)tr.AppendChild(doc.CreateElement("ec", "InclusiveNamespaces",
-                    "http://www.w3.org/2001/10/xml-exc-c14n#"))!;
-                inc.SetAttribute("xmlns:ec", "http://www.w3.org/2001/10/xml-exc-c14n#");
+                    C14n.Ozel))!;
+                inc.SetAttribute("xmlns:ec", C14n.Ozel);
                 inc.SetAttribute("PrefixList", onekler);
             }
             Algo(r, "DigestMethod", "http://www.w3.org/2001/04/xmlenc#sha256");
@@ -412,7 +409,7 @@ public class GibIstemci
             // inherited namespaces.
             r.AppendChild(doc.CreateElement("ds", "DigestValue", Ds)).InnerText =
                 Convert.ToBase64String(
-                    SHA256.HashData(OzelC14n(govde, onekler)));
+                    SHA256.HashData(OzelC14n(hedef, onekler)));
         }
 
         // SignatureValue is created empty before KeyInfo to keep the XML-DSig element order, and
@@ -430,11 +427,11 @@ public class GibIstemci
 
         // SignedInfo is complete only after both references are added, so it must be canonicalized
         // and hashed last.
-        var beklenenOzet = SHA256.HashData(OzelC14n(si, "soap"));
-        var imza = imzaci.OzetImzala(beklenenOzet, HashAlgorithmName.SHA256);
+        var ozet = SHA256.HashData(OzelC14n(si, "soap"));
+        var imza = imzaci.OzetImzala(ozet, HashAlgorithmName.SHA256);
         // The certificate, the digest and the returned signature go to SertifikaYardimci before
         // the value is written into the envelope.
-        SertifikaYardimci.ImzayiKontrolEt(cert, beklenenOzet, imza, HashAlgorithmName.SHA256);
+        SertifikaYardimci.ImzayiKontrolEt(cert, ozet, imza, HashAlgorithmName.SHA256);
         sigVal.InnerText = Convert.ToBase64String(imza);
         // Full reference and signature verification with SignedXml runs only for RSA keys.
         if (!ec)
@@ -515,11 +512,11 @@ public class GibIstemci
             {
                 // Drops the leading "#" so that the id can be resolved through WsuSignedXml.
                 var uri = r.GetAttribute("URI").Substring(1);
-                var dugum = (XmlElement)sgn.GetIdElement(goruntu, uri)!;
+                var dugum = sgn.GetIdElement(goruntu, uri)!;
                 var exc = r.GetElementsByTagName("InclusiveNamespaces",
-                    "http://www.w3.org/2001/10/xml-exc-c14n#")[0] as XmlElement;
-                var ozel = exc?.GetAttribute("PrefixList") ?? "";
-                var hesap = Convert.ToBase64String(SHA256.HashData(OzelC14n(dugum, ozel)));
+                    C14n.Ozel)[0] as XmlElement;
+                var onekler = exc?.GetAttribute("PrefixList") ?? "";
+                var hesap = Convert.ToBase64String(SHA256.HashData(OzelC14n(dugum, onekler)));
                 var beklenen = r.GetElementsByTagName("DigestValue", Ds)[0]!.InnerText;
                 // Each reference is reported by id with whether its recomputed digest matches,
                 // which shows whether the body, the timestamp or only the signature value failed.
