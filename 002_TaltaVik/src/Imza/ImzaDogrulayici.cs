@@ -18,8 +18,8 @@ public static class ImzaDogrulayici
     public static DogrulamaSonucu Dogrula(string metin, bool zamanDamgasiZorunlu = false)
     {
         List<string> hata = [], bilgi = [];
-        X509Certificate2? s = null;
-        DateTimeOffset? t = null;
+        X509Certificate2? sertifika = null;
+        DateTimeOffset? damgaZamani = null;
         string? deger = null;
         XmlDocument doc;
         try { doc = XadesImzalayici.Yukle(metin); }
@@ -31,30 +31,30 @@ public static class ImzaDogrulayici
 
         var ns = new XmlNamespaceManager(doc.NameTable);
         ns.AddNamespace("ds", Ds);
-        ns.AddNamespace("xades", "http://uri.etsi.org/01903/v1.3.2#");
+        ns.AddNamespace("xades", XadesImzalayici.XadesNs);
 
-        var isaretBilgisi = (XmlElement?)imza.SelectSingleNode("ds:SignedInfo", ns);
+        var imzaliBilgi = (XmlElement?)imza.SelectSingleNode("ds:SignedInfo", ns);
         var imzaDegeri = (XmlElement?)imza.SelectSingleNode("ds:SignatureValue", ns);
         var x509 = imza.SelectSingleNode("ds:KeyInfo/ds:X509Data/ds:X509Certificate", ns);
-        if (isaretBilgisi is null || imzaDegeri is null || x509 is null)
+        if (imzaliBilgi is null || imzaDegeri is null || x509 is null)
             return new DogrulamaSonucu(false, ["İmza eksik (SignedInfo/SignatureValue/sertifika)."], bilgi, null, null, null);
 
-        try { s = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(Temizle(x509.InnerText))); }
+        try { sertifika = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(Temizle(x509.InnerText))); }
         catch (Exception ex) { hata.Add("Sertifika okunamadı: " + ex.Message); }
 
         deger = Temizle(imzaDegeri.InnerText);
 
         // Yalnızca C14N 1.0 (2001) desteklenir.
-        var c14n = isaretBilgisi.SelectSingleNode("ds:CanonicalizationMethod/@Algorithm", ns)?.Value ?? "";
-        if (c14n != "http://www.w3.org/TR/2001/REC-xml-c14n-20010315") hata.Add("Desteklenmeyen kanonikleştirme: " + c14n);
+        var c14n = imzaliBilgi.SelectSingleNode("ds:CanonicalizationMethod/@Algorithm", ns)?.Value ?? "";
+        if (c14n != C14n.Kapsayici) hata.Add("Desteklenmeyen kanonikleştirme: " + c14n);
 
         var belgeKapsandi = false;
-        foreach (XmlElement r in isaretBilgisi.SelectNodes("ds:Reference", ns)!)
+        foreach (XmlElement r in imzaliBilgi.SelectNodes("ds:Reference", ns)!)
         {
             var uri = r.GetAttribute("URI");
             var beklenen = Temizle(r.SelectSingleNode("ds:DigestValue", ns)?.InnerText ?? "");
-            var ozet = r.SelectSingleNode("ds:DigestMethod/@Algorithm", ns)?.Value;
-            if (ozet != "http://www.w3.org/2001/04/xmlenc#sha256") { hata.Add("Desteklenmeyen özet: " + ozet); continue; }
+            var ozetYontemi = r.SelectSingleNode("ds:DigestMethod/@Algorithm", ns)?.Value;
+            if (ozetYontemi != "http://www.w3.org/2001/04/xmlenc#sha256") { hata.Add("Desteklenmeyen özet: " + ozetYontemi); continue; }
 
             byte[] hash;
             if (uri == "")
@@ -82,50 +82,50 @@ public static class ImzaDogrulayici
         }
         if (!belgeKapsandi) hata.Add("İmza belgenin tamamını kapsamıyor (URI=\"\" referansı yok).");
 
-        if (s is not null)
+        if (sertifika is not null)
         {
             try
             {
-                var hs = (isaretBilgisi.SelectSingleNode("ds:SignatureMethod/@Algorithm", ns)?.Value ?? "").EndsWith("sha384")
+                var hs = (imzaliBilgi.SelectSingleNode("ds:SignatureMethod/@Algorithm", ns)?.Value ?? "").EndsWith("sha384")
                          ? HashAlgorithmName.SHA384 : HashAlgorithmName.SHA256;
-                var sayac = C14n.Eleman(isaretBilgisi, false);
-                var sayim = hs == HashAlgorithmName.SHA384 ? SHA384.HashData(sayac) : SHA256.HashData(sayac);
+                var kanonik = C14n.Eleman(imzaliBilgi, false);
+                var siOzet = hs == HashAlgorithmName.SHA384 ? SHA384.HashData(kanonik) : SHA256.HashData(kanonik);
                 var ham = Convert.FromBase64String(deger);
                 bool ok;
-                using (var rsa = s.GetRSAPublicKey())
+                using (var rsa = sertifika.GetRSAPublicKey())
                 {
                     if (rsa is not null)
-                        ok = rsa.VerifyHash(sayim, ham, hs, RSASignaturePadding.Pkcs1);
+                        ok = rsa.VerifyHash(siOzet, ham, hs, RSASignaturePadding.Pkcs1);
                     else
-                        using (var ec = s.GetECDsaPublicKey()!)
-                            ok = ec.VerifyHash(sayim, ham, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+                        using (var ec = sertifika.GetECDsaPublicKey()!)
+                            ok = ec.VerifyHash(siOzet, ham, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
                 }
                 if (!ok) hata.Add("İmza değeri sertifikayla doğrulanamadı.");
-                else bilgi.Add("İmzalayan: " + XadesImzalayici.OkunurAd(s.SubjectName));
+                else bilgi.Add("İmzalayan: " + XadesImzalayici.OkunurAd(sertifika.SubjectName));
             }
             catch (Exception ex) { hata.Add("İmza değeri doğrulanamadı: " + ex.Message); }
         }
 
-        var stamp = imza.SelectSingleNode(".//xades:SignatureTimeStamp/xades:EncapsulatedTimeStamp", ns);
-        if (stamp is null) { if (zamanDamgasiZorunlu) hata.Add("Zaman damgası yok."); else bilgi.Add("Zaman damgası: yok"); }
+        var damga = imza.SelectSingleNode(".//xades:SignatureTimeStamp/xades:EncapsulatedTimeStamp", ns);
+        if (damga is null) { if (zamanDamgasiZorunlu) hata.Add("Zaman damgası yok."); else bilgi.Add("Zaman damgası: yok"); }
         else
             try
             {
-                if (!Rfc3161TimestampToken.TryDecode(Convert.FromBase64String(Temizle(stamp.InnerText)), out var token, out _))
+                if (!Rfc3161TimestampToken.TryDecode(Convert.FromBase64String(Temizle(damga.InnerText)), out var token, out _))
                     hata.Add("Zaman damgası çözümlenemedi.");
                 else
                 {
-                    t = token.TokenInfo.Timestamp;
+                    damgaZamani = token.TokenInfo.Timestamp;
                     // Damganın hash'i de sağlanan imza değerinin gerçekten özeti olmalı.
                     var h = SHA256.HashData(C14n.Eleman(imzaDegeri, false));
                     if (!token.TokenInfo.GetMessageHash().Span.SequenceEqual(h)) hata.Add("Zaman damgası bu imzaya ait değil.");
                     else if (!token.VerifySignatureForHash(h, HashAlgorithmName.SHA256, out _)) hata.Add("Zaman damgasının imzası doğrulanamadı.");
-                    else bilgi.Add($"Zaman damgası: {t.Value.LocalDateTime:dd.MM.yyyy HH:mm:ss}");
+                    else bilgi.Add($"Zaman damgası: {damgaZamani.Value.LocalDateTime:dd.MM.yyyy HH:mm:ss}");
                 }
             }
             catch (Exception ex) { hata.Add("Zaman damgası okunamadı: " + ex.Message); }
 
-        return new DogrulamaSonucu(hata.Count == 0, hata, bilgi, deger, s, t);
+        return new DogrulamaSonucu(hata.Count == 0, hata, bilgi, deger, sertifika, damgaZamani);
     }
 
     private static string Temizle(string s) => new(s.Where(c => !char.IsWhiteSpace(c)).ToArray());

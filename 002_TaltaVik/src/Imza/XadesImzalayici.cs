@@ -109,10 +109,10 @@ public class XadesImzalayici
 
         // Each id is the prefix plus a fresh GUID, so the two Reference ids stay distinct even
         // though they share a prefix.
-        string imzaId = Ilk("Signature-Id"), sigValId = Ilk("Signature-Value-Id");
-        string ref0Id = Ilk("Reference-Id"), ref1Id = Ilk("Reference-Id");
-        string spId = Ilk("Signed-Properties-Id"), objId = Ilk("Object-Id");
-        string zdId = Ilk("SignatureTimeStamp-Id");
+        string imzaId = YeniId("Signature-Id"), sigValId = YeniId("Signature-Value-Id");
+        string ref0Id = YeniId("Reference-Id"), ref1Id = YeniId("Reference-Id");
+        string spId = YeniId("Signed-Properties-Id"), objId = YeniId("Object-Id");
+        string zdId = YeniId("SignatureTimeStamp-Id");
 
         var imza = El("Signature");
         imza.SetAttribute("xmlns:ds", DsNs);
@@ -123,7 +123,7 @@ public class XadesImzalayici
         // the line-broken layout of the serialized signature.
         var si = Cocuk(imza, El("SignedInfo"));
         si.AppendChild(imza.OwnerDocument.CreateTextNode("\n"));
-        Cocuk(si, AlgMethod("CanonicalizationMethod", "http://www.w3.org/TR/2001/REC-xml-c14n-20010315"));
+        Cocuk(si, AlgMethod("CanonicalizationMethod", C14n.Kapsayici));
         Cocuk(si, AlgMethod("SignatureMethod", sigAlg));
 
         var ref0 = Cocuk(si, El("Reference"));
@@ -232,9 +232,9 @@ public class XadesImzalayici
             new System.Numerics.BigInteger([.. sertifika.GetSerialNumber(), 0]).ToString();
 
         // Ties the text/xml MIME type to the whole-document Reference through ref1Id.
-        var sDOP = sp.AppendChild(Xades("SignedDataObjectProperties"))!.AppendChild(Xades("DataObjectFormat"))!;
-        ((XmlElement)sDOP).SetAttribute("ObjectReference", "#" + ref1Id);
-        sDOP.AppendChild(Xades("MimeType"))!.InnerText = "text/xml";
+        var nesneBicimi = sp.AppendChild(Xades("SignedDataObjectProperties"))!.AppendChild(Xades("DataObjectFormat"))!;
+        ((XmlElement)nesneBicimi).SetAttribute("ObjectReference", "#" + ref1Id);
+        nesneBicimi.AppendChild(Xades("MimeType"))!.InnerText = "text/xml";
 
         // İmza kök öğenin çocuğu [enveloped-signature], çıktı kök kapanışından hemen önüne gömülü
         kokEleman.AppendChild(imza);
@@ -245,7 +245,7 @@ public class XadesImzalayici
 
         // SignedInfo is canonicalized only after both DigestValues are set, and it is hashed with
         // the algorithm chosen for the key so it matches SignatureMethod.
-        var siOzet = HashAlgorithm(hashAd, C14n.Eleman(si, false));
+        var siOzet = Ozetle(hashAd, C14n.Eleman(si, false));
         var imzaYanit = _imzaci.OzetImzala(siOzet, hashAd);
         sv.InnerText = Convert.ToBase64String(imzaYanit);
 
@@ -318,7 +318,7 @@ public class XadesImzalayici
     /// <summary>
     /// SHA-384 only for SHA384; every other name falls back to SHA-256.
     /// </summary>
-    private static byte[] HashAlgorithm(HashAlgorithmName ad, byte[] veri) =>
+    private static byte[] Ozetle(HashAlgorithmName ad, byte[] veri) =>
         ad == HashAlgorithmName.SHA384 ? SHA384.HashData(veri) : SHA256.HashData(veri);
 
     /// <summary>
@@ -410,7 +410,7 @@ public class XadesImzalayici
     /// <summary>
     /// Yields values like prefix-GUID, unique per call, for XML Id attributes.
     /// </summary>
-    private static string Ilk(string onEk) => $"{onEk}-{Guid.NewGuid()}";
+    private static string YeniId(string onEk) => $"{onEk}-{Guid.NewGuid()}";
 }
 
 /// <summary>
@@ -487,9 +487,9 @@ public class ZamanDamgasi
 
                 // ProcessResponse checks that the reply answers this request and throws
                 // CryptographicException if it does not, and that exception is retried.
-                var simdi = istek.ProcessResponse(yanit, out _);
-                Log.Detay($"Zaman damgası alındı: {simdi.TokenInfo.Timestamp.LocalDateTime:dd.MM.yyyy HH:mm:ss}");
-                return simdi.AsSignedCms().Encode();
+                var belirtec = istek.ProcessResponse(yanit, out _);
+                Log.Detay($"Zaman damgası alındı: {belirtec.TokenInfo.Timestamp.LocalDateTime:dd.MM.yyyy HH:mm:ss}");
+                return belirtec.AsSignedCms().Encode();
             }
             catch (CryptographicException e) { son = new EDefterHatasi("Zaman damgası yanıtı geçersiz: " + e.Message, e); }
             catch (Exception e) when ((e is HttpRequestException or TaskCanceledException) && !iptal.IsCancellationRequested)

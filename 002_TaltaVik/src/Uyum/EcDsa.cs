@@ -70,7 +70,7 @@ public sealed class EcDsa : ECDsa
         Yukle((ECPublicKeyParameters)cift.Public, (ECPrivateKeyParameters)cift.Private);
     }
 
-    private int Alan8 => (AcikParametre.Parameters.Curve.FieldSize + 7) / 8;
+    private int ParcaUzunlugu => (AcikParametre.Parameters.Curve.FieldSize + 7) / 8;
 
     public override ECParameters ExportParameters(bool includePrivateParameters)
     {
@@ -79,9 +79,9 @@ public sealed class EcDsa : ECDsa
         return new ECParameters
         {
             Curve = ECCurve.CreateFromValue(oid),
-            Q = new ECPoint { X = q.AffineXCoord.ToBigInteger().ToByteArrayUnsigned().Doldur(Alan8), Y = q.AffineYCoord.ToBigInteger().ToByteArrayUnsigned().Doldur(Alan8) },
+            Q = new ECPoint { X = q.AffineXCoord.ToBigInteger().ToByteArrayUnsigned().Doldur(ParcaUzunlugu), Y = q.AffineYCoord.ToBigInteger().ToByteArrayUnsigned().Doldur(ParcaUzunlugu) },
             D = includePrivateParameters
-                ? (_ozel ?? throw new CryptographicException("Özel anahtar yok.")).D.ToByteArrayUnsigned().Doldur(Alan8)
+                ? (_ozel ?? throw new CryptographicException("Özel anahtar yok.")).D.ToByteArrayUnsigned().Doldur(ParcaUzunlugu)
                 : null,
         };
     }
@@ -99,16 +99,16 @@ public sealed class EcDsa : ECDsa
         var imzaci = new ECDsaSigner(new HMacDsaKCalculator(new Sha256Digest()));
         imzaci.Init(true, _ozel ?? throw new CryptographicException("Özel anahtar yok."));
         var rs = imzaci.GenerateSignature(hash);
-        return [.. rs[0].ToByteArrayUnsigned().Doldur(Alan8), .. rs[1].ToByteArrayUnsigned().Doldur(Alan8)];
+        return [.. rs[0].ToByteArrayUnsigned().Doldur(ParcaUzunlugu), .. rs[1].ToByteArrayUnsigned().Doldur(ParcaUzunlugu)];
     }
 
     public override bool VerifyHash(byte[] hash, byte[] signature)
     {
-        if (signature.Length != 2 * Alan8) return false;
+        if (signature.Length != 2 * ParcaUzunlugu) return false;
         var dogrulayici = new ECDsaSigner();
         dogrulayici.Init(false, AcikParametre);
         return dogrulayici.VerifySignature(hash,
-            new BcBigInteger(1, signature, 0, Alan8), new BcBigInteger(1, signature, Alan8, Alan8));
+            new BcBigInteger(1, signature, 0, ParcaUzunlugu), new BcBigInteger(1, signature, ParcaUzunlugu, ParcaUzunlugu));
     }
 
     internal static EcDsa BcAnahtarindan(Org.BouncyCastle.Crypto.AsymmetricKeyParameter anahtar)

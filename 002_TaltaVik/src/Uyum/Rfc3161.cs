@@ -18,9 +18,9 @@ internal sealed class Rfc3161TimestampRequest
         var uretici = new TimeStampRequestGenerator();
         uretici.SetCertReq(requestSignerCertificates);
         var oid = CryptoConfig.MapNameToOID(hashAlgorithm.Name) ?? throw new CryptographicException("Bilinmeyen özet: " + hashAlgorithm.Name);
-        var tekSayi = new byte[8];
-        using (var rnd = RandomNumberGenerator.Create()) rnd.GetBytes(tekSayi);
-        return new(uretici.Generate(oid, hash.ToArray(), new Org.BouncyCastle.Math.BigInteger(1, tekSayi)));
+        var nonce = new byte[8];
+        using (var rnd = RandomNumberGenerator.Create()) rnd.GetBytes(nonce);
+        return new(uretici.Generate(oid, hash.ToArray(), new Org.BouncyCastle.Math.BigInteger(1, nonce)));
     }
 
     public byte[] Encode() => _istek.GetEncoded();

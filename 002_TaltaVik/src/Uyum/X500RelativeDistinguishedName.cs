@@ -10,11 +10,7 @@ internal sealed class X500RelativeDistinguishedName(byte[] der)
 {
     public ReadOnlyMemory<byte> RawData { get; } = der;
 
-    private AsnReader IlkOge()
-    {
-        var oge = new AsnReader(der, AsnEncodingRules.DER).ReadSetOf().ReadSequence();
-        return oge;
-    }
+    private AsnReader IlkOge() => new AsnReader(der, AsnEncodingRules.DER).ReadSetOf().ReadSequence();
 
     public Oid GetSingleElementType() => new(IlkOge().ReadObjectIdentifier());
 
