@@ -61,11 +61,11 @@ public static class Komut
                     var parcalar = await istemci.AyinParcalari(sirket.DonemId, yil, ay);
                     Console.WriteLine($"  Garbebex parçaları: {string.Join(", ", parcalar.Select(x => $"part {x.PartNo} sıra {x.SiraNo}"))}");
 
-                    var tohum = new List<string>();
+                    var uyarilar = new List<string>();
                     // The warning list is passed in empty and filled by Hesapla; the warnings are
                     // printed before the per-summary comparison.
-                    var oz = GarbebexYazici.Hesapla(dosya, parcalar, yil, ay, tohum);
-                    foreach (var u in tohum) Console.WriteLine($"  uyarı: {u}");
+                    var oz = GarbebexYazici.Hesapla(dosya, parcalar, yil, ay, uyarilar);
+                    foreach (var u in uyarilar) Console.WriteLine($"  uyarı: {u}");
                     int esit = 0, farkli = 0, bos = 0;
                     foreach (var o in oz)
                     {
@@ -117,16 +117,16 @@ public static class Komut
                 ApplicationConfiguration.Initialize();
                 // The font is passed to the constructor; this mode pumps messages for a shorter
                 // time, 10 × 30 ms ≈ 300 ms.
-                using (var el = new LisansForm(new System.Drawing.Font("Segoe UI", 9.5f)))
+                using (var lisansFormu = new LisansForm(new System.Drawing.Font("Segoe UI", 9.5f)))
                 {
                     // Dışarda konumla
-                    el.StartPosition = FormStartPosition.Manual;
-                    el.Location = new System.Drawing.Point(-5000, -5000);
-                    el.ShowInTaskbar = false;
-                    el.Show();
+                    lisansFormu.StartPosition = FormStartPosition.Manual;
+                    lisansFormu.Location = new System.Drawing.Point(-5000, -5000);
+                    lisansFormu.ShowInTaskbar = false;
+                    lisansFormu.Show();
                     for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(30); }
-                    var goruntu = new Bitmap(el.Width, el.Height);
-                    el.DrawToBitmapTam(goruntu, new System.Drawing.Rectangle(0, 0, el.Width, el.Height));
+                    var goruntu = new Bitmap(lisansFormu.Width, lisansFormu.Height);
+                    lisansFormu.DrawToBitmapTam(goruntu, new System.Drawing.Rectangle(0, 0, lisansFormu.Width, lisansFormu.Height));
                     goruntu.Save(args[1]);
                     return 0;
                 }
@@ -170,9 +170,9 @@ public static class Komut
                 secenek.Opacity = 0;
                 secenek.Show();
                 for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(50); }
-                var g2 = new Bitmap(secenek.Width, secenek.Height);
-                secenek.DrawToBitmapTam(g2, new System.Drawing.Rectangle(0, 0, secenek.Width, secenek.Height));
-                g2.Save(args[1]);
+                var goruntu = new Bitmap(secenek.Width, secenek.Height);
+                secenek.DrawToBitmapTam(goruntu, new System.Drawing.Rectangle(0, 0, secenek.Width, secenek.Height));
+                goruntu.Save(args[1]);
                 return 0;
             }
 
@@ -191,9 +191,9 @@ public static class Komut
                 formTakip.ShowInTaskbar = false;
                 formTakip.Show();
                 for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(50); }
-                var goruntuT = new Bitmap(formTakip.Width, formTakip.Height);
-                formTakip.DrawToBitmapTam(goruntuT, new System.Drawing.Rectangle(0, 0, formTakip.Width, formTakip.Height));
-                goruntuT.Save(args[1]);
+                var goruntu = new Bitmap(formTakip.Width, formTakip.Height);
+                formTakip.DrawToBitmapTam(goruntu, new System.Drawing.Rectangle(0, 0, formTakip.Width, formTakip.Height));
+                goruntu.Save(args[1]);
                 // After the image, the same report is also printed as text.
                 Console.WriteLine(AnaForm.TakipMetni(takip));
                 // Optional outputs are chosen by argument count: args[2] is a PDF path, args[3] an
@@ -213,7 +213,7 @@ public static class Komut
                 {
                     // args[1] is either an exact company identifier or part of a company's short
                     // name; the remaining arguments are the year and one or more months.
-                    var adHint = args[1];
+                    var adVeyaKimlik = args[1];
                     int yil = int.Parse(args[2]);
                     var donemAylari = args.Skip(3).Select(int.Parse).ToList();
                     var ayar = Ayarlar.Yukle();
@@ -224,8 +224,8 @@ public static class Komut
                     var tr = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
                     // Upper-casing with the Turkish culture maps i to İ and ı to I, so a hint
                     // typed in lower case still matches names stored in upper case.
-                    var aranan = adHint.ToUpper(tr);
-                    var eslesen = giris.Sirketler.Where(x => x.Kimlik == args[1] || x.KisaAd.ToUpper(tr).Contains(aranan)).ToList();
+                    var aranan = adVeyaKimlik.ToUpper(tr);
+                    var eslesen = giris.Sirketler.Where(x => x.Kimlik == adVeyaKimlik || x.KisaAd.ToUpper(tr).Contains(aranan)).ToList();
                     // Zero or several matches stop the run with exit code 1 after listing the
                     // names, because the checks below need exactly one company.
                     if (eslesen.Count != 1)
@@ -242,7 +242,6 @@ public static class Komut
                     foreach (var ay in donemAylari)
                     {
                         var parcalar = await istemci.AyinParcalari(sirket.DonemId, yil, ay);
-                        List<DefterNo>? defterler = parcalar;
                         // -1 marks values that are unknown because the last-part query below
                         // failed.
                         int fisler = -1;
@@ -262,14 +261,14 @@ public static class Komut
                         // Any file whose name starts with GIB- in the month folder is reported as
                         // a returned berat.
                         bool gibSonuc = Directory.Exists(ayKlasor) && Directory.GetFiles(ayKlasor, "GIB-*").Any();
-                        Console.WriteLine($"--- {ay:00}/{yil}: Garbebex'da defter {(defterler.Count > 0 ? "OLUŞTURULMUŞ" : "yok")}, fiş {fisler}, ilk gün numarasız {numarasizFisler}, " +
+                        Console.WriteLine($"--- {ay:00}/{yil}: Garbebex'da defter {(parcalar.Count > 0 ? "OLUŞTURULMUŞ" : "yok")}, fiş {fisler}, ilk gün numarasız {numarasizFisler}, " +
                             $"klasörde {klasordeki} dosya{(gibSonuc ? " (GİB beratı var)" : "")}" +
                             $"{(string.IsNullOrWhiteSpace(garbebexHata) ? "" : ", Garbebex mesajı: " + garbebexHata)}");
 
                         // With no ledger parts on the service the month is checked as not yet
                         // created. Otherwise the preparation checks run, and they also use the
                         // settings.
-                        List<Bulgu> sonuc = defterler.Count == 0
+                        List<Bulgu> sonuc = parcalar.Count == 0
                             ? await OnKontrol.DefterOlusturma([sirket], yil, ay, istemci)
                             : await OnKontrol.Hazirlama([sirket], yil, ay, istemci, ayar);
                         foreach (var b in sonuc) Console.WriteLine($"   [{b.Seviye}] {b.Mesaj}");
@@ -364,19 +363,19 @@ public static class Komut
                 var ayar = Ayarlar.Yukle();
                 // Every company whose DonemBas string ends with the year's digits is scanned from
                 // month 1 up to the given month.
-                int tYil = int.Parse(args[1]), tAy = int.Parse(args[2]);
+                int yil = int.Parse(args[1]), sonAy = int.Parse(args[2]);
                 var istemci = new GarbebexIstemci(Sozlesme.Coz(Kaynak.Metin("sozlesme/garbebex.wsdl")));
-                var giris = await istemci.Giris(ayar.MusteriNo, ayar.KullaniciAdi, ayar.Parola, tYil, tAy);
-                var suzgec = giris.Sirketler.Where(s => s.DonemBas.EndsWith(tYil.ToString()));
+                var giris = await istemci.Giris(ayar.MusteriNo, ayar.KullaniciAdi, ayar.Parola, yil, sonAy);
+                var suzgec = giris.Sirketler.Where(s => s.DonemBas.EndsWith(yil.ToString()));
                 foreach (var sirket in suzgec)
                 {
-                    for (int ay = 1; ay <= tAy; ay++)
+                    for (int ay = 1; ay <= sonAy; ay++)
                     {
                         // Defter parçası yoksa bu ay atlanır
-                        var parcalar = await istemci.AyinParcalari(sirket.DonemId, tYil, ay);
+                        var parcalar = await istemci.AyinParcalari(sirket.DonemId, yil, ay);
                         // Months with no ledger parts print nothing.
                         if (parcalar.Count == 0) continue;
-                        var klasor = DefterIsleyici.AyKlasoru(ayar.CiktiKlasoru, sirket, tYil, ay);
+                        var klasor = DefterIsleyici.AyKlasoru(ayar.CiktiKlasoru, sirket, yil, ay);
                         // -1 marks a missing folder and is printed as YOK.
                         int dosyaSayisi = Directory.Exists(klasor) ? Directory.GetFiles(klasor).Length : -1;
                         // A berat needs at least two GIB-*.zip files. The dosyaSayisi > 0 test
@@ -403,9 +402,9 @@ public static class Komut
                 var istemci = new GarbebexIstemci(Sozlesme.Coz(Kaynak.Metin("sozlesme/garbebex.wsdl")));
                 // Arguments are the company identifier, the year, the month, comma-separated
                 // summary types and comma-separated part numbers.
-                var giris0 = await istemci.Giris(ayar.MusteriNo, ayar.KullaniciAdi, ayar.Parola, int.Parse(args[2]), int.Parse(args[3]));
+                var giris = await istemci.Giris(ayar.MusteriNo, ayar.KullaniciAdi, ayar.Parola, int.Parse(args[2]), int.Parse(args[3]));
                 // First throws when no company has the given identifier, which ends this mode.
-                var s = giris0.Sirketler.First(x => x.Kimlik == args[1]);
+                var s = giris.Sirketler.First(x => x.Kimlik == args[1]);
                 foreach (var parca in args[5].Split(','))
                 {
                     var p = long.Parse(parca);

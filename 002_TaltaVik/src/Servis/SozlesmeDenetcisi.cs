@@ -134,8 +134,8 @@ public class Sozlesme
         }
 
         // Elemanlar (istek/cevap giriş noktaları)
-        foreach (var ek in doc.Descendants(Xsd + "schema"))
-        foreach (var el in ek.Elements(Xsd + "element"))
+        foreach (var sema in doc.Descendants(Xsd + "schema"))
+        foreach (var el in sema.Elements(Xsd + "element"))
         {
             // Only direct children of schema are read, so these are entry elements, not fields
             // inside types.
