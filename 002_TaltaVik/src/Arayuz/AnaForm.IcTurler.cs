@@ -37,7 +37,7 @@ public partial class AnaForm
     private EkranOlaylari? _olaylar;
     private EkranOlaylari Olaylar => _olaylar ??= new(this);
 
-    /// <summary>Köşe yarıçapı r olan yuvarlak dikdörtgen; r yarı yüksekliğe kadar kırpılır.</summary>
+    /// <summary>r dikdörtgeninin köşeleri yaricap ile yuvarlatılır; yaricap yarı yüksekliğe kadar kırpılır.</summary>
     internal static GraphicsPath YuvarlakYol(RectangleF r, float yaricap)
     {
         float cap = Math.Max(1f, Math.Min(2 * yaricap, Math.Min(r.Width, r.Height)));

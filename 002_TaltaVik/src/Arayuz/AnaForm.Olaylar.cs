@@ -1,16 +1,11 @@
 /*
- * Nested helpers of the main form handle screen events, the manual company-entry dialog, copying
- * package status to the clipboard, paging a printed tracking overview, and a workflow request
- * record. The event handlers redraw the progress gauge and resize it to the height the drawing
- * reports. They also keep the four step checkboxes and the step selector's Secili set matching
- * each other. The print helper keeps its row and note positions in fields between PrintPage calls,
- * so each page resumes where the last one stopped. Istek records the earliest month in which each
- * company was dropped, and uses that month to filter the later months.
+ * Nested helpers of the main form handle screen events, the manual company-entry dialog and a
+ * workflow request record. The event handlers redraw the progress gauge and resize it to the
+ * height the drawing reports. They also keep the four step checkboxes and the step selector's
+ * Secili set matching each other. Istek records the earliest month in which each company was
+ * dropped, and uses that month to filter the later months.
  */
 using System.Drawing;
-using System.Drawing.Printing;
-using System.Drawing.Text;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using TaltaVik.Imza;
@@ -145,132 +140,6 @@ public partial class AnaForm {
             // showing the message.
             if (hata.Text.Length == 0)
                 f.DialogResult = DialogResult.OK;
-        }
-    }
-
-    /// <summary>GİB paket durumlarını panoya kopyalar.</summary>
-    private sealed class PaketDurumlari
-    {
-        public string kimlik = null!;
-        public List<(string, PaketSonuc, string)> sonuclar = null!;
-
-        /// <summary>
-        /// Builds a header with the identity and the current time, then one tab-separated line per
-        /// package with its status. The middle PaketSonuc item is not used here.
-        /// </summary>
-        internal void Kopyala(object? sender, EventArgs e)
-        {
-            var metin = new StringBuilder($"GİB paket durumu — {kimlik} — {DateTime.Now:dd.MM.yyyy HH:mm}\r\n");
-            foreach (var (paket, _, durum) in sonuclar)
-                metin.Append(paket).Append('\t').Append(durum).Append("\r\n");
-            Clipboard.SetText(metin.ToString());
-        }
-    }
-
-    /// <summary>Takip çizelgesinin ve notlarının sayfa sayfa yazdırılması.</summary>
-    private sealed class TakipYazdirma
-    {
-        /// <summary>
-        /// sayfa, sira, notBasligi and notSira carry progress across pages. Nothing here resets
-        /// them, so each print run must start with them at zero.
-        /// </summary>
-        public int sayfa;
-        public Takip t = null!;
-        public Font baslikF = null!;
-        public SolidBrush siyah = null!;
-        public Font normal = null!;
-        public SolidBrush gri = null!;
-        public Font kalin = null!;
-        public int sira;
-        public Font kucuk = null!;
-        public Pen cizgi = null!;
-        public bool notBasligi;
-        public int notSira;
-
-        /// <summary>
-        /// Only page 1 draws the title, the counts line and the gauge. Every page that still has
-        /// rows repeats the column header, then draws company rows while a full 28-point row fits
-        /// above the bottom margin.
-        /// </summary>
-        internal void SayfaYazdir(object? sender, PrintPageEventArgs e)
-        {
-            Graphics g = e.Graphics!;
-            g.TextRenderingHint = TextRenderingHint.AntiAlias;
-            Rectangle m = e.MarginBounds;
-            float y = m.Top;
-            sayfa++;
-            if (sayfa == 1)
-            {
-                g.DrawString(TakipBaslik(t), baslikF, siyah, m.Left, y);
-                y += 26f;
-                g.DrawString(string.Join("     ", TakipSayilar(t).Select(x => $"{x.Etiket}: {x.Sayi}")), normal, gri, m.Left, y);
-                y += 20f;
-                y += GostergeCiz(g, new RectangleF(m.Left, y, m.Width, 40f), normal, kalin) + 6f;
-            }
-            float adGen = 230f, siraGen = 200f;
-            // The name and next-step columns take 230 and 200 points, and the rest is split across
-            // 12 months. A margin width of 650 gives (650-430)/12 ≈ 18.3 points per month.
-            float ayGen = (m.Width - adGen - siraGen) / 12f;
-            float satirY = 28f;
-            if (sira < t.Satirlar.Count)
-            {
-                g.DrawString("Şirket", kalin, gri, m.Left + 2, y + 4f);
-                for (int ay = 0; ay < 12; ay++)
-                {
-                    using var orta = new StringFormat { Alignment = StringAlignment.Center };
-                    g.DrawString((ay + 1).ToString("00"), kalin, gri, new RectangleF(m.Left + adGen + ay * ayGen, y + 4f, ayGen, 16f), orta);
-                }
-                g.DrawString("Sıradaki", kalin, gri, m.Left + adGen + 12f * ayGen + 6f, y + 4f);
-                y += 22f;
-                g.DrawLine(Pens.Gray, m.Left, y, m.Right, y);
-                while (sira < t.Satirlar.Count && y + satirY <= m.Bottom)
-                {
-                    TSatir satir = t.Satirlar[sira];
-                    g.DrawString(MetinUzanti.Truncate(satir.S.KisaAd, 38), normal, siyah, new RectangleF(m.Left + 2, y + 1f, adGen - 4f, 14f));
-                    g.DrawString(satir.S.Kimlik, kucuk, gri, m.Left + 2, y + 15f);
-                    for (int ay = 0; ay < 12; ay++)
-                        HucreCiz(g, new RectangleF(m.Left + adGen + ay * ayGen, y, ayGen, satirY), satir.Aylar[ay].Tur, satir.Aylar[ay].Harf, kalin, 2.5f);
-                    // Next-step text containing "düzelt" takes the colour of Turler[(int)HTur.Hata], "Tamam"
-                    // takes Turler[(int)HTur.Tamam], and anything else is dark grey.
-                    using var firca = new SolidBrush(satir.Siradaki.Contains("düzelt") ? Turler[(int)HTur.Hata].Yazi
-                        : satir.Siradaki == "Tamam" ? Turler[(int)HTur.Tamam].Yazi
-                        : Color.FromArgb(60, 60, 58));
-                    g.DrawString(satir.Siradaki, normal, firca, new RectangleF(m.Left + adGen + 12f * ayGen + 6f, y + 6f, siraGen - 6f, 14f));
-                    y += satirY;
-                    g.DrawLine(cizgi, m.Left, y, m.Right, y);
-                    sira++;
-                }
-            }
-            // Notes start only after every company row has been printed.
-            if (sira >= t.Satirlar.Count && t.Notlar.Count > 0)
-            {
-                // The "Notlar" heading is drawn only when more than 40 points remain; otherwise it
-                // and all notes move to the next page.
-                if (!notBasligi && y + 40f < m.Bottom)
-                {
-                    y += 12f;
-                    g.DrawString("Notlar", kalin, gri, m.Left, y);
-                    y += 18f;
-                    notBasligi = true;
-                }
-                while (notBasligi && notSira < t.Notlar.Count)
-                {
-                    TNot not = t.Notlar[notSira];
-                    string metin = $"{not.Sirket} · {not.Aylar}: {not.Metin}";
-                    float yukseklik = g.MeasureString(metin, normal, m.Width - 40).Height;
-                    // A note that would cross the bottom margin is not split; it starts the next
-                    // page.
-                    if (y + yukseklik > m.Bottom) break;
-                    HucreCiz(g, new RectangleF(m.Left, y - 1f, 26f, 17f), not.Tur, not.No, kalin, 1f);
-                    using var firca = new SolidBrush(Turler[(int)not.Tur].Yazi);
-                    g.DrawString(metin, normal, firca, new RectangleF(m.Left + 34, y, m.Width - 40, yukseklik));
-                    y += yukseklik + 4f;
-                    notSira++;
-                }
-            }
-            // Another page is requested while company rows remain, or while notes exist and some
-            // are still unprinted.
-            e.HasMorePages = sira < t.Satirlar.Count || t.Notlar.Count > 0 && notSira < t.Notlar.Count;
         }
     }
 

@@ -5,9 +5,8 @@
  * leaves later months behind. Then the deletion pass walks each company's picked months newest
  * first, verifies each removal and archives the local folder and submission records. Both passes
  * run through Calistir with a progress reporter and cancellation token; a failure stops only the
- * affected group, and tracking is saved once at the end. The rest forwards form events to connect,
- * start, check and cancel actions, keeps the two month pickers ordered, and holds shared palette
- * colours and status cells.
+ * affected group, and tracking is saved once at the end. The rest holds shared palette colours
+ * and status cells.
  */
 using System.Security.Cryptography.X509Certificates;
 using TaltaVik.Core;
@@ -300,9 +299,7 @@ public partial class AnaForm : Form
     /// <summary>
     /// Palette shared across the form; some entries come from Tema and the rest are fixed values.
     /// </summary>
-    internal static readonly Color Lacivert = Tema.Vurgu;
     internal static readonly Color Zemin2 = Color.FromArgb(0xF4, 0xF6, 0xF8);
-    internal static readonly Color Cizgi = Tema.Cizgi;
     internal static readonly Color CizgiKoyu = Color.FromArgb(0xC3, 0xCB, 0xD3);
     internal static readonly Color YaziAna = Tema.Yazi;
     internal static readonly Color YaziIkinci = Tema.Soluk;
@@ -339,118 +336,6 @@ public partial class AnaForm : Form
     /// </summary>
     internal static readonly Hucre BosHucre = new(HTur.Yok, "·", "Kontrol edilmedi", "");
     internal static readonly Hucre DonemDisiHucre = new(HTur.Yok, "", "Şirketin mali dönemi dışında", "");
-
-    private void CiktiKlasoruTiklandi(object? sender, EventArgs e) => KlasorAc(_ayarlar.CiktiKlasoru);
-
-    private void DosyaDogrulaTiklandi(object? sender, EventArgs e) => DosyaDogrula();
-
-    private void CikisTiklandi(object? sender, EventArgs e) => Close();
-
-    private void AyarlarTiklandi(object? sender, EventArgs e) => AyarlarAc();
-
-    private void LisansTiklandi(object? sender, EventArgs e) => LisansAc();
-
-    /// <summary>
-    /// These handlers are async void because event signatures return void; each only awaits the
-    /// task it forwards to.
-    /// </summary>
-    private async void DurumSorgulaTiklandi(object? sender, EventArgs e) => await DurumSorgula(false);
-
-    private void ImzaOturumuKapatTiklandi(object? sender, EventArgs e) => ImzaOturumunuKapat(false);
-
-    private void PortaldanDonemAlTiklandi(object? sender, EventArgs e) => PortaldanDonemAl();
-
-    private async void SahipsizTemizleTiklandi(object? sender, EventArgs e) => await SahipsizDefterleriTemizle();
-
-    private async void GibPaketSorgulaTiklandi(object? sender, EventArgs e) => await GibPaketSorgula();
-
-    private async void ServisKontroluTiklandi(object? sender, EventArgs e) => await ServisKontrolu(true);
-
-    private void BaslangicAyiDegisti(object? sender, EventArgs e)
-    {
-        // Moving the start past the end drags the end along; start index 5 with end index 3 sets
-        // the end to 5.
-        if (_ayBitis.SelectedIndex < _ay.SelectedIndex) _ayBitis.SelectedIndex = _ay.SelectedIndex;
-    }
-
-    private void BitisAyiDegisti(object? sender, EventArgs e)
-    {
-        // The reverse case: an end month before the start pulls the start back to it.
-        if (_ayBitis.SelectedIndex < _ay.SelectedIndex) _ay.SelectedIndex = _ayBitis.SelectedIndex;
-    }
-
-    private async void BaglanTiklandi(object? sender, EventArgs e) => await Baglan();
-
-    private async void GirisTusaBasildi(object? sender, KeyEventArgs e)
-    {
-        if (e.KeyCode == Keys.Enter)
-        {
-            // Suppressing the key press keeps the Enter from also reaching the text box as a
-            // keystroke.
-            e.SuppressKeyPress = true;
-            await Baglan();
-        }
-    }
-
-    private async void BaslatTiklandi(object? sender, EventArgs e) => await Baslat();
-
-    private async void KontrolEtTiklandi(object? sender, EventArgs e) => await KontrolEt();
-
-    /// <summary>
-    /// With no running operation _iptal is null, and the click does nothing.
-    /// </summary>
-    private void IptalTiklandi(object? sender, EventArgs e) => _iptal?.Cancel();
-
-    private void DepoSecildi(object? sender, EventArgs e)
-    {
-        // Only the certificate source that is now checked triggers SertifikalariYukle.
-        if (_depo.Checked) SertifikalariYukle();
-    }
-
-    private void KartSecildi(object? sender, EventArgs e)
-    {
-        if (_kart.Checked) SertifikalariYukle();
-    }
-
-    private async void FormGosterildi(object? sender, EventArgs e)
-    {
-        // Connects automatically only when a token already exists and no operation is in progress.
-        if (_garbebex?.Token != null && _iptal == null) await Baglan();
-        else { TakipYukle(); TabloDoldur(); }   // genel bakış: defterden listele; bağlanmadan GİB sorgulaması yapılmaz
-    }
-
-    private void ImzaDegisti(object? s, EventArgs e)
-    {
-        RozetleriGuncelle();
-        // An open signing session is closed when the selected certificate's thumbprint differs
-        // from the session's, including when nothing castable to SertifikaSecenegi is selected.
-        if (_imzaOturumu != null && (_sertifika.SelectedItem as SertifikaSecenegi)?.Sertifika.Thumbprint != _imzaOturumu.Sertifika.Thumbprint)
-            ImzaOturumunuKapat(false);
-    }
-
-    private void LisansRozetiTiklandi(object? sender, EventArgs e) => LisansAc();
-
-    private async void FormYuklendi(object? sender, EventArgs e)
-    {
-        // Focus goes to the first empty field of customer number and user name, otherwise to the
-        // password.
-        ActiveControl = _musteriNo.Text.Length == 0 ? _musteriNo : _kullanici.Text.Length == 0 ? _kullanici : _parola;
-        SertifikalariYukle();
-        EskiIsaretleriTemizle();
-        // The service check and the license refresh run one after the other, after the synchronous
-        // certificate and marker steps.
-        await ServisKontrolu(false);
-        await LisansYoneticisi.AcilistaYenile();
-    }
-
-    private void FormKapandi(object? sender, FormClosedEventArgs e)
-    {
-        // Detaching from the static events keeps them from calling into the closed form; the
-        // signing session is closed here with true, unlike the menu action.
-        Log.Yazildi -= LogYaz;
-        LisansYoneticisi.Degisti -= LisansDurumuGuncelle;
-        ImzaOturumunuKapat(true);
-    }
 
     /// <summary>
     /// A status counts as not found when its code is 304 or its description contains "bulunamad" in
