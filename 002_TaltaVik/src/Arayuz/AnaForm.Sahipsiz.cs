@@ -13,7 +13,6 @@ using TaltaVik.Core;
 using TaltaVik.Defter;
 using TaltaVik.Gib;
 using TaltaVik.Imza;
-using TaltaVik.Lisans;
 using TaltaVik.Servis;
 
 namespace TaltaVik.Arayuz;
